@@ -1,0 +1,11 @@
+// Stand-in: Silverlight's System.Net.HttpUtility, handing on to .NET's WebUtility.
+namespace System.Net
+{
+    public static class HttpUtility
+    {
+        public static string HtmlEncode(string html)
+        {
+            return WebUtility.HtmlEncode(html);
+        }
+    }
+}
