@@ -7,5 +7,10 @@ namespace System.Net
         {
             return WebUtility.HtmlEncode(html);
         }
+
+        public static string UrlDecode(string url)
+        {
+            return WebUtility.UrlDecode(url);
+        }
     }
 }

@@ -1,0 +1,23 @@
+// Stand-in: the boot-agent manager of the phone (Microsoft.Phone.DeviceManufacturers): a test launch of the package's boot agents, recorded in PhoneStub.PhoneRecord.
+using PhoneStub;
+
+namespace Microsoft.Phone.DeviceManufacturers
+{
+    public static class ServiceAgentManager
+    {
+        public static void LaunchOnBootForTest()
+        {
+            PhoneRecord.Add("boot agents", "launch on boot (test)");
+        }
+
+        public static void LaunchOnRestartAfterUpdateForTest()
+        {
+            PhoneRecord.Add("boot agents", "launch on restart after update (test)");
+        }
+
+        public static void LaunchOnRestartAfterUnexpectedTerminationForTest()
+        {
+            PhoneRecord.Add("boot agents", "launch on restart after unexpected termination (test)");
+        }
+    }
+}

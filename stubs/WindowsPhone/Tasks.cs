@@ -1,0 +1,16 @@
+// Stand-in: the phone's launcher tasks (Microsoft.Phone.Tasks): what they open goes to PhoneStub.PhoneRecord.
+using System;
+using PhoneStub;
+
+namespace Microsoft.Phone.Tasks
+{
+    public class WebBrowserTask
+    {
+        public Uri Uri { get; set; }
+
+        public void Show()
+        {
+            PhoneRecord.Add("browser", Convert.ToString(Uri));
+        }
+    }
+}
