@@ -1,4 +1,4 @@
-// Stand-in: the boot-agent manager of the phone (Microsoft.Phone.DeviceManufacturers): a test launch of the package's boot agents, recorded in PhoneStub.PhoneRecord.
+// Stand-in: the boot-agent manager of the phone (Microsoft.Phone.DeviceManufacturers): a test launch of the package's boot agents, recorded in PhoneStub.PhoneRecord, runs them (ServiceAgent.cs).
 using PhoneStub;
 
 namespace Microsoft.Phone.DeviceManufacturers
@@ -8,16 +8,19 @@ namespace Microsoft.Phone.DeviceManufacturers
         public static void LaunchOnBootForTest()
         {
             PhoneRecord.Add("boot agents", "launch on boot (test)");
+            ServiceAgent.RunPackageAgents("OnBoot", a => a.OnBoot());
         }
 
         public static void LaunchOnRestartAfterUpdateForTest()
         {
             PhoneRecord.Add("boot agents", "launch on restart after update (test)");
+            ServiceAgent.RunPackageAgents("OnRestartAfterUpdate", a => a.OnRestartAfterUpdate());
         }
 
         public static void LaunchOnRestartAfterUnexpectedTerminationForTest()
         {
             PhoneRecord.Add("boot agents", "launch on restart after unexpected termination (test)");
+            ServiceAgent.RunPackageAgents("OnRestartAfterUnexpectedTermination", a => a.OnRestartAfterUnexpectedTermination());
         }
     }
 }
