@@ -8,19 +8,19 @@ namespace Microsoft.Phone.DeviceManufacturers
         public static void LaunchOnBootForTest()
         {
             PhoneRecord.Add("boot agents", "launch on boot (test)");
-            ServiceAgent.RunPackageAgents("OnBoot", a => a.OnBoot());
+            BootAgents.Run("boot");
         }
 
         public static void LaunchOnRestartAfterUpdateForTest()
         {
             PhoneRecord.Add("boot agents", "launch on restart after update (test)");
-            ServiceAgent.RunPackageAgents("OnRestartAfterUpdate", a => a.OnRestartAfterUpdate());
+            BootAgents.Run("update");
         }
 
         public static void LaunchOnRestartAfterUnexpectedTerminationForTest()
         {
             PhoneRecord.Add("boot agents", "launch on restart after unexpected termination (test)");
-            ServiceAgent.RunPackageAgents("OnRestartAfterUnexpectedTermination", a => a.OnRestartAfterUnexpectedTermination());
+            BootAgents.Run("termination");
         }
     }
 }

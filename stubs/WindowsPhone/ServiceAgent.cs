@@ -1,9 +1,9 @@
-// Stand-in: the phone's boot agent (Microsoft.Phone.DeviceManufacturers.ServiceAgent) and the framework part that runs the boot agents of the app's package.
+// Stand-in: the phone's boot agent (Microsoft.Phone.DeviceManufacturers.ServiceAgent) and the boot-agent framework (PhoneStub.BootAgents) that runs those of the app's package.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Microsoft.Phone.DeviceManufacturers;
 using PhoneStub;
 
 namespace Microsoft.Phone.DeviceManufacturers
@@ -27,13 +27,27 @@ namespace Microsoft.Phone.DeviceManufacturers
         {
             PhoneRecord.Add("boot agent", GetType().FullName + " complete");
         }
+    }
+}
 
+namespace PhoneStub
+{
+    /// <summary>The boot-agent framework: runs the entry point of the boot agents of the app's package.</summary>
+    public static class BootAgents
+    {
         /// <summary>
-        /// Creates each boot agent of the app's package and calls its entry point. The package is the
-        /// app's folder: the non-abstract ServiceAgent types of its assemblies, by file name.
+        /// Creates each boot agent of the app's package (the non-abstract ServiceAgent types of the
+        /// assemblies in the app's folder, by file name), or the one of that type name, and calls its
+        /// entry point for the launch: "boot", "update" or "termination". Gives the number run.
         /// </summary>
-        internal static void RunPackageAgents(string entry, Action<ServiceAgent> run)
+        public static int Run(string launch, string name = null)
         {
+            Action<ServiceAgent> entry = launch == "boot" ? a => a.OnBoot()
+                : launch == "update" ? a => a.OnRestartAfterUpdate()
+                : launch == "termination" ? a => a.OnRestartAfterUnexpectedTermination()
+                : (Action<ServiceAgent>)null;
+            if (entry == null) throw new ArgumentException("no such launch: " + launch);
+            var run = 0;
             foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll").OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
             {
                 Assembly assembly;
@@ -46,12 +60,14 @@ namespace Microsoft.Phone.DeviceManufacturers
                     continue;
                 }
                 if (assembly.GetReferencedAssemblies().All(r => r.Name != typeof(ServiceAgent).Assembly.GetName().Name)) continue;
-                foreach (var type in assembly.GetTypes().Where(t => typeof(ServiceAgent).IsAssignableFrom(t) && !t.IsAbstract))
+                foreach (var type in assembly.GetTypes().Where(t => typeof(ServiceAgent).IsAssignableFrom(t) && !t.IsAbstract && (name == null || t.Name == name)))
                 {
-                    PhoneRecord.Add("boot agent", type.FullName + " " + entry);
-                    run((ServiceAgent)Activator.CreateInstance(type));
+                    PhoneRecord.Add("boot agent", type.FullName + " " + launch);
+                    entry((ServiceAgent)Activator.CreateInstance(type));
+                    run++;
                 }
             }
+            return run;
         }
     }
 }
