@@ -278,7 +278,7 @@ namespace ElneVo
             // and is not retried.
             uint res = StandbyScreenInterface.GetPanelType(out resPanelType);
             if (res == 0)
-                panelType = resPanelType;
+                panelType = (PanelType)resPanelType;
 
             // When the service cannot tell, the type comes from a fixed table of device-name
             // prefixes. Names matching neither list stay Unknown. The LCD list is checked second,
@@ -1142,9 +1142,9 @@ namespace ElneVo
             // Only bottom alignment is accepted without the alignment feature.
             if ((vertAlign != VerticalAlignment.AlignmentBottom) && !IsFeatureSupported(APIFeature.AppGraphicAlignment))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
-            // Every refresh option except ContentRefreshOnly needs ContentRefreshOption support.
+            // Every refresh option except ContentOnly needs ContentRefreshOption support.
             // The default, ContentRedraw, therefore fails on services that lack it.
-            if (refresh != AppGraphicRefreshOption.ContentRefreshOnly && !IsFeatureSupported(APIFeature.ContentRefreshOption))
+            if (refresh != AppGraphicRefreshOption.ContentOnly && !IsFeatureSupported(APIFeature.ContentRefreshOption))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
             // Transparency at 1 bpp needs version 1040 or later. At 3 bpp transparency passes this
             // check.
@@ -1174,7 +1174,7 @@ namespace ElneVo
                 return StandbyScreenReturnCode.FeatureNotAvailable;
             if ((vertAlign != VerticalAlignment.AlignmentBottom) && !IsFeatureSupported(APIFeature.AppGraphicAlignment))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
-            if (refresh != AppGraphicRefreshOption.ContentRefreshOnly && !IsFeatureSupported(APIFeature.ContentRefreshOption))
+            if (refresh != AppGraphicRefreshOption.ContentOnly && !IsFeatureSupported(APIFeature.ContentRefreshOption))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
             if (bitDepth == BitDepth.Depth1BPP && transparency == GraphicTransparency.UseTransparency && !IsFeatureSupported(APIFeature.BitDepth1BPPTransparency))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
@@ -1231,7 +1231,7 @@ namespace ElneVo
                 return StandbyScreenReturnCode.FeatureNotAvailable;
             if ((vertAlign != VerticalAlignment.AlignmentBottom) && !IsFeatureSupported(APIFeature.AppGraphicAlignment))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
-            if (refresh != AppGraphicRefreshOption.ContentRefreshOnly && !IsFeatureSupported(APIFeature.ContentRefreshOption))
+            if (refresh != AppGraphicRefreshOption.ContentOnly && !IsFeatureSupported(APIFeature.ContentRefreshOption))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
             // For image sets the bit depth is taken from the set itself.
             if (frames.Bpp == BitDepth.Depth1BPP && transparency == GraphicTransparency.UseTransparency && !IsFeatureSupported(APIFeature.BitDepth1BPPTransparency))
@@ -1289,7 +1289,7 @@ namespace ElneVo
                 return StandbyScreenReturnCode.FeatureNotAvailable;
             if ((vertAlign != VerticalAlignment.AlignmentBottom) && !IsFeatureSupported(APIFeature.AppGraphicAlignment))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
-            if (refresh != AppGraphicRefreshOption.ContentRefreshOnly && !IsFeatureSupported(APIFeature.ContentRefreshOption))
+            if (refresh != AppGraphicRefreshOption.ContentOnly && !IsFeatureSupported(APIFeature.ContentRefreshOption))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
             if (bitDepth == BitDepth.Depth1BPP && transparency == GraphicTransparency.UseTransparency && !IsFeatureSupported(APIFeature.BitDepth1BPPTransparency))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
@@ -1320,7 +1320,7 @@ namespace ElneVo
                 return StandbyScreenReturnCode.FeatureNotAvailable;
             if ((vertAlign != VerticalAlignment.AlignmentBottom) && !IsFeatureSupported(APIFeature.AppGraphicAlignment))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
-            if (refresh != AppGraphicRefreshOption.ContentRefreshOnly && !IsFeatureSupported(APIFeature.ContentRefreshOption))
+            if (refresh != AppGraphicRefreshOption.ContentOnly && !IsFeatureSupported(APIFeature.ContentRefreshOption))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
             if (bitDepth == BitDepth.Depth1BPP && transparency == GraphicTransparency.UseTransparency && !IsFeatureSupported(APIFeature.BitDepth1BPPTransparency))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
@@ -1381,7 +1381,7 @@ namespace ElneVo
                 return StandbyScreenReturnCode.FeatureNotAvailable;
             if ((vertAlign != VerticalAlignment.AlignmentBottom) && !IsFeatureSupported(APIFeature.AppGraphicAlignment))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
-            if (refresh != AppGraphicRefreshOption.ContentRefreshOnly && !IsFeatureSupported(APIFeature.ContentRefreshOption))
+            if (refresh != AppGraphicRefreshOption.ContentOnly && !IsFeatureSupported(APIFeature.ContentRefreshOption))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
             if (frames.Bpp == BitDepth.Depth1BPP && transparency == GraphicTransparency.UseTransparency && !IsFeatureSupported(APIFeature.BitDepth1BPPTransparency))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
@@ -1555,7 +1555,7 @@ namespace ElneVo
                 if (!IsFeatureSupported(APIFeature.BackgroundAlignment))
                     return StandbyScreenReturnCode.FeatureNotAvailable;
 
-            if (refresh != BackgroundGraphicRefreshOption.ContentRefreshOnly && !IsFeatureSupported(APIFeature.ContentRefreshOption))
+            if (refresh != BackgroundGraphicRefreshOption.ContentOnly && !IsFeatureSupported(APIFeature.ContentRefreshOption))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
                 
             List<WriteableBitmap> list = new List<WriteableBitmap>();
@@ -1593,7 +1593,7 @@ namespace ElneVo
                     return StandbyScreenReturnCode.FeatureNotAvailable;
             }
 
-            if (refresh != BackgroundGraphicRefreshOption.ContentRefreshOnly && !IsFeatureSupported(APIFeature.ContentRefreshOption))
+            if (refresh != BackgroundGraphicRefreshOption.ContentOnly && !IsFeatureSupported(APIFeature.ContentRefreshOption))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
 
             // Background frames are dithered to the target color depth
@@ -1658,7 +1658,7 @@ namespace ElneVo
                     return StandbyScreenReturnCode.FeatureNotAvailable;
             }
 
-            if (refresh != BackgroundGraphicRefreshOption.ContentRefreshOnly && !IsFeatureSupported(APIFeature.ContentRefreshOption))
+            if (refresh != BackgroundGraphicRefreshOption.ContentOnly && !IsFeatureSupported(APIFeature.ContentRefreshOption))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
 
             // Pre-encoded frames are not dithered here. They must already match frames.Bpp.
@@ -1816,15 +1816,16 @@ namespace ElneVo
                         // They are binarised when their own turn comes.
                         dest.Pixels[index + 1] = (a << 24) | (r << 16) | (g << 8) | b;
 
-                        // At x=0, index+width-1 is the last pixel of the current row, not a pixel
-                        // below. So the down-left share from the first column lands on that row's
-                        // end.
-                        GetPixel(dest, index + width - 1, out a, out r, out g, out b);
-                        a = LimitByte(a + ae * 3 / 16);
-                        r = LimitByte(r + re * 3 / 16);
-                        g = LimitByte(g + ge * 3 / 16);
-                        b = LimitByte(b + be * 3 / 16);
-                        dest.Pixels[index + width - 1] = (a << 24) | (r << 16) | (g << 8) | b;
+                        // The first column has no pixel down-left, so its down-left share is dropped.
+                        if (x > 0)
+                        {
+                            GetPixel(dest, index + width - 1, out a, out r, out g, out b);
+                            a = LimitByte(a + ae * 3 / 16);
+                            r = LimitByte(r + re * 3 / 16);
+                            g = LimitByte(g + ge * 3 / 16);
+                            b = LimitByte(b + be * 3 / 16);
+                            dest.Pixels[index + width - 1] = (a << 24) | (r << 16) | (g << 8) | b;
+                        }
 
                         GetPixel(dest, index + width, out a, out r, out g, out b);
                         a = LimitByte(a + ae * 5 / 16);
@@ -1999,9 +2000,12 @@ namespace ElneVo
                         a = LimitByte(a + ae * 7 / 16);
                         dest.Pixels[index + 1] = (a << 24) | (r << 16) | (g << 8) | b;
 
-                        GetPixel(dest, index + width - 1, out a, out r, out g, out b);
-                        a = LimitByte(a + ae * 3 / 16);
-                        dest.Pixels[index + width - 1] = (a << 24) | (r << 16) | (g << 8) | b;
+                        if (x > 0)
+                        {
+                            GetPixel(dest, index + width - 1, out a, out r, out g, out b);
+                            a = LimitByte(a + ae * 3 / 16);
+                            dest.Pixels[index + width - 1] = (a << 24) | (r << 16) | (g << 8) | b;
+                        }
 
                         GetPixel(dest, index + width, out a, out r, out g, out b);
                         a = LimitByte(a + ae * 5 / 16);
@@ -3312,7 +3316,7 @@ namespace ElneVo
                 // Main frames are numbered from 0 and minimized frames from
                 // MINIMIZED_FRAMES_ID_START. Two main and two minimized frames get ids 0, 1, 1000
                 // and 1001.
-                if (frames.Frames[i].Key == StandbyScreenImageSet.FrameType.MainAppGraphicFrame)
+                if (frames.Frames[i].Key == StandbyScreenImageSet.FrameType.Normal)
                     finalFrameId = mainFrameId++;
                 else
                     finalFrameId = MINIMIZED_FRAMES_ID_START + minimizedFrameId++;
