@@ -408,15 +408,15 @@ namespace RcseObaEngineWrapper
 
                 xml.AppendLine("<wp:WideContent1>Group Chat</wp:WideContent1>");
                 
-                string sGroupChatMsg = escapedRemoteName + ": " + escapedMessage;
-                // Wide tile rows take 33 characters each here. The split counts the HTML-encoded
-                // text, so an entity like &amp; adds length and can be cut in half at the 33
-                // boundary. Example: a 40-character "name: text" goes 33 to WideContent2 and the
+                string sGroupChatMsg = remoteName + ": " + message;
+                // Wide tile rows take 33 characters each here. The split counts the text before it is
+                // HTML-encoded, and each row is encoded on its own, so no entity is cut in half.
+                // Example: a 40-character "name: text" goes 33 to WideContent2 and the
                 // last 7 to WideContent3.
                 if (sGroupChatMsg.Length <= 33)
                 {
                     // Single WideContent
-                    xml.AppendLine(String.Format(@"<wp:WideContent2>{0}</wp:WideContent2>", sGroupChatMsg));
+                    xml.AppendLine(String.Format(@"<wp:WideContent2>{0}</wp:WideContent2>", GetUTF8String(sGroupChatMsg)));
                     // The third row is cleared so a longer preview from an earlier update does not
                     // stay on the tile under the shorter one.
                     xml.AppendLine(String.Format(@"<wp:WideContent3 Action=""Clear""></wp:WideContent3>")); 
@@ -424,18 +424,16 @@ namespace RcseObaEngineWrapper
                 else
                 {
                     // Two WideContents
-                    xml.AppendLine(String.Format(@"<wp:WideContent2>{0}</wp:WideContent2>", sGroupChatMsg.Substring(0, 33)));
-                    xml.AppendLine(String.Format(@"<wp:WideContent3>{0}</wp:WideContent3>", sGroupChatMsg.Substring(33))); 
+                    xml.AppendLine(String.Format(@"<wp:WideContent2>{0}</wp:WideContent2>", GetUTF8String(sGroupChatMsg.Substring(0, 33))));
+                    xml.AppendLine(String.Format(@"<wp:WideContent3>{0}</wp:WideContent3>", GetUTF8String(sGroupChatMsg.Substring(33)))); 
                 }
             }
             else
             {
                 xml.AppendLine(String.Format("<wp:WideContent1>{0}</wp:WideContent1>", escapedRemoteName));
-                // This test uses the raw message length, while the Substring calls below act on
-                // the escaped text. Escaping only makes text longer, so when the raw length is
-                // over 33 the escaped length is too and Substring(0, 33) is in range. When the raw
-                // length is 33 or less, all of the escaped text goes in WideContent2 however long
-                // it has grown. A null message throws here, before any tile is sent.
+                // The test and the split count the message before it is HTML-encoded, and each row is
+                // encoded on its own, so no entity is cut in half. A null message throws here,
+                // before any tile is sent.
                 if (message.Length <= 33)
                 {
                     // Single WideContent
@@ -445,8 +443,8 @@ namespace RcseObaEngineWrapper
                 else
                 {
                     // Two WideContents
-                    xml.AppendLine(String.Format(@"<wp:WideContent2>{0}</wp:WideContent2>", escapedMessage.Substring(0, 33)));
-                    xml.AppendLine(String.Format(@"<wp:WideContent3>{0}</wp:WideContent3>", escapedMessage.Substring(33)));
+                    xml.AppendLine(String.Format(@"<wp:WideContent2>{0}</wp:WideContent2>", GetUTF8String(message.Substring(0, 33))));
+                    xml.AppendLine(String.Format(@"<wp:WideContent3>{0}</wp:WideContent3>", GetUTF8String(message.Substring(33))));
                 }
             }
             xml.AppendLine("</wp:Tile>");
