@@ -54,7 +54,7 @@ namespace System.Windows
 
         public void Terminate()
         {
-            PhoneStub.PhoneRecord.Add("terminate", GetType().Assembly.GetName().Name);
+            PhoneStub.PhoneRecord.Add("terminate", "the app ended itself");
             IsTerminated = true;
             if (Exit != null) Exit(this, EventArgs.Empty);
         }

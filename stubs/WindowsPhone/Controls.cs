@@ -24,6 +24,23 @@ namespace System.Windows.Media
     public abstract class Brush : DependencyObject
     {
         public double Opacity { get; set; } = 1.0;
+
+        /// <summary>XAML brush text: "#AARRGGBB", "#RRGGBB", White, Black or Transparent.</summary>
+        public static Brush Parse(string s)
+        {
+            var named = new Dictionary<string, string> { { "White", "#FFFFFFFF" }, { "Black", "#FF000000" }, { "Transparent", "#00FFFFFF" } };
+            string hex;
+            if (named.TryGetValue(s, out hex)) s = hex;
+            var v = Convert.ToUInt32(s.TrimStart('#'), 16) | (s.Length == 7 ? 0xFF000000 : 0);
+            return new SolidColorBrush(Color.FromArgb((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v));
+        }
+    }
+
+    public class SolidColorBrush : Brush
+    {
+        public SolidColorBrush() { }
+        public SolidColorBrush(Color color) { Color = color; }
+        public Color Color { get; set; }
     }
 }
 
