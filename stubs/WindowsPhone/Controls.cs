@@ -36,6 +36,13 @@ namespace System.Windows.Media
         }
     }
 
+    public class FontFamily
+    {
+        public FontFamily(string familyName) { Source = familyName; }
+        public string Source { get; private set; }
+        public override string ToString() { return Source; }
+    }
+
     public class SolidColorBrush : Brush
     {
         public SolidColorBrush() { }
@@ -58,6 +65,7 @@ namespace System.Windows.Controls
     public class Control : FrameworkElement
     {
         public double FontSize { get; set; } = 20;
+        public FontFamily FontFamily { get; set; }
         public Brush Foreground { get; set; }
         public Brush Background { get; set; }
         public Brush BorderBrush { get; set; }
@@ -188,6 +196,7 @@ namespace System.Windows.Controls
         public TextBlock() { Inlines = new InlineCollection(this); }
         public InlineCollection Inlines { get; private set; }
         public double FontSize { get; set; } = 20;
+        public FontFamily FontFamily { get; set; }
         public Brush Foreground { get; set; }
         public TextWrapping TextWrapping { get; set; } = TextWrapping.NoWrap;
         public TextAlignment TextAlignment { get; set; } = TextAlignment.Left;
@@ -273,6 +282,7 @@ namespace System.Windows.Documents
     {
         public string Name { get; set; }
         public double FontSize { get; set; } = 20;
+        public FontFamily FontFamily { get; set; }
         public Brush Foreground { get; set; }
         public FontWeight FontWeight { get; set; }
         public double CharacterSpacing { get; set; }

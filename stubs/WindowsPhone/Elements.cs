@@ -469,7 +469,7 @@ namespace System.Windows.Data
             bool found;
             var value = Source(out found);
             if (!found) return;
-            var path = ParentBinding.Path == null ? "" : ParentBinding.Path.Path;
+            var path = ParentBinding.Path == null ? "" : ParentBinding.Path.Path ?? "";
             foreach (var part in path.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 if (value == null) break;

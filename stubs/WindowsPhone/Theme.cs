@@ -21,6 +21,10 @@ namespace PhoneStub
             r["PhoneAccentBrush"] = accent;
             r["PhoneForegroundBrush"] = foreground;
             r["PhoneBackgroundBrush"] = background;
+            r["PhoneFontFamilyNormal"] = new FontFamily("Segoe WP");
+            r["PhoneFontFamilyLight"] = new FontFamily("Segoe WP Light");
+            r["PhoneFontFamilySemiLight"] = new FontFamily("Segoe WP SemiLight");
+            r["PhoneFontFamilySemiBold"] = new FontFamily("Segoe WP Semibold");
             r["PhoneFontSizeSmall"] = 18.667;
             r["PhoneFontSizeNormal"] = 20.0;
             r["PhoneFontSizeMedium"] = 22.667;
