@@ -13,7 +13,7 @@ using Microsoft.Xna.Framework.GamerServices;
 using Nokia.StandbySettings.Controls;
 using Nokia.StandbySettings.Model;
 using StandbySettings.Util;
-using JalvaLio;
+using ElneVo;
 
 namespace StandbySettings.Pages
 {
@@ -180,14 +180,14 @@ namespace StandbySettings.Pages
                 {
                     try
                     {
-                        Nokia.StandbySettings.App.StandbyScreenApi = new JalvaLio.StandbyScreen(JalvaLio.StandbyScreen.GetCurrentApplicationGuid(), API_AUTHENTICATION_TOKEN);
+                        Nokia.StandbySettings.App.StandbyScreenApi = new ElneVo.StandbyScreen(ElneVo.StandbyScreen.GetCurrentApplicationGuid(), API_AUTHENTICATION_TOKEN);
                         _initialized = true;
                     }
                     catch (StandbyScreenIncompatibleVersionException ex)
                     {
                         Logging.LogError("MyTextPage.OnNavigatedTo(): Glance version incompatible", ex);
                     }
-                    catch (JalvaLio.StandbyScreenNotAvailableException ex)
+                    catch (ElneVo.StandbyScreenNotAvailableException ex)
                     {
                         Logging.LogError("MyTextPage.OnNavigatedTo(): Glance not available", ex);
                     }
@@ -206,13 +206,13 @@ namespace StandbySettings.Pages
             if (_initialized && e.NavigationMode == System.Windows.Navigation.NavigationMode.New)
             {
                 // Ask user if he wants to use MyText
-                JalvaLio.StandbyScreenSettings settings = new JalvaLio.StandbyScreenSettings();
-                JalvaLio.StandbyScreenReturnCode result = Nokia.StandbySettings.App.StandbyScreenApi.GetStandbyScreenSettings(out settings);
-                if (result == JalvaLio.StandbyScreenReturnCode.ResultOk)
+                ElneVo.StandbyScreenSettings settings = new ElneVo.StandbyScreenSettings();
+                ElneVo.StandbyScreenReturnCode result = Nokia.StandbySettings.App.StandbyScreenApi.GetStandbyScreenSettings(out settings);
+                if (result == ElneVo.StandbyScreenReturnCode.Ok)
                 {
                     // The first prompt offers to turn the standby screen on and make this app its
                     // provider together; a result of 0 is the first button, OK.
-                    if (settings.Mode == JalvaLio.StandbyScreenMode.Off)
+                    if (settings.Mode == ElneVo.StandbyScreenMode.Off)
                     {
                         int? retVal = await StandbySettings.Util.MessageBoxExtensions.ShowMessageBoxAsync(
                             StandbySettings.L10n.Resx.AppResources.NwwpDisplaytouchsettingsGlanceOffTitle,
@@ -247,7 +247,7 @@ namespace StandbySettings.Pages
                             // Any correct mode is good enough
                             result = Nokia.StandbySettings.App.StandbyScreenApi.SetStandbyScreenSettings(settings);
 
-                            if (result == JalvaLio.StandbyScreenReturnCode.ResultOk)
+                            if (result == ElneVo.StandbyScreenReturnCode.Ok)
                             {
                                 Nokia.StandbySettings.App.UpdateAppTileText(settings);
 
@@ -267,7 +267,7 @@ namespace StandbySettings.Pages
 
                     // This is checked again after the first prompt, so when the user has just
                     // turned the screen on, the provider question is not asked a second time.
-                    if (settings.Mode != JalvaLio.StandbyScreenMode.Off)
+                    if (settings.Mode != ElneVo.StandbyScreenMode.Off)
                     {
                         // Ask user if he wants to use MyText
                         if (!this.IsCurrentProvider())
@@ -324,10 +324,10 @@ namespace StandbySettings.Pages
         private void SetAsCurrentProvider()
         {
             // Set app as graphic provider
-            JalvaLio.StandbyScreenReturnCode result =
+            ElneVo.StandbyScreenReturnCode result =
                 Nokia.StandbySettings.App.StandbyScreenApi.SetCurrentAppGraphicProvider(StandbyScreen.GetCurrentApplicationGuid());
 
-            if (result != JalvaLio.StandbyScreenReturnCode.ResultOk)
+            if (result != ElneVo.StandbyScreenReturnCode.Ok)
             {
                 Logging.LogError("MyTextPage.SetAsCurrentProvider(): Failed to set Glance app graphic provider, err = " + result);
                 return;
@@ -335,7 +335,7 @@ namespace StandbySettings.Pages
 
             // Clear old content.
             result = Nokia.StandbySettings.App.StandbyScreenApi.ClearAppGraphic();
-            if (result != JalvaLio.StandbyScreenReturnCode.ResultOk)
+            if (result != ElneVo.StandbyScreenReturnCode.Ok)
             {
                 Logging.LogError("MyTextPage.SetAsCurrentProvider(): Failed to clear app graphic, err = " + result);
             }
@@ -481,13 +481,13 @@ namespace StandbySettings.Pages
 
             if (Nokia.StandbySettings.App.StandbyScreenApi != null)
             {
-                JalvaLio.StandbyScreenReturnCode result;
+                ElneVo.StandbyScreenReturnCode result;
 
                 uint maxWidth = 0;
                 uint maxHeight = 0;
                 result = Nokia.StandbySettings.App.StandbyScreenApi.GetMaxAppGraphicSize(out maxWidth, out maxHeight);
 
-                if (result == JalvaLio.StandbyScreenReturnCode.ResultOk)
+                if (result == ElneVo.StandbyScreenReturnCode.Ok)
                 {
                     // Create image.
                     System.Windows.Media.Imaging.WriteableBitmap image = MyTextUtils.CreateTextImage(maxWidth, maxHeight,
@@ -498,12 +498,12 @@ namespace StandbySettings.Pages
                         // Send image to Glance API
                         result = Nokia.StandbySettings.App.StandbyScreenApi.SetAppGraphic(
                             image, //Use native image
-                            BitDepth.Bpp24,
+                            BitDepth.Depth3BPP,
                             0, //Don't scale
-                            GraphicPersistency.Lifespan,
-                            GraphicTransparency.Opaque,
-                            JalvaLio.VerticalAlignment.Middle,
-                            AppGraphicRefreshOption.Immediate);
+                            GraphicPersistency.Persist,
+                            GraphicTransparency.NoTransparency,
+                            ElneVo.VerticalAlignment.AlignmentBottom,
+                            AppGraphicRefreshOption.ContentOnly);
                     }
                     else
                     {
@@ -511,7 +511,7 @@ namespace StandbySettings.Pages
                         result = Nokia.StandbySettings.App.StandbyScreenApi.ClearAppGraphic();
                     }
 
-                    if (result != JalvaLio.StandbyScreenReturnCode.ResultOk)
+                    if (result != ElneVo.StandbyScreenReturnCode.Ok)
                     {
                         Logging.LogError("MyTextPage.UpdateImage(): Failed to update app graphic, err = " + result);
                     }

@@ -348,7 +348,7 @@ namespace StandbySettings.Util
                 // LINE_HEIGHT * scale. Every later line, or blank paragraph, advances by the line
                 // spacing of the chosen text size.
                 bool isLastLine = true;
-                if (textMode == MyTextPage.TextStyle.Wordart)
+                if (textMode == MyTextPage.TextStyle.Note)
                 {
                     // WORDART
                     double maxTextHeight = maxHeight;

@@ -11,6 +11,7 @@ namespace Nokia.StandbySettings.Model
     public class AppAnalytics
     {
         public const string NAC_EVENT_FORMAT = "{0}_{1}";
+        public enum AnalyticsKey { OpenAppButton, AlwaysOnChargingMode, PinboardContentProvider }
 
         private const string NAC_KEY = "YOUR_NAC_KEY";
         private const string APPLICATION_NAME = "GlanceSettings";

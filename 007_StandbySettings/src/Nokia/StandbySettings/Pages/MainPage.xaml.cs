@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
-using JalvaLio;
+using ElneVo;
 using StandbySettings.L10n.Resx;
 using StandbySettings.Util;
 using Nokia.StandbySettings.Controls;
@@ -310,21 +310,21 @@ namespace Nokia.StandbySettings.Pages
       }
 
       // get current StandbyScreenSettings
-      StandbyScreenReturnCode ret = StandbyScreenReturnCode.Success;
+      StandbyScreenReturnCode ret = StandbyScreenReturnCode.Ok;
       try
       {
         ret = App.StandbyScreenApi.GetStandbyScreenSettings(out _standbyScreenSettings);
       }
       catch (Exception ex)
       {
-        ret = StandbyScreenReturnCode.InternalError;
+        ret = StandbyScreenReturnCode.GeneralFailure;
         _initSucceeded = false;
         Logging.LogError("MainPage.OnNavigatedTo(): retrieving Glance settings failed", ex);
       }
 
       // A failed read hides the controls but the method goes on. Only the exception path clears
       // _initSucceeded and skips initialization.
-      if (ret != StandbyScreenReturnCode.Success)
+      if (ret != StandbyScreenReturnCode.Ok)
       {
         Logging.LogError("MainPage.OnNavigatedTo(): retrieving Glance settings failed, disabling controls. Return code:" + ret.ToString());
         DisableControls();
@@ -476,12 +476,12 @@ namespace Nokia.StandbySettings.Pages
       StandbyScreenModeList.Items.Clear();
 
       StandbyScreenModeList.Items.Add(new MultiValueItem("Off", AppResources.NwwpDisplaytouchsettingsStandbyScreenOffText, (int)StandbyScreenMode.Off, String.Empty));
-      StandbyScreenModeList.Items.Add(new MultiValueItem("Quick", AppResources.NwwpDisplaytouchsettingsStandbyScreenQuickText, (int)StandbyScreenMode.Quick, AppResources.NwwpDisplaytouchsettingsStandbyScreenQuickInfoText));
+      StandbyScreenModeList.Items.Add(new MultiValueItem("Quick", AppResources.NwwpDisplaytouchsettingsStandbyScreenQuickText, (int)StandbyScreenMode.ForcedBatterySaverSwitchOffTimer, AppResources.NwwpDisplaytouchsettingsStandbyScreenQuickInfoText));
 
       // The idle timeout is formatted into the info text when the list is built. A later timeout
       // change shows only after the page is created again.
       String onInfoText = String.Format(AppResources.NwwpDisplaytouchsettingsStandbyScreenSwitchIfIdleText, _standbyScreenSettings.SwitchOffTimeout);
-      StandbyScreenModeList.Items.Add(new MultiValueItem("Timeout", AppResources.NwwpDisplaytouchsettingsStandbyScreenOnText, (int)StandbyScreenMode.Timeout, onInfoText));
+      StandbyScreenModeList.Items.Add(new MultiValueItem("Timeout", AppResources.NwwpDisplaytouchsettingsStandbyScreenOnText, (int)StandbyScreenMode.SwitchOffTimer, onInfoText));
       StandbyScreenModeList.Items.Add(new MultiValueItem("AlwaysOn", AppResources.NwwpDisplaytouchsettingsStandbyScreenAlwaysOnText, (int)StandbyScreenMode.AlwaysOn, AppResources.NwwpDisplaytouchsettingsStandbyScreenInfoText));
     }
 
@@ -492,7 +492,7 @@ namespace Nokia.StandbySettings.Pages
 
       Logging.LogInfo("MainPage.InitializeAlwaysOnCharging().");
 
-      if (App.StandbyScreenApi.IsFeatureSupported(APIFeature.AlwaysOnInChargerSupported) == true)
+      if (App.StandbyScreenApi.IsFeatureSupported(APIFeature.AlwaysOnInCharger) == true)
       {
         Logging.LogInfo("MainPage.InitializeAlwaysOnCharging(): feature enabled.");
 
@@ -511,8 +511,8 @@ namespace Nokia.StandbySettings.Pages
         _initialAlwaysOnChargingMode = _standbyScreenSettings.AlwaysOnInCharger;
 
         // visibility depending on mode
-        if (_standbyScreenSettings.Mode == StandbyScreenMode.Quick ||
-            _standbyScreenSettings.Mode == StandbyScreenMode.Timeout)
+        if (_standbyScreenSettings.Mode == StandbyScreenMode.ForcedBatterySaverSwitchOffTimer ||
+            _standbyScreenSettings.Mode == StandbyScreenMode.SwitchOffTimer)
         {
           AlwaysOnChargingPanel.Visibility = Visibility.Visible;
         }
@@ -540,9 +540,9 @@ namespace Nokia.StandbySettings.Pages
       var apiVersionRetVal = App.StandbyScreenApi.GetAPIVersion(out apiVersion);
       // Pinboards need the feature flag, the OS build, and an API version of at least
       // PINBOARD_MINIMUM_API_VERSION. A failed version query counts as unsupported.
-      if (App.StandbyScreenApi.IsFeatureSupported(APIFeature.AppGraphicSupported) &&
+      if (App.StandbyScreenApi.IsFeatureSupported(APIFeature.AppGraphic) &&
           IsGDR3() && 
-          apiVersionRetVal == StandbyScreenReturnCode.Success && apiVersion >= PINBOARD_MINIMUM_API_VERSION)
+          apiVersionRetVal == StandbyScreenReturnCode.Ok && apiVersion >= PINBOARD_MINIMUM_API_VERSION)
       {
         Logging.LogInfo("MainPage.InitializePinboards(): pinboard feature supported, setting up controls.");
 
@@ -743,7 +743,7 @@ namespace Nokia.StandbySettings.Pages
       NightModeSelector.Items.Clear();
       NightModeSelector.Items.Add(new MultiValueItem("Off", AppResources.NwwpDisplaytouchsettingsNightModeOffText, (int)AppNightMode.Off, AppResources.NwwpDisplaytouchsettingsNightModeInfoText));
 
-      if (App.StandbyScreenApi.IsFeatureSupported(APIFeature.NightModeColorSupported))
+      if (App.StandbyScreenApi.IsFeatureSupported(APIFeature.NightModeCustomColor))
       {
         Logging.LogInfo("MainPage.InitializeNightModeControl(): Night mode color feature enabled, adding items.");
         NightModeSelector.Items.Add(new MultiValueItem("SetTimeRed", AppResources.NwwpDisplaytouchsettingsNightModeRedText, (int)AppNightMode.ScheduledRed, AppResources.NwwpDisplaytouchsettingsNightModeInfoText));
@@ -767,7 +767,7 @@ namespace Nokia.StandbySettings.Pages
         {
           _standbyScreenSettings.DrawElements = 7;
           var errorStatus = App.StandbyScreenApi.SetStandbyScreenSettings(_standbyScreenSettings);
-          if (errorStatus != StandbyScreenReturnCode.Success)
+          if (errorStatus != StandbyScreenReturnCode.Ok)
           {
             Logging.LogError("MainPage.InitializeStandby(): Failed to set clock + notifications setting on, err = " + errorStatus);
           }
@@ -804,7 +804,7 @@ namespace Nokia.StandbySettings.Pages
             }
             else // different condition depending on if feature is enabled
             {
-              if (App.StandbyScreenApi.IsFeatureSupported(APIFeature.AlwaysOnInChargerSupported))
+              if (App.StandbyScreenApi.IsFeatureSupported(APIFeature.AlwaysOnInCharger))
               {
                 AlwaysOnChargingPanel.Visibility = Visibility.Visible;
               }
@@ -813,7 +813,7 @@ namespace Nokia.StandbySettings.Pages
             ContentSettingsPanel.Visibility = Visibility.Visible;
 
             // enable or disable night mode and time picker controls depending on if night mode is on or off
-            if (_standbyScreenSettings.NightMode == NightMode.SetTimeAndContinue)
+            if (_standbyScreenSettings.NightMode == NightMode.Scheduled)
             {
               SetTimePanel.Visibility = Visibility.Visible;
             }
@@ -846,7 +846,7 @@ namespace Nokia.StandbySettings.Pages
 
       MultiValueItem initialItem = null;
 
-      if (App.StandbyScreenApi.IsFeatureSupported(APIFeature.NightModeColorSupported))
+      if (App.StandbyScreenApi.IsFeatureSupported(APIFeature.NightModeCustomColor))
       {
         if (_standbyScreenSettings.NightMode != NightMode.Off)
         {
@@ -894,7 +894,7 @@ namespace Nokia.StandbySettings.Pages
       NightModeSelector.Initialize();
 
       // visibility of dark mode panels
-      if (_standbyScreenSettings.NightMode == NightMode.SetTimeAndContinue)
+      if (_standbyScreenSettings.NightMode == NightMode.Scheduled)
       {
         SetTimePanel.Visibility = Visibility.Visible;
       }
@@ -918,7 +918,7 @@ namespace Nokia.StandbySettings.Pages
 
 
           var errorStatus = App.StandbyScreenApi.SetStandbyScreenSettings(_standbyScreenSettings);
-          if (errorStatus != StandbyScreenReturnCode.Success)
+          if (errorStatus != StandbyScreenReturnCode.Ok)
           {
             Logging.LogError("MainPage.GlanceModePicker_SelectionChanged(): Failed to set Glance settings, err = " + errorStatus);
           }
@@ -944,7 +944,7 @@ namespace Nokia.StandbySettings.Pages
                 else // clear pinboard 
                 {
                   errorStatus = App.StandbyScreenApi.SetCurrentAppGraphicProvider(Guid.Empty);
-                  if (errorStatus != StandbyScreenReturnCode.Success)
+                  if (errorStatus != StandbyScreenReturnCode.Ok)
                   {
                     Logging.LogError(
                         "MainPage.GlanceModePicker_SelectionChanged(): Could not reset current Glance app graphic provider, err = " +
@@ -958,7 +958,7 @@ namespace Nokia.StandbySettings.Pages
                 }
 
                 errorStatus = App.StandbyScreenApi.SetCurrentBackgroundGraphicProvider(Guid.Empty);
-                if (errorStatus != StandbyScreenReturnCode.Success)
+                if (errorStatus != StandbyScreenReturnCode.Ok)
                 {
                   Logging.LogError("MainPage.GlanceModePicker_SelectionChanged(): Could not reset current Glance background graphic provider, err = " +
                       errorStatus);
@@ -978,12 +978,12 @@ namespace Nokia.StandbySettings.Pages
                 }
                 else
                 {
-                  if (App.StandbyScreenApi.IsFeatureSupported(APIFeature.AlwaysOnInChargerSupported))
+                  if (App.StandbyScreenApi.IsFeatureSupported(APIFeature.AlwaysOnInCharger))
                   {
                     AlwaysOnChargingPanel.Visibility = Visibility.Visible;
                     //when changed to Quick or Timeout, always on charging is reset to false
-                    if (_standbyScreenSettings.Mode == StandbyScreenMode.Quick ||
-                        _standbyScreenSettings.Mode == StandbyScreenMode.Timeout)
+                    if (_standbyScreenSettings.Mode == StandbyScreenMode.ForcedBatterySaverSwitchOffTimer ||
+                        _standbyScreenSettings.Mode == StandbyScreenMode.SwitchOffTimer)
                     {
                       AlwaysOnCharging.IsChecked = false;
                       AlwaysOnCharging_Unchecked(null, null);
@@ -1016,7 +1016,7 @@ namespace Nokia.StandbySettings.Pages
           case AppNightMode.ScheduledRed:
           case AppNightMode.Scheduled:
             {
-              _standbyScreenSettings.NightMode = NightMode.SetTimeAndContinue;
+              _standbyScreenSettings.NightMode = NightMode.Scheduled;
               SetTimePanel.Visibility = Visibility.Visible;
             }
             break;
@@ -1056,7 +1056,7 @@ namespace Nokia.StandbySettings.Pages
           Logging.LogInfo("MainPage.NightModePicker_SelectionChanged(): Night mode selection changed.");
 
           var errorStatus = App.StandbyScreenApi.SetStandbyScreenSettings(_standbyScreenSettings);
-          if (errorStatus != StandbyScreenReturnCode.Success)
+          if (errorStatus != StandbyScreenReturnCode.Ok)
           {
             Logging.LogError("MainPage.NightModePicker_SelectionChanged(): Failed to set Glance settings, err = " + errorStatus);
           }
@@ -1072,7 +1072,7 @@ namespace Nokia.StandbySettings.Pages
     private void NightModeTime_ValueChanged(object sender, TimeValueEventArgs e)
     {
       // set new value in API
-      var errorStatus = StandbyScreenReturnCode.Success;
+      var errorStatus = StandbyScreenReturnCode.Ok;
       // Tag is set to a TimeType in the constructor. A sender without that Tag is ignored.
       TimeType? timeType = (TimeType?)(sender as CustomTimeValueControl).Tag;
 
@@ -1108,7 +1108,7 @@ namespace Nokia.StandbySettings.Pages
             break;
         }
 
-        if (errorStatus != StandbyScreenReturnCode.Success)
+        if (errorStatus != StandbyScreenReturnCode.Ok)
         {
           Logging.LogError("MainPage.NightModeTime_ValueChanged(): Failed to set Glance settings, err = " + errorStatus);
         }
@@ -1123,7 +1123,7 @@ namespace Nokia.StandbySettings.Pages
         try
         {
           var ret = App.StandbyScreenApi.SetCurrentAppGraphicProvider(selection.Guid);
-          if (ret != StandbyScreenReturnCode.Success)
+          if (ret != StandbyScreenReturnCode.Ok)
           {
             Logging.LogError("MainPage.PinboardContent_SelectionChanged(): failed to change pinboard provider, error:" + ret.ToString());
           }
@@ -1146,7 +1146,7 @@ namespace Nokia.StandbySettings.Pages
             if (selection.Guid == StandbyScreen.GetCurrentApplicationGuid())
             {
               var result = App.StandbyScreenApi.ClearAppGraphic();
-              if (result != StandbyScreenReturnCode.Success)
+              if (result != StandbyScreenReturnCode.Ok)
               {
                 Logging.LogError("MainPage.PinboardContent_SelectionChanged(): failed to clear current app graphic");
               }
@@ -1182,7 +1182,7 @@ namespace Nokia.StandbySettings.Pages
         _standbyScreenSettings.AlwaysOnInCharger = true;
 
         var errorStatus = App.StandbyScreenApi.SetStandbyScreenSettings(_standbyScreenSettings);
-        if (errorStatus != StandbyScreenReturnCode.Success)
+        if (errorStatus != StandbyScreenReturnCode.Ok)
         {
           Logging.LogError("MainPage.AlwaysOnCharging_Checked(): Failed to set Glance settings, err = " + errorStatus);
         }
@@ -1201,7 +1201,7 @@ namespace Nokia.StandbySettings.Pages
         _standbyScreenSettings.AlwaysOnInCharger = false;
 
         var errorStatus = App.StandbyScreenApi.SetStandbyScreenSettings(_standbyScreenSettings);
-        if (errorStatus != StandbyScreenReturnCode.Success)
+        if (errorStatus != StandbyScreenReturnCode.Ok)
         {
           Logging.LogError("MainPage.AlwaysOnCharging_Unchecked(): Failed to set Glance settings, err = " + errorStatus);
         }
@@ -1244,7 +1244,7 @@ namespace Nokia.StandbySettings.Pages
             // External providers are opened through the API rather than by navigation. This
             // launches the provider the API has as current.
             var errorStatus = App.StandbyScreenApi.LaunchAppProviderApp();
-            if (errorStatus != StandbyScreenReturnCode.Success)
+            if (errorStatus != StandbyScreenReturnCode.Ok)
             {
               Logging.LogError("MainPage.OpenAppButton_Click(): Failed to launch pinboard provider, error:" + errorStatus.ToString());
             }
