@@ -310,6 +310,7 @@ namespace System.Windows.Documents
     public class InlineCollection : PresentationCollection<Inline>
     {
         internal InlineCollection(DependencyObject owner) : base(owner) { }
+        public void Add(string text) { Add(new Run { Text = text }); }
         internal string Text { get { return string.Concat(this.Select(i => i.PlainText)); } }
     }
 

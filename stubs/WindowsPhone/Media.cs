@@ -59,7 +59,9 @@ namespace System.Windows.Media.Imaging
         public int PixelWidth { get; protected set; }
         public int PixelHeight { get; protected set; }
 
-        /// <summary>Reads the image's size from its PNG or JPEG header; the bitmap is not decoded.</summary>
+        public override string ToString() { return "bitmap " + PixelWidth + "x" + PixelHeight; }
+
+        /// <summary>Reads the image's size from its PNG, GIF or JPEG header; the bitmap is not decoded.</summary>
         public virtual void SetSource(Stream streamSource)
         {
             var data = new MemoryStream();
@@ -69,6 +71,12 @@ namespace System.Windows.Media.Imaging
             {
                 PixelWidth = (b[16] << 24) | (b[17] << 16) | (b[18] << 8) | b[19];
                 PixelHeight = (b[20] << 24) | (b[21] << 16) | (b[22] << 8) | b[23];
+                return;
+            }
+            if (b.Length >= 10 && b[0] == 'G' && b[1] == 'I' && b[2] == 'F')
+            {
+                PixelWidth = b[6] | (b[7] << 8);
+                PixelHeight = b[8] | (b[9] << 8);
                 return;
             }
             // JPEG: walk the markers to the first start-of-frame (C0..CF other than C4, C8, CC).
