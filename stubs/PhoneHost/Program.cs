@@ -27,7 +27,7 @@ namespace PhoneStub
             Package.Folder = Path.GetDirectoryName(assembly.Location);
             var appType = assembly.GetTypes().FirstOrDefault(t => typeof(Application).IsAssignableFrom(t) && !t.IsAbstract);
             var app = appType != null ? (Application)Activator.CreateInstance(appType) : new Application();
-            app.RaiseStartup();
+            app.StartServices();
             var frame = PhoneApplicationFrame.Root ?? new PhoneApplicationFrame();
             var rest = args.Skip(1).ToList();
             var uri = rest.Count > 0 && rest[0].StartsWith("/") ? rest[0] : StartPage();

@@ -7,16 +7,6 @@ using System.Reflection;
 
 namespace System.Windows
 {
-    public class StartupEventArgs : EventArgs { }
-    public delegate void StartupEventHandler(object sender, StartupEventArgs e);
-
-    public class ApplicationUnhandledExceptionEventArgs : EventArgs
-    {
-        public ApplicationUnhandledExceptionEventArgs(Exception ex, bool handled) { ExceptionObject = ex; Handled = handled; }
-        public Exception ExceptionObject { get; set; }
-        public bool Handled { get; set; }
-    }
-
     public interface IApplicationService
     {
         void StartService(ApplicationServiceContext context);
@@ -43,10 +33,6 @@ namespace System.Windows
         /// <summary>Stand-in: set once the app has called Terminate().</summary>
         public bool IsTerminated { get; private set; }
 
-        public event StartupEventHandler Startup;
-        public event EventHandler Exit;
-        public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
-
         public static void LoadComponent(object component, Uri resourceLocator)
         {
             PhoneStub.Xaml.Load(component, resourceLocator);
@@ -56,23 +42,13 @@ namespace System.Windows
         {
             PhoneStub.PhoneRecord.Add("terminate", "the app ended itself");
             IsTerminated = true;
-            if (Exit != null) Exit(this, EventArgs.Empty);
         }
 
-        /// <summary>Stand-in: the phone starts the app (Startup, then the lifetime services).</summary>
-        public void RaiseStartup()
+        /// <summary>Stand-in: the phone starts the app's lifetime services (e.g. PhoneApplicationService).</summary>
+        public void StartServices()
         {
-            if (Startup != null) Startup(this, new StartupEventArgs());
             foreach (var service in ApplicationLifetimeObjects)
                 if (service is IApplicationService) ((IApplicationService)service).StartService(new ApplicationServiceContext());
-        }
-
-        /// <summary>Stand-in: an exception reaches the app's handler; true where the app handled it.</summary>
-        public bool RaiseUnhandledException(Exception ex)
-        {
-            var e = new ApplicationUnhandledExceptionEventArgs(ex, false);
-            if (UnhandledException != null) UnhandledException(this, e);
-            return e.Handled;
         }
     }
 }

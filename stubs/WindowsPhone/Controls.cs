@@ -23,7 +23,6 @@ namespace System.Windows.Media
 {
     public abstract class Brush : DependencyObject
     {
-        public double Opacity { get; set; } = 1.0;
 
         /// <summary>XAML brush text: "#AARRGGBB", "#RRGGBB", White, Black or Transparent.</summary>
         public static Brush Parse(string s)
@@ -55,7 +54,6 @@ namespace System.Windows.Controls
 {
     public enum Orientation { Vertical, Horizontal }
     public enum GridUnitType { Auto, Pixel, Star }
-    public enum ScrollBarVisibility { Disabled, Auto, Hidden, Visible }
 
     public class UIElementCollection : PresentationCollection<UIElement>
     {
@@ -68,32 +66,8 @@ namespace System.Windows.Controls
         public FontFamily FontFamily { get; set; }
         public Brush Foreground { get; set; }
         public Brush Background { get; set; }
-        public Brush BorderBrush { get; set; }
-        public Thickness Padding { get; set; }
-        public bool IsTabStop { get; set; } = true;
-        public HorizontalAlignment HorizontalContentAlignment { get; set; }
-        public VerticalAlignment VerticalContentAlignment { get; set; }
-        private bool isEnabled = true;
-        public event DependencyPropertyChangedEventHandler IsEnabledChanged;
+        public bool IsEnabled { get; set; } = true;
         public event RoutedEventHandler GotFocus;
-        public event RoutedEventHandler LostFocus;
-
-        public bool IsEnabled
-        {
-            get { return isEnabled; }
-            set
-            {
-                if (isEnabled == value) return;
-                isEnabled = value;
-                if (IsEnabledChanged != null) IsEnabledChanged(this, new DependencyPropertyChangedEventArgs(null, !value, value));
-            }
-        }
-
-        public bool Focus()
-        {
-            if (GotFocus != null) GotFocus(this, new RoutedEventArgs { OriginalSource = this });
-            return true;
-        }
     }
 
     [ContentProperty("Content")]
@@ -116,11 +90,7 @@ namespace System.Windows.Controls
 
     public class UserControl : ContentControl { }
 
-    public class ScrollViewer : ContentControl
-    {
-        public ScrollBarVisibility VerticalScrollBarVisibility { get; set; } = ScrollBarVisibility.Visible;
-        public ScrollBarVisibility HorizontalScrollBarVisibility { get; set; }
-    }
+    public class ScrollViewer : ContentControl { }
 
     [ContentProperty("Children")]
     public class Panel : FrameworkElement
@@ -168,8 +138,6 @@ namespace System.Windows.Controls
     {
         public static readonly DependencyProperty RowProperty = DependencyProperty.RegisterAttached("Row", typeof(int), typeof(Grid), null);
         public static readonly DependencyProperty ColumnProperty = DependencyProperty.RegisterAttached("Column", typeof(int), typeof(Grid), null);
-        public static readonly DependencyProperty RowSpanProperty = DependencyProperty.RegisterAttached("RowSpan", typeof(int), typeof(Grid), new PropertyMetadata(1));
-        public static readonly DependencyProperty ColumnSpanProperty = DependencyProperty.RegisterAttached("ColumnSpan", typeof(int), typeof(Grid), new PropertyMetadata(1));
 
         public Grid()
         {
@@ -184,10 +152,6 @@ namespace System.Windows.Controls
         public static void SetRow(UIElement e, int value) { e.SetValue(RowProperty, value); }
         public static int GetColumn(UIElement e) { return (int)e.GetValue(ColumnProperty); }
         public static void SetColumn(UIElement e, int value) { e.SetValue(ColumnProperty, value); }
-        public static int GetRowSpan(UIElement e) { return (int)e.GetValue(RowSpanProperty); }
-        public static void SetRowSpan(UIElement e, int value) { e.SetValue(RowSpanProperty, value); }
-        public static int GetColumnSpan(UIElement e) { return (int)e.GetValue(ColumnSpanProperty); }
-        public static void SetColumnSpan(UIElement e, int value) { e.SetValue(ColumnSpanProperty, value); }
     }
 
     [ContentProperty("Inlines")]
@@ -198,9 +162,8 @@ namespace System.Windows.Controls
         public double FontSize { get; set; } = 20;
         public FontFamily FontFamily { get; set; }
         public Brush Foreground { get; set; }
+        public FontWeight FontWeight { get; set; }
         public TextWrapping TextWrapping { get; set; } = TextWrapping.NoWrap;
-        public TextAlignment TextAlignment { get; set; } = TextAlignment.Left;
-        public Thickness Padding { get; set; }
 
         /// <summary>The inlines' text; setting it replaces them with one run.</summary>
         public string Text
@@ -219,7 +182,6 @@ namespace System.Windows.Controls
         public BlockCollection Blocks { get; private set; }
         public bool IsReadOnly { get; set; }
         public TextWrapping TextWrapping { get; set; } = TextWrapping.Wrap;
-        public TextAlignment TextAlignment { get; set; }
 
         public override IEnumerable<DependencyObject> TreeChildren() { return Blocks; }
     }
@@ -247,8 +209,6 @@ namespace System.Windows.Controls.Primitives
         private bool? isChecked = false;
         public event RoutedEventHandler Checked;
         public event RoutedEventHandler Unchecked;
-        public event RoutedEventHandler Indeterminate;
-        public bool IsThreeState { get; set; }
 
         public bool? IsChecked
         {
@@ -257,7 +217,7 @@ namespace System.Windows.Controls.Primitives
             {
                 if (isChecked == value) return;
                 isChecked = value;
-                var handler = value == true ? Checked : value == false ? Unchecked : Indeterminate;
+                var handler = value == true ? Checked : value == false ? Unchecked : null;
                 if (handler != null) handler(this, new RoutedEventArgs { OriginalSource = this });
             }
         }
@@ -265,15 +225,10 @@ namespace System.Windows.Controls.Primitives
         public override void PerformClick()
         {
             if (!IsEnabled) return;
-            IsChecked = isChecked == true ? (IsThreeState ? (bool?)null : false) : isChecked == null ? false : true;
+            IsChecked = isChecked != true;
             base.PerformClick();
         }
     }
-}
-
-namespace System.Windows
-{
-    public delegate void DependencyPropertyChangedEventHandler(object sender, DependencyPropertyChangedEventArgs e);
 }
 
 namespace System.Windows.Documents
@@ -284,8 +239,6 @@ namespace System.Windows.Documents
         public double FontSize { get; set; } = 20;
         public FontFamily FontFamily { get; set; }
         public Brush Foreground { get; set; }
-        public FontWeight FontWeight { get; set; }
-        public double CharacterSpacing { get; set; }
     }
 
     public abstract class Inline : TextElement
@@ -323,13 +276,9 @@ namespace System.Windows.Documents
         public override IEnumerable<DependencyObject> TreeChildren() { return Inlines; }
     }
 
-    public class Bold : Span { }
-
     public class Hyperlink : Span
     {
         public event RoutedEventHandler Click;
-        public Uri NavigateUri { get; set; }
-        public string TargetName { get; set; }
         public Brush MouseOverForeground { get; set; }
 
         /// <summary>Stand-in: the user taps the link.</summary>
@@ -371,7 +320,5 @@ namespace System.Windows
     public static class FontWeights
     {
         public static FontWeight Normal { get { return new FontWeight { Weight = 400 }; } }
-        public static FontWeight SemiBold { get { return new FontWeight { Weight = 600 }; } }
-        public static FontWeight Bold { get { return new FontWeight { Weight = 700 }; } }
     }
 }

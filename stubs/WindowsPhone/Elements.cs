@@ -11,53 +11,25 @@ using System.Windows.Input;
 
 namespace System.Windows
 {
-    public delegate void PropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e);
-
-    public class DependencyPropertyChangedEventArgs : EventArgs
-    {
-        public DependencyPropertyChangedEventArgs(DependencyProperty property, object oldValue, object newValue)
-        {
-            Property = property; OldValue = oldValue; NewValue = newValue;
-        }
-        public DependencyProperty Property { get; private set; }
-        public object OldValue { get; private set; }
-        public object NewValue { get; private set; }
-    }
-
-    public class PropertyMetadata
-    {
-        public PropertyMetadata(object defaultValue) { DefaultValue = defaultValue; }
-        public PropertyMetadata(PropertyChangedCallback callback) { Callback = callback; }
-        public PropertyMetadata(object defaultValue, PropertyChangedCallback callback) { DefaultValue = defaultValue; Callback = callback; }
-        public object DefaultValue { get; private set; }
-        public PropertyChangedCallback Callback { get; private set; }
-    }
-
     /// <summary>A named value slot; a CLR property of the same name on the owner is what XAML and bindings set.</summary>
     public class DependencyProperty
     {
-        public static readonly object UnsetValue = new object();
         public string Name { get; private set; }
         public Type PropertyType { get; private set; }
-        public Type OwnerType { get; private set; }
-        internal PropertyMetadata Metadata;
 
-        public static DependencyProperty Register(string name, Type propertyType, Type ownerType, PropertyMetadata typeMetadata)
+        public static DependencyProperty Register(string name, Type propertyType, Type ownerType, PropertyMetadata typeMetadata = null)
         {
-            return new DependencyProperty { Name = name, PropertyType = propertyType, OwnerType = ownerType, Metadata = typeMetadata };
+            return new DependencyProperty { Name = name, PropertyType = propertyType };
         }
 
-        public static DependencyProperty RegisterAttached(string name, Type propertyType, Type ownerType, PropertyMetadata defaultMetadata)
+        public static DependencyProperty RegisterAttached(string name, Type propertyType, Type ownerType, PropertyMetadata defaultMetadata = null)
         {
             return Register(name, propertyType, ownerType, defaultMetadata);
         }
-
-        internal object Default()
-        {
-            if (Metadata != null && Metadata.DefaultValue != null) return Metadata.DefaultValue;
-            return PropertyType.IsValueType && Nullable.GetUnderlyingType(PropertyType) == null ? Activator.CreateInstance(PropertyType) : null;
-        }
     }
+
+    /// <summary>Not used: values default to their type's default.</summary>
+    public class PropertyMetadata { }
 
     public abstract class DependencyObject
     {
@@ -72,23 +44,12 @@ namespace System.Windows
         public object GetValue(DependencyProperty dp)
         {
             object value;
-            return values.TryGetValue(dp, out value) ? value : dp.Default();
+            return values.TryGetValue(dp, out value) ? value : PhoneStub.Xaml.ConvertValue(null, dp.PropertyType);
         }
 
         public void SetValue(DependencyProperty dp, object value)
         {
-            var old = GetValue(dp);
             values[dp] = value;
-            if (!Equals(old, value) && dp.Metadata != null && dp.Metadata.Callback != null)
-                dp.Metadata.Callback(this, new DependencyPropertyChangedEventArgs(dp, old, value));
-        }
-
-        public void ClearValue(DependencyProperty dp) { values.Remove(dp); }
-
-        public object ReadLocalValue(DependencyProperty dp)
-        {
-            object value;
-            return values.TryGetValue(dp, out value) ? value : DependencyProperty.UnsetValue;
         }
 
         /// <summary>Stand-in: the logical children, in tree order (what the host walks and prints).</summary>
@@ -159,9 +120,6 @@ namespace System.Windows
 
     public class ResourceDictionary : Dictionary<object, object>
     {
-        public ResourceDictionary() { }
-        public bool Contains(object key) { return ContainsKey(key); }
-
         public new object this[object key]
         {
             get { object v; return TryGetValue(key, out v) ? v : null; }
@@ -173,7 +131,6 @@ namespace System.Windows
     public enum HorizontalAlignment { Left, Center, Right, Stretch }
     public enum VerticalAlignment { Top, Center, Bottom, Stretch }
     public enum TextWrapping { Wrap = 2, NoWrap = 1 }
-    public enum TextAlignment { Center, Left, Right, Justify }
     public enum FlowDirection { LeftToRight, RightToLeft }
 
     public struct Size
@@ -218,16 +175,10 @@ namespace System.Windows
     public class UIElement : DependencyObject
     {
         public Visibility Visibility { get; set; }
-        public double Opacity { get; set; } = 1.0;
-        public bool IsHitTestVisible { get; set; } = true;
 
         public event EventHandler<GestureEventArgs> Tap;
-        public event EventHandler<GestureEventArgs> DoubleTap;
-        public event EventHandler<GestureEventArgs> Hold;
         public event MouseEventHandler MouseEnter;
         public event MouseEventHandler MouseLeave;
-        public event MouseButtonEventHandler MouseLeftButtonDown;
-        public event MouseButtonEventHandler MouseLeftButtonUp;
 
         /// <summary>Stand-in: the user taps the element.</summary>
         public void PerformTap()
@@ -259,10 +210,6 @@ namespace System.Windows
         public object Tag { get; set; }
         public double Width { get; set; }
         public double Height { get; set; }
-        public double MinWidth { get; set; }
-        public double MinHeight { get; set; }
-        public double MaxWidth { get; set; } = double.PositiveInfinity;
-        public double MaxHeight { get; set; } = double.PositiveInfinity;
         public double ActualWidth { get { return double.IsNaN(Width) ? 0 : Width; } }
         public double ActualHeight { get { return double.IsNaN(Height) ? 0 : Height; } }
         public Thickness Margin { get; set; }
@@ -270,12 +217,10 @@ namespace System.Windows
         public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Stretch;
         public FlowDirection FlowDirection { get; set; }
         public ResourceDictionary Resources { get; set; }
-        public Style Style { get; set; }
         public DependencyObject Parent { get { return TreeParent; } }
 
         public event RoutedEventHandler Loaded;
         public event RoutedEventHandler Unloaded;
-        public event EventHandler LayoutUpdated;
         public event SizeChangedEventHandler SizeChanged;
 
         /// <summary>The own data context, else the nearest parent's.</summary>
@@ -347,20 +292,6 @@ namespace System.Windows
         public Size PreviousSize { get; set; }
     }
 
-    /// <summary>Kept, not applied (no styles here).</summary>
-    public class Style
-    {
-        public Style() { Setters = new List<Setter>(); }
-        public Type TargetType { get; set; }
-        public List<Setter> Setters { get; private set; }
-    }
-
-    public class Setter
-    {
-        public string Property { get; set; }
-        public object Value { get; set; }
-    }
-
     public enum MessageBoxButton { OK = 0, OKCancel = 1 }
     public enum MessageBoxResult { None = 0, OK = 1, Cancel = 2, Yes = 6, No = 7 }
 
@@ -393,14 +324,8 @@ namespace System.Windows.Input
     }
 
     public delegate void MouseEventHandler(object sender, MouseEventArgs e);
-    public delegate void MouseButtonEventHandler(object sender, MouseButtonEventArgs e);
 
     public class MouseEventArgs : RoutedEventArgs { }
-
-    public class MouseButtonEventArgs : MouseEventArgs
-    {
-        public bool Handled { get; set; }
-    }
 }
 
 namespace System.Windows.Media

@@ -31,17 +31,8 @@ namespace System.Windows.Navigation
         public bool IsCancelable { get { return true; } }
     }
 
-    public class NavigationFailedEventArgs : EventArgs
-    {
-        public NavigationFailedEventArgs(Uri uri, Exception ex) { Uri = uri; Exception = ex; }
-        public Uri Uri { get; private set; }
-        public Exception Exception { get; private set; }
-        public bool Handled { get; set; }
-    }
-
     public delegate void NavigatedEventHandler(object sender, NavigationEventArgs e);
     public delegate void NavigatingCancelEventHandler(object sender, NavigatingCancelEventArgs e);
-    public delegate void NavigationFailedEventHandler(object sender, NavigationFailedEventArgs e);
 
     public class JournalEntry
     {
@@ -83,13 +74,11 @@ namespace System.Windows.Navigation
         public void GoBack() { frame.GoBack(); }
         public bool CanGoBack { get { return frame.CanGoBack; } }
         public Uri Source { get { return frame.Source; } set { frame.Navigate(value); } }
-        public Uri CurrentSource { get { return frame.CurrentSource; } }
         public IEnumerable<JournalEntry> BackStack { get { return frame.BackStack; } }
         public JournalEntry RemoveBackEntry() { return frame.RemoveBackEntry(); }
 
         public event NavigatedEventHandler Navigated { add { frame.Navigated += value; } remove { frame.Navigated -= value; } }
         public event NavigatingCancelEventHandler Navigating { add { frame.Navigating += value; } remove { frame.Navigating -= value; } }
-        public event NavigationFailedEventHandler NavigationFailed { add { frame.NavigationFailed += value; } remove { frame.NavigationFailed -= value; } }
     }
 }
 
@@ -99,7 +88,6 @@ namespace System.Windows.Controls
     {
         public NavigationService NavigationService { get; internal set; }
         public NavigationContext NavigationContext { get; internal set; }
-        public string Title { get; set; }
 
         protected virtual void OnNavigatedTo(NavigationEventArgs e) { }
         protected virtual void OnNavigatedFrom(NavigationEventArgs e) { }
@@ -120,7 +108,6 @@ namespace System.Windows.Controls
 
         internal NavigationService Service;
         public Uri Source { get; private set; }
-        public Uri CurrentSource { get { return Source; } }
         public UriMapperBase UriMapper { get; set; }
         public bool CanGoBack { get { return backStack.Count > 0; } }
         /// <summary>Newest first, as the phone lists it.</summary>
@@ -128,7 +115,6 @@ namespace System.Windows.Controls
 
         public event NavigatedEventHandler Navigated;
         public event NavigatingCancelEventHandler Navigating;
-        public event NavigationFailedEventHandler NavigationFailed;
 
         public JournalEntry RemoveBackEntry()
         {
@@ -170,18 +156,7 @@ namespace System.Windows.Controls
             if (old != null && !leaving.Cancel) old.NavigatingFrom(leaving);
             if (leaving.Cancel) return false;
 
-            Page page;
-            try
-            {
-                page = entry != null ? entry.Page : CreatePage(UriMapper != null ? UriMapper.MapUri(uri) : uri);
-            }
-            catch (Exception ex)
-            {
-                var failed = new NavigationFailedEventArgs(uri, ex);
-                if (NavigationFailed != null) NavigationFailed(this, failed);
-                if (failed.Handled) return false;
-                throw;
-            }
+            var page = entry != null ? entry.Page : CreatePage(UriMapper != null ? UriMapper.MapUri(uri) : uri);
             var e = new NavigationEventArgs(page, uri, mode);
             if (old != null) old.NavigatedFrom(e);
             if (mode == NavigationMode.New && Source != null) backStack.Add(new JournalEntry(Source, old));
@@ -219,15 +194,12 @@ namespace Microsoft.Phone.Controls
     {
         public SupportedPageOrientation SupportedOrientations { get; set; } = SupportedPageOrientation.Portrait;
         public PageOrientation Orientation { get; set; } = PageOrientation.PortraitUp;
-        public IDictionary<string, object> State { get; } = new Dictionary<string, object>();
-        public event EventHandler<CancelEventArgs> BackKeyPress;
 
         protected virtual void OnBackKeyPress(CancelEventArgs e) { }
 
         internal bool BackKey()
         {
             var e = new CancelEventArgs();
-            if (BackKeyPress != null) BackKeyPress(this, e);
             OnBackKeyPress(e);
             return e.Cancel;
         }
