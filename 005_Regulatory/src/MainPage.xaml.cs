@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Input;
@@ -136,7 +137,7 @@ namespace Regulatory
             else if (source.Contains("encodedLaunchUri=nokiacommonui://policies"))
             {
                 LayoutRoot.Visibility = Visibility.Collapsed;
-                if (source.Contains("?"))
+                if (source.Substring(source.IndexOf("nokiacommonui://policies")).Contains("?"))
                 {
                     char[] separatingChars = { '?' };
                     string[] words = source.Split(separatingChars);

@@ -693,7 +693,7 @@ namespace Regulatory
             }
             private set
             {
-                _dppImage = value; NotifyPropertyChanged("DPPImage");
+                _dppImage = value; NotifyPropertyChanged("DPPImageSource");
             }
         }
 

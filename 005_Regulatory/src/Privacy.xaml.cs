@@ -27,7 +27,7 @@ namespace Regulatory
             // literal.
             pattern = @"[{][^}]+[}]";
             Paragraphs = new List<string>(){
-                AppResources.NwwpAdditionalInfoWeCareDialogText, "{2}", "{3}", "{4}"};
+                AppResources.NwwpAdditionalInfoWeCareDialogText, "{2}", "{3}", "{5}"};
             Items = new Dictionary<string, RichTextItem>
             {
                 { "{0}", new RichTextItem(){
@@ -90,6 +90,7 @@ namespace Regulatory
             // duplicate key as Add would.
             Items["{5}"] = new RichTextItem()
             {
+                LinkName = "CopyrightNotices",
                 Text=AppResources.NwwpAdditionalInfoCopyrightNoticesText,
                 UriString = string.Format("http://www.vendor.example/mobile/opensource/{0}", legalnotice)
             };
