@@ -13,21 +13,12 @@ namespace Regulatory
         private const string AnalyticsKey = "YOUR_NAC_KEY";
         private const string AnalyticsApplicationName = "Regulatory";
 
-        private static NrsViewModel viewModel = null;
         private static AnalyticsHandleAsyncProxy analyticsProxy = null;
 
         /// <summary>
-        /// The view model the pages bind to, created on first use.
+        /// The view model the pages bind to, one for each start of the app.
         /// </summary>
-        public static NrsViewModel ViewModel
-        {
-            get
-            {
-                if (viewModel == null)
-                    viewModel = new NrsViewModel();
-                return viewModel;
-            }
-        }
+        public static NrsViewModel ViewModel { get; private set; }
 
         public static PhoneApplicationFrame RootFrame { get; private set; }
 
@@ -40,6 +31,7 @@ namespace Regulatory
         {
             InitializeComponent();
 
+            ViewModel = new NrsViewModel();
             RootFrame = new PhoneApplicationFrame();
             RootFrame.UriMapper = new ProtocolUriMapper();
             RootVisual = RootFrame;

@@ -158,8 +158,8 @@ namespace System.Windows.Controls
 
             var page = entry != null ? entry.Page : CreatePage(UriMapper != null ? UriMapper.MapUri(uri) : uri);
             var e = new NavigationEventArgs(page, uri, mode);
-            if (old != null) old.NavigatedFrom(e);
             if (mode == NavigationMode.New && Source != null) backStack.Add(new JournalEntry(Source, old));
+            if (old != null) old.NavigatedFrom(e);
             if (mode == NavigationMode.Back) backStack.Remove(entry);
             Source = uri;
             Content = page;
@@ -212,11 +212,28 @@ namespace Microsoft.Phone.Controls
 
         public PhoneApplicationFrame() { Root = this; }
 
+        private bool away;
+
+        /// <summary>Stand-in: a task or another app takes the screen (the page is left for app://external/);
+        /// the user's Back there brings the app back to the page (OnNavigatedTo, NavigationMode.Back).</summary>
+        public void Leave()
+        {
+            away = true;
+            var page = Content as Page;
+            if (page != null) page.NavigatedFrom(new NavigationEventArgs(null, new Uri("app://external/"), NavigationMode.New));
+        }
+
         /// <summary>Stand-in: the user presses the hardware Back key: the page may cancel it; else the frame
         /// goes back, or with an empty back stack the app is closed (recorded as "back: app closed").</summary>
         public void PressBack()
         {
             var page = Content as PhoneApplicationPage;
+            if (away)
+            {
+                away = false;
+                if (page != null) page.NavigatedTo(new NavigationEventArgs(page, Source, NavigationMode.Back));
+                return;
+            }
             if (page != null && page.BackKey()) return;
             if (CanGoBack) GoBack();
             else PhoneStub.PhoneRecord.Add("back", "app closed");

@@ -1,4 +1,4 @@
-// Stand-in: the phone's launcher tasks (Microsoft.Phone.Tasks): what they open goes to PhoneStub.PhoneRecord.
+// Stand-in: the phone's launcher tasks (Microsoft.Phone.Tasks): what they open goes to PhoneStub.PhoneRecord; the app is left until Back.
 using System;
 using PhoneStub;
 
@@ -11,6 +11,7 @@ namespace Microsoft.Phone.Tasks
         public void Show()
         {
             PhoneRecord.Add("browser", Convert.ToString(Uri));
+            if (Microsoft.Phone.Controls.PhoneApplicationFrame.Root != null) Microsoft.Phone.Controls.PhoneApplicationFrame.Root.Leave();
         }
     }
 }
