@@ -20,11 +20,17 @@ namespace PhoneStub
         {
             if (args.Length < 1)
             {
-                Console.Error.WriteLine("usage: PhoneHost <app assembly> [<uri>] [tap:<Name>|tap:<Type>#<n>|back|answer:<n>]...");
+                Console.Error.WriteLine("usage: PhoneHost <app assembly or name> [<uri>] [tap:<Name>|tap:<Type>#<n>|back|answer:<n>]...");
                 return 2;
             }
-            var assembly = Assembly.LoadFrom(Path.GetFullPath(args[0]));
-            Package.Folder = Path.GetDirectoryName(assembly.Location);
+            // An app given by name is one the host carries (PhoneHost.csproj references it).
+            var assembly = File.Exists(args[0]) ? Assembly.LoadFrom(Path.GetFullPath(args[0])) : Assembly.Load(args[0]);
+            // Its package is the folder of its name beside it where it has one, else its own folder; the phone
+            // starts the app in its package folder.
+            var folder = Path.GetDirectoryName(assembly.Location);
+            Package.Folder = Directory.Exists(Path.Combine(folder, assembly.GetName().Name)) ? Path.Combine(folder, assembly.GetName().Name) : folder;
+            if (PhoneState.FilePath != null) Environment.SetEnvironmentVariable("PHONE_REGISTRY", Path.GetFullPath(PhoneState.FilePath));
+            Directory.SetCurrentDirectory(Package.Folder);
             var appType = assembly.GetTypes().FirstOrDefault(t => typeof(Application).IsAssignableFrom(t) && !t.IsAbstract);
             var app = appType != null ? (Application)Activator.CreateInstance(appType) : new Application();
             app.StartServices();

@@ -68,6 +68,12 @@ namespace System.Windows.Controls
         public Brush Background { get; set; }
         public bool IsEnabled { get; set; } = true;
         public event RoutedEventHandler GotFocus;
+
+        public bool Focus()
+        {
+            if (GotFocus != null) GotFocus(this, new RoutedEventArgs { OriginalSource = this });
+            return true;
+        }
     }
 
     [ContentProperty("Content")]
@@ -90,7 +96,14 @@ namespace System.Windows.Controls
 
     public class UserControl : ContentControl { }
 
-    public class ScrollViewer : ContentControl { }
+    /// <summary>No layout: the extent and the viewport are the viewer's own height; the offset is kept.</summary>
+    public class ScrollViewer : ContentControl
+    {
+        public double ExtentHeight { get { return ActualHeight; } }
+        public double ViewportHeight { get { return ActualHeight; } }
+        public double VerticalOffset { get; private set; }
+        public void ScrollToVerticalOffset(double offset) { VerticalOffset = offset; }
+    }
 
     [ContentProperty("Children")]
     public class Panel : FrameworkElement
@@ -164,6 +177,8 @@ namespace System.Windows.Controls
         public Brush Foreground { get; set; }
         public FontWeight FontWeight { get; set; }
         public TextWrapping TextWrapping { get; set; } = TextWrapping.NoWrap;
+        public double LineHeight { get; set; }
+        public LineStackingStrategy LineStackingStrategy { get; set; }
 
         /// <summary>The inlines' text; setting it replaces them with one run.</summary>
         public string Text

@@ -180,6 +180,12 @@ namespace System.Windows
         public event MouseEventHandler MouseEnter;
         public event MouseEventHandler MouseLeave;
 
+        /// <summary>No layout: nothing to update.</summary>
+        public void UpdateLayout() { }
+
+        /// <summary>No layout: every element sits at the other's origin.</summary>
+        public Media.GeneralTransform TransformToVisual(UIElement visual) { return new Media.GeneralTransform(); }
+
         /// <summary>Stand-in: the user taps the element.</summary>
         public void PerformTap()
         {
@@ -339,15 +345,18 @@ namespace System.Windows.Media
     }
 }
 
-namespace System.Windows.Data
+namespace System.Windows
 {
-    public enum BindingMode { OneWay = 1, OneTime = 2, TwoWay = 3 }
-
     public class PropertyPath
     {
         public PropertyPath(string path) { Path = path; }
         public string Path { get; private set; }
     }
+}
+
+namespace System.Windows.Data
+{
+    public enum BindingMode { OneWay = 1, OneTime = 2, TwoWay = 3 }
 
     /// <summary>One way from the source (or the target's data context) along the path; no converters.</summary>
     public class Binding

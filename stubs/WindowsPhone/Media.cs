@@ -103,6 +103,12 @@ namespace System.Windows.Media.Imaging
             Pixels = new int[pixelWidth * pixelHeight];
         }
 
+        /// <summary>No rendering: a blank (transparent) bitmap of the element's size.</summary>
+        public WriteableBitmap(UIElement element, Transform transform)
+            : this((int)((FrameworkElement)element).ActualWidth, (int)((FrameworkElement)element).ActualHeight)
+        {
+        }
+
         /// <summary>Premultiplied ARGB, one int per pixel, row by row.</summary>
         public int[] Pixels { get; private set; }
     }

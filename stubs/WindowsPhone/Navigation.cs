@@ -194,6 +194,7 @@ namespace Microsoft.Phone.Controls
     {
         public SupportedPageOrientation SupportedOrientations { get; set; } = SupportedPageOrientation.Portrait;
         public PageOrientation Orientation { get; set; } = PageOrientation.PortraitUp;
+        public Microsoft.Phone.Shell.IApplicationBar ApplicationBar { get; set; }
 
         protected virtual void OnBackKeyPress(CancelEventArgs e) { }
 

@@ -33,6 +33,8 @@ namespace Microsoft.Phone.Shell
         public string BackTitle { get; set; }
         public string BackContent { get; set; }
         public string WideBackContent { get; set; }
+        public Uri WideBackgroundImage { get; set; }
+        public Uri WideBackBackgroundImage { get; set; }
     }
 
     public class IconicTileData : ShellTileData
@@ -59,6 +61,15 @@ namespace Microsoft.Phone.Shell
         }
 
         public Uri NavigationUri { get; private set; }
+
+        /// <summary>Pins a new tile (recorded as "pin: uri", then its data as an update).</summary>
+        public static void Create(Uri navigationUri, ShellTileData initialData, bool supportsWideTile)
+        {
+            var tile = new ShellTile(navigationUri);
+            lock (Tiles) Tiles.Add(tile);
+            PhoneRecord.Add("pin", navigationUri + (supportsWideTile ? " (wide)" : ""));
+            tile.Update(initialData);
+        }
 
         /// <summary>Records the tile's URI and each property the data sets ("Name=value").</summary>
         public void Update(ShellTileData data)
