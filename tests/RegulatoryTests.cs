@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
@@ -42,7 +41,7 @@ namespace Tests
 
         public RegulatoryTests()
         {
-            Package.Folder = Path.Combine(Root(), "005_Regulatory", "Properties");
+            Package.Folder = Path.Combine(AppContext.BaseDirectory, "Regulatory");
             files = StateFile + ".files";
             Directory.CreateDirectory(files);
             using (var store = IsolatedStorageFile.GetUserStoreForApplication())
@@ -56,11 +55,6 @@ namespace Tests
             Package.Folder = null;
             Directory.Delete(files, true);
             Dispose();
-        }
-
-        private static string Root([CallerFilePath] string path = null)
-        {
-            return Path.GetDirectoryName(Path.GetDirectoryName(path));
         }
 
         private void State(string reg)
