@@ -6,7 +6,7 @@ using System.Text;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Media;
-using FirmwareUpdateNotifier.Resources;
+using Regulatory.Resources;
 using FWUpdateRegistryRT;
 using FirmwareUpdateNotifierLogger;
 using System.Globalization;
@@ -465,8 +465,8 @@ namespace FirmwareUpdateNotifier
             }
 
             // Copy NGP for cellular settings
-            string srcFileName = @"C:\Data\PROGRAMS\{2377FE1B-C10F-47DA-92F3-FC517345A3C0}\Install\ngp-configuration.ngp";
-            string dstPath = @"C:\data\shareddata\oem\public\ngp";
+            string srcFileName = PhoneStub.PhoneDrive.Map(@"C:\Data\PROGRAMS\{2377FE1B-C10F-47DA-92F3-FC517345A3C0}\Install\ngp-configuration.ngp");
+            string dstPath = PhoneStub.PhoneDrive.Map(@"C:\data\shareddata\oem\public\ngp");
             string dstFileName = System.IO.Path.Combine(@dstPath, "ngp-configuration.ngp");
             // The directory is created first because File.Copy does not create missing folders.
             // Overwrite is true, so every run replaces the copy. A missing source file throws, and

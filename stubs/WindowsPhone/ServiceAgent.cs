@@ -37,30 +37,35 @@ namespace PhoneStub
     {
         /// <summary>
         /// Creates each boot agent of the app's package (the non-abstract ServiceAgent types of the
-        /// assemblies in the app's folder, by file name), or the one of that type name, and calls its
-        /// entry point for the launch: "boot", "update" or "termination". Gives the number run.
+        /// assemblies of the package, by file name), or those of the named assembly only, and
+        /// calls its entry point for the launch: "boot", "update" or "termination". Gives the number run.
         /// </summary>
-        public static int Run(string launch, string name = null)
+        public static int Run(string launch, string assemblyName = null)
         {
             Action<ServiceAgent> entry = launch == "boot" ? a => a.OnBoot()
                 : launch == "update" ? a => a.OnRestartAfterUpdate()
                 : launch == "termination" ? a => a.OnRestartAfterUnexpectedTermination()
                 : (Action<ServiceAgent>)null;
             if (entry == null) throw new ArgumentException("no such launch: " + launch);
+            // The package's assemblies are beside the running app's, or in the package's folder where no app runs.
+            var app = System.Windows.Application.Current;
+            var folder = app != null && app.GetType() != typeof(System.Windows.Application) ? Path.GetDirectoryName(app.GetType().Assembly.Location) : Package.Folder;
             var run = 0;
-            foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll").OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
+            foreach (var file in Directory.GetFiles(folder, "*.dll").OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
             {
-                Assembly assembly;
+                AssemblyName name;
                 try
                 {
-                    assembly = Assembly.Load(AssemblyName.GetAssemblyName(file));
+                    name = AssemblyName.GetAssemblyName(file);
                 }
-                catch (Exception e) when (e is BadImageFormatException || e is FileLoadException || e is FileNotFoundException)
+                catch (BadImageFormatException)
                 {
                     continue;
                 }
+                if (assemblyName != null && !string.Equals(name.Name, assemblyName, StringComparison.OrdinalIgnoreCase)) continue;
+                var assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name.Name) ?? Assembly.LoadFrom(file);
                 if (assembly.GetReferencedAssemblies().All(r => r.Name != typeof(ServiceAgent).Assembly.GetName().Name)) continue;
-                foreach (var type in assembly.GetTypes().Where(t => typeof(ServiceAgent).IsAssignableFrom(t) && !t.IsAbstract && (name == null || t.Name == name)))
+                foreach (var type in assembly.GetTypes().Where(t => typeof(ServiceAgent).IsAssignableFrom(t) && !t.IsAbstract))
                 {
                     PhoneRecord.Add("boot agent", type.FullName + " " + launch);
                     entry((ServiceAgent)Activator.CreateInstance(type));
