@@ -23,6 +23,7 @@ namespace PhoneStub
                 Console.Error.WriteLine("usage: PhoneHost <app assembly or name> [<uri>] [tap:<Name>|tap:<Type>#<n>|back|answer:<n>]...");
                 return 2;
             }
+            if (args[0] == "agent") return AgentCommand.Run(args);
             // An app given by name is one the host carries (PhoneHost.csproj references it).
             var assembly = File.Exists(args[0]) ? Assembly.LoadFrom(Path.GetFullPath(args[0])) : Assembly.Load(args[0]);
             // Its package is the folder of its name beside it where it has one, else its own folder; the phone
