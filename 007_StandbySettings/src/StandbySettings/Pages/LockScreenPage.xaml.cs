@@ -70,7 +70,7 @@ namespace StandbySettings.Pages
                 lnkLockScreenSettings.Inlines.Add(linkword);
                 // The link colour follows the theme so it stands out against grey body text on
                 // both light and dark backgrounds.
-                if((Visibility) Resources["PhoneLightThemeVisibility"] == Visibility.Visible)
+                if((Visibility) Application.Current.Resources["PhoneLightThemeVisibility"] == Visibility.Visible)
                 { 
                     lnkLockScreenSettings.Foreground = new SolidColorBrush(Colors.Black);
                 }

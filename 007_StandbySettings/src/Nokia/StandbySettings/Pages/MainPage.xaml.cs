@@ -275,9 +275,8 @@ namespace Nokia.StandbySettings.Pages
         return;
       }
 
-      // App.StandbyScreenApi is shared across the app and is created only once. _initSucceeded is
-      // per page, so a new page instance that finds the API already created leaves it false and
-      // hides the controls.
+      // App.StandbyScreenApi is shared across the app and is created only once; a page that finds
+      // it created uses it.
       if (App.StandbyScreenApi == null)
       {
         try
@@ -300,6 +299,7 @@ namespace Nokia.StandbySettings.Pages
           Logging.LogError("MainPage.OnNavigatedTo(): Glance API initialization failed", ex);
         }
       }
+      _initSucceeded = App.StandbyScreenApi != null;
 
       // Check API initialization
       if (!_initSucceeded)
