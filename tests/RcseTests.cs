@@ -134,32 +134,21 @@ namespace Tests
         }
 
         [Fact]
-        public void Itc_LiveThroughDispatcher_PendingCountedAndSilent_EmptyDroppedButShutdown()
-        {
-            var observer = new ItcObserver();
-            var got = new List<string>();
-            observer.ItcHandler += (s, e) => got.Add(e.commandName + "=" + e.data + (e.silent ? " silent" : ""));
-            observer.ReceivedItc("Chat", "hi");
-            observer.ReceivedItc("Chat", "");
-            observer.ReceivedItc(RcseIpcData.KRcseObaShutdownCommandName, "");
-            observer.PendingItc("Chat", "old");
-            observer.PendingItc("Chat", "");
-            Assert.Equal(new[] { "Chat=hi", RcseIpcData.KRcseObaShutdownCommandName + "=", "Chat=old silent" }, got);
-            Assert.Equal(1, RcseEngine.pendingMsgCount);
-        }
-
-        [Fact]
-        public void Itc_FromEngine_KeptUntilListeningThenLive()
+        public void Itc_ThroughSessionAPI_WaitingSilentAndCounted_EmptyDroppedButShutdown()
         {
             var got = new List<string>();
             using (var engine = new RcseEngine())
             {
-                engine.Observer.ItcHandler += (s, e) => got.Add(e.data + (e.silent ? " silent" : ""));
+                engine.SessionAPI.ItcReceived += (s, e) => got.Add(e.commandName + "=" + e.data + (e.silent ? " silent" : ""));
                 CRcseObaServices.SendItc("Chat", "early");
+                CRcseObaServices.SendItc("Chat", "");
                 engine.StartListening();
                 CRcseObaServices.SendItc("Chat", "live");
+                CRcseObaServices.SendItc("Chat", "");
+                CRcseObaServices.SendItc(RcseIpcData.KRcseObaShutdownCommandName, "");
             }
-            Assert.Equal(new[] { "early silent", "live" }, got);
+            Assert.Equal(new[] { "Chat=early silent", "Chat=live", RcseIpcData.KRcseObaShutdownCommandName + "=" }, got);
+            Assert.Equal(1, RcseEngine.pendingMsgCount);
         }
 
         [Fact]
