@@ -284,9 +284,7 @@ namespace Tests
         [Fact]
         public void ObaListHoldsTheBootAgentsAndTheShownPackagesSortedByName()
         {
-            State(Phone + @"[Software\PhoneStub\ObaFrameworkAgent\ObaVersions]
-'Firmware update notifier'=' 1.4.2 '
-[Software\PhoneStub\MPG]
+            State(Phone + @"[Software\PhoneStub\MPG]
 'Name'='Feedback survey'
 'Version'='2.0.1'
 [Software\PhoneStub\SimUnlockVersionProvider]
@@ -296,7 +294,7 @@ namespace Tests
 ");
             Open("/MainPage.xaml");
 
-            Assert.Equal(new[] { "Feedback survey 2.0.1", "Firmware update notifier 1.4.2", "Lumia First Use Experience " + typeof(Nokia.FUE.Pages.ConsentPage).Assembly.GetName().Version },
+            Assert.Equal(new[] { "Feedback survey 2.0.1", "Firmware Update Notifier " + typeof(FirmwareUpdateNotifier.FirmwareUpdateNotifier).Assembly.GetName().Version, "Lumia First Use Experience " + typeof(Nokia.FUE.Pages.ConsentPage).Assembly.GetName().Version },
                 App.ViewModel.OBAInfoList.Select(i => i.ItemName + " " + i.ItemValue));
         }
 

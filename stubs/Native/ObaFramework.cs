@@ -1,19 +1,28 @@
-// Stand-in: the phone's boot-agent (OBA) framework: the boot agents the phone state lists, with their versions.
+// Stand-in: the phone's boot-agent (OBA) framework: the OBA agents of the app's package, listed by their own Shown, Name and Version.
+using System;
 using System.Collections.Generic;
+using System.Reflection;
 using PhoneStub;
 
 namespace obaframework
 {
     public class ObaFrameworkAgent
     {
-        /// <summary>Each value of [Software\PhoneStub\ObaFrameworkAgent\ObaVersions]: agent name = version.</summary>
-        private const string Key = @"Software\PhoneStub\ObaFrameworkAgent\ObaVersions";
-
+        /// <summary>Name = version of each boot agent of the package (PhoneStub.BootAgents) whose static Shown()
+        /// is true; an agent without Shown, Name and Version is no OBA agent and is not listed.</summary>
         public IDictionary<string, string> ObaVersions()
         {
             var versions = new Dictionary<string, string>();
-            foreach (var name in PhoneState.ValueNames(Key))
-                versions[name] = PhoneState.GetString(Key, name);
+            var flags = BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod;
+            foreach (var type in BootAgents.Agents())
+            {
+                try
+                {
+                    if ((bool)type.InvokeMember("Shown", flags, null, null, null))
+                        versions[(string)type.InvokeMember("Name", flags, null, null, null)] = (string)type.InvokeMember("Version", flags, null, null, null);
+                }
+                catch (MissingMethodException) { }
+            }
             return versions;
         }
     }

@@ -1,5 +1,6 @@
-// The host's "agent" command: runs the boot agents of an assembly at a launch, as the phone's
-// boot-agent framework does, and prints what the phone recorded (toasts) and the phone-state values the run changed.
+// The host's "agent" command: runs the boot agents of an assembly at a launch, as the phone's boot-agent (OBA)
+// framework does (through the agent's ObaFwk entry point where it has one), and prints what the phone recorded
+// (toasts) and the phone-state values the run changed.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,7 +24,7 @@ namespace PhoneStub
             Package.Folder = Path.GetDirectoryName(assembly.Location);
             var before = Values();
             Console.WriteLine("> agent " + assembly.GetName().Name + " " + args[2]);
-            if (BootAgents.Run(args[2], assembly.GetName().Name) == 0)
+            if (BootAgents.Run(args[2], assembly.GetName().Name, true) == 0)
             {
                 Console.Error.WriteLine("no boot agent in " + assembly.Location);
                 return 1;

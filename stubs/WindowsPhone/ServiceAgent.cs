@@ -1,5 +1,6 @@
-// Stand-in: the phone's boot agent (Microsoft.Phone.DeviceManufacturers.ServiceAgent) and the boot-agent framework (PhoneStub.BootAgents) that runs those of the app's package.
+// Stand-in: the phone's boot agent (Microsoft.Phone.DeviceManufacturers.ServiceAgent) and the boot-agent framework (PhoneStub.BootAgents) that finds and runs those of the app's package.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -36,21 +37,35 @@ namespace PhoneStub
     public static class BootAgents
     {
         /// <summary>
-        /// Creates each boot agent of the app's package (the non-abstract ServiceAgent types of the
-        /// assemblies of the package, by file name), or those of the named assembly only, and
-        /// calls its entry point for the launch: "boot", "update" or "termination". Gives the number run.
+        /// Creates each boot agent of the app's package, or those of the named assembly only, and calls its
+        /// entry point for the launch: "boot", "update" or "termination". The OBA framework (obaFramework)
+        /// calls the agent's ObaFwkOnBoot, ObaFwkOnRestartAfterUpdate or ObaFwkOnRestartAfterUnexpectedTermination
+        /// where it has it; else, as a test launch does, the ServiceAgent entry point. Gives the number run.
         /// </summary>
-        public static int Run(string launch, string assemblyName = null)
+        public static int Run(string launch, string assemblyName = null, bool obaFramework = false)
         {
-            Action<ServiceAgent> entry = launch == "boot" ? a => a.OnBoot()
-                : launch == "update" ? a => a.OnRestartAfterUpdate()
-                : launch == "termination" ? a => a.OnRestartAfterUnexpectedTermination()
-                : (Action<ServiceAgent>)null;
+            var entry = launch == "boot" ? "OnBoot" : launch == "update" ? "OnRestartAfterUpdate"
+                : launch == "termination" ? "OnRestartAfterUnexpectedTermination" : null;
             if (entry == null) throw new ArgumentException("no such launch: " + launch);
+            var run = 0;
+            foreach (var type in Agents(assemblyName))
+            {
+                var method = (obaFramework ? type.GetMethod("ObaFwk" + entry, Type.EmptyTypes) : null)
+                    ?? typeof(ServiceAgent).GetMethod(entry, BindingFlags.Instance | BindingFlags.NonPublic);
+                PhoneRecord.Add("boot agent", type.FullName + " " + launch + " (" + method.Name + ")");
+                method.Invoke(Activator.CreateInstance(type), BindingFlags.DoNotWrapExceptions, null, null, null);
+                run++;
+            }
+            return run;
+        }
+
+        /// <summary>The boot agents of the app's package: the non-abstract ServiceAgent types of the assemblies
+        /// of the package, by file name, or of the named assembly only.</summary>
+        public static IEnumerable<Type> Agents(string assemblyName = null)
+        {
             // The package's assemblies are beside the running app's, or in the package's folder where no app runs.
             var app = System.Windows.Application.Current;
             var folder = app != null && app.GetType() != typeof(System.Windows.Application) ? Path.GetDirectoryName(app.GetType().Assembly.Location) : Package.Folder;
-            var run = 0;
             foreach (var file in Directory.GetFiles(folder, "*.dll").OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
             {
                 AssemblyName name;
@@ -66,13 +81,8 @@ namespace PhoneStub
                 var assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name.Name) ?? Assembly.LoadFrom(file);
                 if (assembly.GetReferencedAssemblies().All(r => r.Name != typeof(ServiceAgent).Assembly.GetName().Name)) continue;
                 foreach (var type in assembly.GetTypes().Where(t => typeof(ServiceAgent).IsAssignableFrom(t) && !t.IsAbstract))
-                {
-                    PhoneRecord.Add("boot agent", type.FullName + " " + launch);
-                    entry((ServiceAgent)Activator.CreateInstance(type));
-                    run++;
-                }
+                    yield return type;
             }
-            return run;
         }
     }
 }
