@@ -44,11 +44,6 @@ namespace Tests
             return (Page)frame.Content;
         }
 
-        private Hyperlink ImprovementLink()
-        {
-            return Xaml.Elements((DependencyObject)frame.Content).OfType<Hyperlink>().Single(h => h.Name == null);
-        }
-
         [Theory]
         [InlineData(1, false, null)]
         [InlineData(2, true, false)]
@@ -61,10 +56,10 @@ namespace Tests
             var shown = Xaml.Describe((DependencyObject)frame.Content);
             Assert.Equal(new[]
             {
-                "Run ByContinuingText: \"By continuing, you accept the terms of use \"", "Hyperlink TosLink",
-                "Run AndText: \" and the privacy policy \"", "Hyperlink PpLink", "Run EndContentText: \" of the phone's services.\""
-            }, shown.Skip(1).Take(5));
-            Assert.Equal(checkBoxShown, shown.Contains("Run JoinImprovementText: \"Join the product improvement program \""));
+                "TextBlock PageTitle: \"We care about your privacy\"", "Run ByContinuingText: \"By continuing, you accept the \"", "Hyperlink TosLink",
+                "Run: \"service terms\"", "Run AndText: \" and the \"", "Hyperlink PpLink", "Run: \"privacy policy\"", "Run EndContentText: \".\""
+            }, shown.Take(8));
+            Assert.Equal(checkBoxShown, shown.Contains("Run: \"Join the product improvement program\""));
             Assert.Equal(checkBoxShown, shown.Any(l => l.StartsWith("TextBlock FeedbackTextBlock")));
             if (isChecked != null) Assert.Equal(isChecked, Find<CheckBox>("ImprovementCheckBox").IsChecked);
             Assert.Equal(Visibility.Visible, Find<Grid>("AppBar").Visibility);
@@ -106,13 +101,14 @@ namespace Tests
             Assert.Equal("/FUELib;component/Pages/ToUPPPage.xaml", frame.Source.OriginalString);
 
             frame.GoBack();
-            ImprovementLink().PerformClick();
+            Find<Hyperlink>("ImprovementLink").PerformClick();
             Assert.IsType<ImprovementPage>(frame.Content);
             Assert.Equal(new[]
             {
-                "Run ImprovementText: \"The product improvement program sends anonymous data about how the phone is used. Read more \"",
-                "Hyperlink ImprovementLink", "Run EndText: \" on the program's web page.\"", "Button CloseButton"
-            }, Xaml.Describe((DependencyObject)frame.Content).Skip(1));
+                "TextBlock PageTitle: \"Product improvement program\"",
+                "Run ImprovementText: \"The product improvement program sends anonymous data about how the phone is used. \"",
+                "Hyperlink ImprovementLink", "Run: \"Find out more online\"", "Run EndText: \"\"", "Button CloseButton: Content=close"
+            }, Xaml.Describe((DependencyObject)frame.Content));
             Assert.Equal(new[] { Consent }, frame.BackStack.Select(e => e.Source.OriginalString));
         }
 
@@ -163,7 +159,7 @@ namespace Tests
         public void ImprovementPageCloseGoesBackToConsent()
         {
             Open(Consent);
-            ImprovementLink().PerformClick();
+            Find<Hyperlink>("ImprovementLink").PerformClick();
             Find<Button>("CloseButton").PerformClick();
 
             Assert.IsType<ConsentPage>(frame.Content);

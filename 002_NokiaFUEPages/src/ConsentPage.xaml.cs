@@ -198,6 +198,7 @@ namespace Nokia.FUE.Pages
 
         private void CreateText()
         {
+            this.PageTitle.Text = AppResources.NwwpFUEWeCareTitleText;
             string stringUtf8 = AppResources.NwwpFUEByContinuingText;
             string[] sSplit = null;
 
@@ -205,11 +206,15 @@ namespace Nokia.FUE.Pages
             // without them sSplit[1] is out of range and the load handler throws.
             sSplit = Regex.Split(stringUtf8, @"\{0}");
             this.ByContinuingText.Text = sSplit[0];
+            this.TosLink.Inlines.Clear();
+            this.TosLink.Inlines.Add(AppResources.NwwpCommonServiceTermsLinkTextblockText);
 
             // The text between the two placeholders sits between the two hyperlinks, and the
             // remainder follows the second link.
             sSplit = Regex.Split(sSplit[1], @"\{1}");
             this.AndText.Text = sSplit[0];
+            this.PpLink.Inlines.Clear();
+            this.PpLink.Inlines.Add(AppResources.NwwpFUEPrivacyPolicyLinkTextblockText);
 
             this.EndContentText.Text = sSplit[1];
 
@@ -220,7 +225,12 @@ namespace Nokia.FUE.Pages
             string[] sSplit2 = Regex.Split(stringUtf82, @"\{0}");
 
             this.JoinImprovementText.Text = sSplit2[0];
+            this.ImprovementLink.Inlines.Clear();
+            this.ImprovementLink.Inlines.Add(AppResources.NwwpFUEJoinNokiaProductImprovementProgramLinkText);
             this.EndText.Text = sSplit2[1];
+
+            this.BackgroundInstallTextBlock.Text = AppResources.NwwpFUEAppsInstalledInBackgroundText;
+            this.AcceptButton.Content = AppResources.NwwpFUEContinueButtonText;
 
         }
 

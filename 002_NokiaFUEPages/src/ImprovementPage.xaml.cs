@@ -40,13 +40,17 @@ namespace Nokia.FUE.Pages
 
         private void CreateText()
         {
+            this.PageTitle.Text = AppResources.NwwpFUEBetterTogetherDialogTitleText;
             string stringUtf8 = AppResources.NwwpFUEBetterTogetherText;
             // The resource must contain "{0}"; the link text goes between the two runs, and a
             // missing placeholder makes sSplit[1] throw during load.
             string[] sSplit = Regex.Split(stringUtf8, @"\{0}");
 
             this.ImprovementText.Text = sSplit[0];
+            this.ImprovementLink.Inlines.Clear();
+            this.ImprovementLink.Inlines.Add(AppResources.NwwpFUEBetterTogetherFindOutMoreInfoLinkText);
             this.EndText.Text = sSplit[1];
+            this.CloseButton.Content = AppResources.NwwpFUECloseButtonText;
             
         }
 

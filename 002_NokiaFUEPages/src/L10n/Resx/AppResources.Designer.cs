@@ -47,7 +47,43 @@ namespace Nokia.FUELib.L10n.Resx {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The product improvement program sends anonymous data about how the phone is used. Read more {0} on the program's web page.
+        ///   Looks up a localized string similar to service terms
+        /// </summary>
+        public static string NwwpCommonServiceTermsLinkTextblockText {
+            get {
+                return ResourceManager.GetString("NwwpCommonServiceTermsLinkTextblockText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Some apps will be installed in the background.
+        /// </summary>
+        public static string NwwpFUEAppsInstalledInBackgroundText {
+            get {
+                return ResourceManager.GetString("NwwpFUEAppsInstalledInBackgroundText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Product improvement program
+        /// </summary>
+        public static string NwwpFUEBetterTogetherDialogTitleText {
+            get {
+                return ResourceManager.GetString("NwwpFUEBetterTogetherDialogTitleText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Find out more online
+        /// </summary>
+        public static string NwwpFUEBetterTogetherFindOutMoreInfoLinkText {
+            get {
+                return ResourceManager.GetString("NwwpFUEBetterTogetherFindOutMoreInfoLinkText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The product improvement program sends anonymous data about how the phone is used. {0}
         /// </summary>
         public static string NwwpFUEBetterTogetherText {
             get {
@@ -56,11 +92,20 @@ namespace Nokia.FUELib.L10n.Resx {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to By continuing, you accept the terms of use {0} and the privacy policy {1} of the phone's services.
+        ///   Looks up a localized string similar to By continuing, you accept the {0} and the {1}.
         /// </summary>
         public static string NwwpFUEByContinuingText {
             get {
                 return ResourceManager.GetString("NwwpFUEByContinuingText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to close
+        /// </summary>
+        public static string NwwpFUECloseButtonText {
+            get {
+                return ResourceManager.GetString("NwwpFUECloseButtonText", resourceCulture);
             }
         }
         
@@ -83,11 +128,47 @@ namespace Nokia.FUELib.L10n.Resx {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Join the product improvement program {0} and send anonymous usage data to help make the phone better.
+        ///   Looks up a localized string similar to continue
+        /// </summary>
+        public static string NwwpFUEContinueButtonText {
+            get {
+                return ResourceManager.GetString("NwwpFUEContinueButtonText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Join the product improvement program
+        /// </summary>
+        public static string NwwpFUEJoinNokiaProductImprovementProgramLinkText {
+            get {
+                return ResourceManager.GetString("NwwpFUEJoinNokiaProductImprovementProgramLinkText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to {0} and send anonymous usage data to help make the phone better.
         /// </summary>
         public static string NwwpFUEJoinNokiaProductImprovementProgramText {
             get {
                 return ResourceManager.GetString("NwwpFUEJoinNokiaProductImprovementProgramText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to privacy policy
+        /// </summary>
+        public static string NwwpFUEPrivacyPolicyLinkTextblockText {
+            get {
+                return ResourceManager.GetString("NwwpFUEPrivacyPolicyLinkTextblockText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to We care about your privacy
+        /// </summary>
+        public static string NwwpFUEWeCareTitleText {
+            get {
+                return ResourceManager.GetString("NwwpFUEWeCareTitleText", resourceCulture);
             }
         }
     }
