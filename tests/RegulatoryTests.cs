@@ -199,6 +199,7 @@ namespace Tests
         {
             State(Phone);
             Open("/privacy.xaml?legalnotice=eu");
+            Assert.Equal("policies and agreements", Find<TextBlock>("PageTitle").Text);
             var links = Xaml.Elements((DependencyObject)App.RootFrame.Content).OfType<Hyperlink>().ToList();
 
             links[1].PerformClick();
