@@ -253,6 +253,7 @@ namespace Tests
             var pinboards = Find<ListPicker>(frame, "PinboardContentList");
             Until(() => pinboards.IsEnabled);
 
+            Assert.Equal("Pin to Start", Find<Button>(frame, "OpenAppButton").Content);
             Find<Button>(frame, "OpenAppButton").PerformClick();
             Assert.Contains("launch: " + Weather, PhoneRecord.Shown.First(s => s.StartsWith("launch:")));
             pinboards.SelectedIndex = 2;
@@ -315,6 +316,7 @@ namespace Tests
         {
             var frame = Start("/Pages/LockScreenPage.xaml");
             var link = Find<Paragraph>(frame, "LockScreenSettingsLaunchParagraph").Inlines.OfType<Hyperlink>().Single();
+            Assert.StartsWith("Standby screen can be accessed from your lock screen.", Find<TextBlock>(frame, "IntroText").Text);
 
             link.PerformClick();
 
@@ -408,6 +410,7 @@ namespace Tests
             Assert.Contains(PhoneRecord.Shown, s => s.StartsWith("tile: /Pages/MyTextPage.xaml FlipTileData") && s.Contains("Title=Word art text")
                 && s.Contains("WideBackgroundImage=isostore:/Shared/ShellContent/WideBackgroundImage.jpg"));
             Assert.False(pin.IsEnabled);
+            Assert.Equal("Word art text", Find<TextBlock>(frame, "MyTextLabel").Text);
         }
 
         [Fact]

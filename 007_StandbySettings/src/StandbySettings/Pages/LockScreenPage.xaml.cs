@@ -37,6 +37,7 @@ namespace StandbySettings.Pages
                 }
             }
 
+            IntroText.Text = AppResources.NwwpDisplaytouchsettingsPBLockScreenInfo;
             string linktext = AppResources.NwwpDisplaytouchsettingsPBLockScreenInfoLinkText;
             string linkword = AppResources.NwwpDisplaytouchsettingsPBLockScreenInfoLink;
             

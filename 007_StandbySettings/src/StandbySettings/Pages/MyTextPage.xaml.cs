@@ -62,6 +62,8 @@ namespace StandbySettings.Pages
             ListPickerFixer.RectifyListPickerScrollViewerBehavior(this.TextSizeSelector.MultiValue);
 
             this.TextSizeSelector.HeaderText = L10n.Resx.AppResources.NwwpDisplaytouchsettingsPBWordArtTextSizeTitle;
+            this.IntroText.Text = L10n.Resx.AppResources.NwwpDisplaytouchsettingsPBWordArtInfo;
+            this.MyTextLabel.Text = L10n.Resx.AppResources.NwwpDisplaytouchsettingsPBWordArtTextTitle;
 
             // Load settings
             IsolatedStorageSettings userSettings = IsolatedStorageSettings.ApplicationSettings;

@@ -49,6 +49,11 @@ namespace Nokia.StandbySettings.Pages
     {
       InitializeComponent();
 
+      // init intro and pinboard texts
+      IntroText.Text = AppResources.NwwpDisplaytouchsettingsStandbyScreenIntroText;
+      OpenAppButton.Content = AppResources.NwwpDisplaytouchsettingsPinboardButtonText;
+      PinboardInfoLabel.Text = AppResources.NwwpDisplaytouchsettingsPinboardInfoText;
+
       // init custom mode selection control
       NightModeSelector.HeaderText = AppResources.NwwpDisplaytouchsettingsNightModeText;
       NightModeSelector.SelectionChanged += new CustomMultiValueControl.SelectionChangedDelegate(NightModePicker_SelectionChanged);
