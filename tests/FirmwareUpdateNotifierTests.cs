@@ -2,7 +2,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using FirmwareUpdateNotifier;
 using Microsoft.Phone.DeviceManufacturers;
 using PhoneStub;
@@ -11,26 +10,17 @@ using Xunit;
 
 namespace Tests
 {
-    public class FirmwareUpdateNotifierTests : PhoneTest, IDisposable
+    public class FirmwareUpdateNotifierTests : PhoneTest
     {
         private const string Variant = @"Software\OEM\Nokia\Variant";
         private const string Sims = @"Software\OEM\Nokia\NetworkSettings";
         private const string NetworkPlus = "62f172d1-f552-4749-871c-2afd1c95c245";
 
-        // Environment.OSVersion gives the host's version; a test sets the value it gives to a phone build.
-        private static readonly FieldInfo OsVersion = typeof(Environment).GetField("s_osVersion", BindingFlags.Static | BindingFlags.NonPublic);
-        private readonly OperatingSystem hostOs = Environment.OSVersion;
-
-        void IDisposable.Dispose()
-        {
-            OsVersion.SetValue(null, hostOs);
-            Dispose();
-        }
-
+        // The phone's OS build and its state; the phone starts on them.
         private void Phone(string os, string reg)
         {
-            OsVersion.SetValue(null, new OperatingSystem(PlatformID.WinCE, new Version(os)));
-            File.WriteAllText(StateFile, "Windows Registry Editor Version 5.00\r\n\r\n" + reg.Replace("'", "\""));
+            File.WriteAllText(StateFile, "Windows Registry Editor Version 5.00\r\n\r\n" + ("[Software\\PhoneStub\\Device]\r\n'OSVersion'='" + os + "'\r\n" + reg).Replace("'", "\""));
+            PhoneState.Start("Tests");
         }
 
         private static string[] Toasts()

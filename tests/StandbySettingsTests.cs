@@ -1,12 +1,11 @@
 // Tests of 007 (StandbySettings) through its pages on the app's root frame. The API's token check stays in
 // force: the tests begin behind it, opening App.StandbyScreenApi under one of 006's test-app GUIDs. The app
 // is the tests' own (the ProductID of tests/WMAppManifest.xml). Branches that need a phone OS build of GDR3
-// (pinboards, the service update) run with the test process's OS version set to such a build.
+// (pinboards, the service update) run on a phone state with such a build.
 using System;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -23,36 +22,23 @@ using Xunit;
 
 namespace Tests
 {
-    public class StandbySettingsTests : PhoneTest, IDisposable
+    public class StandbySettingsTests : PhoneTest
     {
         private const string Service = @"Software\PhoneStub\StandbyScreenInterface";
         private const string Settings = Service + @"\Settings";
         private const string Glance = @"Software\OEM\Nokia\GLANCEPROVIDER";
         private static readonly Guid TestApp = new Guid("aeae96fd-08d3-45a3-865a-3178a317c978");
         private static readonly Guid Weather = new Guid("36f6b388-89e7-4a02-a2ea-e5afc589a694");
-        private static readonly FieldInfo OsVersion = typeof(Environment).GetField("s_osVersion", BindingFlags.NonPublic | BindingFlags.Static);
-        private static readonly OperatingSystem HostOs = Environment.OSVersion;
         private readonly Guid own;
 
         public StandbySettingsTests()
         {
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
-            OsVersion.SetValue(null, HostOs);
             own = StandbyScreen.GetCurrentApplicationGuid();
             App.StandbyScreenApi = null;
             AnalyticsHandle.Sent.Clear();
-            var settings = IsolatedStorageSettings.ApplicationSettings;
-            foreach (var key in new[] { "GlanceActiveMode", "MyTextContent", "MyTextSize", "MyTextStyle" }) settings.Remove(key);
-            settings.Save();
             using (var store = IsolatedStorageFile.GetUserStoreForApplication()) store.CreateDirectory("Shared/ShellContent");
-            NoTileImages();
             Phone("AlwaysOn", Weather);
-        }
-
-        public new void Dispose()
-        {
-            OsVersion.SetValue(null, HostOs);
-            base.Dispose();
         }
 
         // A standby-screen service (API 2060, colour panel) with this app and Weather as providers, a
@@ -96,7 +82,8 @@ namespace Tests
 
         private static void Gdr3()
         {
-            OsVersion.SetValue(null, new OperatingSystem(PlatformID.WinCE, new Version(8, 0, 10492, 0)));
+            PhoneState.Set(@"Software\PhoneStub\Device", "OSVersion", "8.0.10492.0");
+            PhoneState.Start("Tests");
         }
 
         // The app starts; behind the check the test opens the API as one of 006's test apps.
@@ -297,10 +284,21 @@ namespace Tests
         }
 
         [Fact]
-        public void MainPage_LeavingByBack_ReportsTheChangedSettings()
+        public void MainPage_ServiceUpdateFailing_ShowsTheFailedDialogAndTheSettings()
         {
-            var frame = Start("/Pages/LockScreenPage.xaml");
-            frame.Navigate(new Uri("/Pages/MainPage.xaml", UriKind.Relative));
+            Gdr3();
+            PhoneState.Set(@"Software\PhoneStub\ServiceUpdater", "UpdateFails", 1);
+
+            var frame = Start("/Pages/MainPage.xaml");
+
+            Assert.Equal("message box: Unable to install service! | Check network connection and if you have recently reinstalled Glance Screen from the store, restart your phone before trying again. | Close | Error", PhoneRecord.Shown[0]);
+            Assert.NotEmpty(Find<CustomMultiValueControl>(frame, "StandbyScreenModeList").Items);
+        }
+
+        [Fact]
+        public void MainPage_LeavingByBack_ReportsTheChangedSettingsAndClosesTheApp()
+        {
+            var frame = Start("/Pages/MainPage.xaml");
             Pick(frame, "StandbyScreenModeList", "Timeout");
             Find<ToggleSwitch>(frame, "AlwaysOnCharging").PerformTap();
             Pick(frame, "NightModeSelector", "SetTimeRed");
@@ -309,6 +307,8 @@ namespace Tests
 
             Assert.Equal(new[] { "StandbyScreenModeList_Timeout", "NightModeSelector_SetTimeRed", "AlwaysOnChargingMode_1" },
                 AnalyticsHandle.Sent.Where(s => s.Contains("| MainPage | user activity")).Select(s => s.Substring(s.LastIndexOf(' ') + 1)));
+            Assert.EndsWith("| session stop", AnalyticsHandle.Sent.Last());
+            Assert.Contains("back: app closed", PhoneRecord.Shown);
         }
 
         [Fact]

@@ -20,6 +20,7 @@ class Program
         // The phone starts an app in its install folder, where its WMAppManifest.xml lies.
         Environment.SetEnvironmentVariable("PHONE_REGISTRY", Path.GetFullPath(PhoneState.FilePath));
         Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+        PhoneState.Start("ElneVoExample");
 
         Console.WriteLine("app: " + StandbyScreen.GetCurrentApplicationGuid());
         StandbyScreen api;

@@ -1,4 +1,4 @@
-// Stand-in: the analytics service (Nokia.Analytics): handles whose session, user activity and errors go to a log (AnalyticsHandle.Sent) in place of the server.
+// Stand-in: the analytics service (Nokia.Analytics): handles whose session, user activity and errors go to a log (AnalyticsHandle.Sent, and standard error) in place of the server.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -81,7 +81,13 @@ namespace Nokia.Analytics
 
         internal void Send(string screen, string what)
         {
-            lock (Gate) Sent.Add(ApplicationName + " | " + screen + " | " + what);
+            Add(ApplicationName + " | " + screen + " | " + what);
+        }
+
+        private static void Add(string line)
+        {
+            lock (Gate) Sent.Add(line);
+            Console.Error.WriteLine("analytics: " + line);
         }
 
         /// <summary>Builds the app's handle (at once here) and hands it to the proxy.</summary>
@@ -93,12 +99,12 @@ namespace Nokia.Analytics
 
         public static void Activate(string screen)
         {
-            lock (Gate) Sent.Add(lastApplication + " | " + screen + " | activate");
+            Add(lastApplication + " | " + screen + " | activate");
         }
 
         public static void Deactivate(string screen)
         {
-            lock (Gate) Sent.Add(lastApplication + " | " + screen + " | deactivate");
+            Add(lastApplication + " | " + screen + " | deactivate");
         }
     }
 

@@ -14,7 +14,7 @@ namespace PhoneStub
         /// <summary>agent &lt;agent assembly or name&gt; boot|update|termination; the assembly's folder is the package.</summary>
         public static int Run(string[] args)
         {
-            if (args.Length != 3)
+            if (args.Length != 3 || !new[] { "boot", "update", "termination" }.Contains(args[2]))
             {
                 Console.Error.WriteLine("usage: PhoneHost agent <agent assembly or name> boot|update|termination");
                 return 2;
@@ -22,6 +22,7 @@ namespace PhoneStub
             // An agent given by name is one the host carries (PhoneHost.csproj references it).
             var assembly = File.Exists(args[1]) ? Assembly.LoadFrom(Path.GetFullPath(args[1])) : Assembly.Load(args[1]);
             Package.Folder = Path.GetDirectoryName(assembly.Location);
+            PhoneState.Start(assembly.GetName().Name);
             var before = Values();
             Console.WriteLine("> agent " + assembly.GetName().Name + " " + args[2]);
             if (BootAgents.Run(args[2], assembly.GetName().Name, true) == 0)

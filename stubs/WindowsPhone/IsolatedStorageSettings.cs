@@ -1,4 +1,4 @@
-// Stand-in: the app's settings (System.IO.IsolatedStorage.IsolatedStorageSettings), kept in the file __ApplicationSettings of .NET's own isolated store.
+// Stand-in: the app's settings (System.IO.IsolatedStorage.IsolatedStorageSettings), kept in the file __ApplicationSettings of .NET's own isolated store (the app's, PhoneStub.PhoneState.Start).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -10,7 +10,7 @@ namespace System.IO.IsolatedStorage
     public sealed class IsolatedStorageSettings
     {
         private const string FileName = "__ApplicationSettings";
-        private static IsolatedStorageSettings applicationSettings;
+        internal static IsolatedStorageSettings applicationSettings;
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
         /// <summary>The app's settings as last saved, read from the store on first use.</summary>

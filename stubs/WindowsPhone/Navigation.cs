@@ -225,7 +225,8 @@ namespace Microsoft.Phone.Controls
         }
 
         /// <summary>Stand-in: the user presses the hardware Back key: the page may cancel it; else the frame
-        /// goes back, or with an empty back stack the app is closed (recorded as "back: app closed").</summary>
+        /// goes back, or with an empty back stack the app is closed: the page is left for app://external/
+        /// (NavigationMode.Back), the app's lifecycle service raises Closing, recorded as "back: app closed".</summary>
         public void PressBack()
         {
             var page = Content as PhoneApplicationPage;
@@ -237,7 +238,15 @@ namespace Microsoft.Phone.Controls
             }
             if (page != null && page.BackKey()) return;
             if (CanGoBack) GoBack();
-            else PhoneStub.PhoneRecord.Add("back", "app closed");
+            else
+            {
+                var outside = new Uri("app://external/");
+                if (page != null) page.NavigatingFrom(new NavigatingCancelEventArgs(outside, NavigationMode.Back));
+                if (page != null) page.NavigatedFrom(new NavigationEventArgs(null, outside, NavigationMode.Back));
+                if (Application.Current != null)
+                    foreach (var service in Application.Current.ApplicationLifetimeObjects.OfType<Microsoft.Phone.Shell.PhoneApplicationService>()) service.RaiseClosing();
+                PhoneStub.PhoneRecord.Add("back", "app closed");
+            }
         }
     }
 }

@@ -1,12 +1,15 @@
 // Stand-in: the phone's state, one Windows .reg file named by the environment variable PHONE_REGISTRY.
 // Keys are relative to HKLM ("[HKEY_LOCAL_MACHINE\..." or a bare path in the file), case-insensitive.
-// Every registry stand-in and every device fact read from the platform goes through here.
+// Every registry stand-in and every device fact read from the platform goes through here; Start applies the
+// phone's facts that the platform keeps outside the registry (the OS build, the app's isolated store).
 // Values: "string", dword:XXXXXXXX (int), hex(b):.. (long), hex:.. (byte[]), hex(7):.. (string[]).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.IO.IsolatedStorage;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 
 namespace PhoneStub
@@ -15,6 +18,7 @@ namespace PhoneStub
     {
         private const string Hive = @"HKEY_LOCAL_MACHINE\";
         private static readonly object Gate = new object();
+        private static OperatingSystem machineOs;
 
         public static string FilePath
         {
@@ -194,6 +198,25 @@ namespace PhoneStub
             Dictionary<string, object> values;
             lock (Gate)
                 return Load().TryGetValue(Norm(key), out values) ? values.Keys.ToList() : new List<string>();
+        }
+
+        /// <summary>
+        /// The phone starts the app or agent of this name on this phone state (the host; a test once it has
+        /// written its phone state): Environment.OSVersion gives the phone's build, [Software\PhoneStub\Device]
+        /// "OSVersion" (absent: this machine's), and the app's isolated store (.NET's own) is the folder
+        /// "&lt;phone-state file&gt;.&lt;app&gt;" beside the file, its settings read anew.
+        /// </summary>
+        public static void Start(string app)
+        {
+            var os = GetString(@"Software\PhoneStub\Device", "OSVersion");
+            machineOs = machineOs ?? Environment.OSVersion;
+            // Runtime internals: the value that Environment.OSVersion caches, and the root of the user stores.
+            typeof(Environment).GetField("s_osVersion", BindingFlags.Static | BindingFlags.NonPublic)
+                .SetValue(null, os == null ? machineOs : new OperatingSystem(PlatformID.WinCE, new Version(os)));
+            if (string.IsNullOrEmpty(FilePath)) return;
+            typeof(IsolatedStorageFile).Assembly.GetType("System.IO.IsolatedStorage.Helper")
+                .GetField("s_userRootDirectory", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Path.GetFullPath(FilePath) + "." + app);
+            IsolatedStorageSettings.applicationSettings = null;
         }
     }
 }
