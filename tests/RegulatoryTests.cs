@@ -35,7 +35,6 @@ namespace Tests
 [Software\PhoneStub\CNrsRuntime]
 'GetTotalMemory'=dword:00200000
 ";
-        private static readonly string[] Cached = { "coo.txt", "sar.txt", "imagelabel_dark.png", "mvsim.mxl", "memlog.txt" };
         private readonly string files;
         private readonly Regulatory.App app;
 
@@ -44,8 +43,6 @@ namespace Tests
             Package.Folder = Path.Combine(AppContext.BaseDirectory, "Regulatory");
             files = StateFile + ".files";
             Directory.CreateDirectory(files);
-            using (var store = IsolatedStorageFile.GetUserStoreForApplication())
-                foreach (var name in Cached.Where(store.FileExists)) store.DeleteFile(name);
             State("[Software\\PhoneStub\\CNrsRuntime]\r\n'NCopyFile'='" + Path.GetFileName(files) + "'\r\n");
             app = new Regulatory.App();
         }

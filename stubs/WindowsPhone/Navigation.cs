@@ -241,8 +241,11 @@ namespace Microsoft.Phone.Controls
             else
             {
                 var outside = new Uri("app://external/");
-                if (page != null) page.NavigatingFrom(new NavigatingCancelEventArgs(outside, NavigationMode.Back));
-                if (page != null) page.NavigatedFrom(new NavigationEventArgs(null, outside, NavigationMode.Back));
+                if (page != null)
+                {
+                    page.NavigatingFrom(new NavigatingCancelEventArgs(outside, NavigationMode.Back));
+                    page.NavigatedFrom(new NavigationEventArgs(null, outside, NavigationMode.Back));
+                }
                 if (Application.Current != null)
                     foreach (var service in Application.Current.ApplicationLifetimeObjects.OfType<Microsoft.Phone.Shell.PhoneApplicationService>()) service.RaiseClosing();
                 PhoneStub.PhoneRecord.Add("back", "app closed");
