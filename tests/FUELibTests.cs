@@ -69,6 +69,8 @@ namespace Tests
         [Theory]
         [InlineData("[Software\\OEM\\Nokia\\NVIUpdater]\r\n'RpcIfGeneration'=dword:00000002\r\n[Software\\PhoneStub\\Multivariant]\r\n'InitiateGetBootTimeNviUpdateState'=dword:00000001\r\n",
             "/FUELib;component/Pages/NotePage.xaml?Restart")]
+        [InlineData("[Software\\OEM\\Nokia\\NVIUpdater]\r\n'RpcIfGeneration'=dword:00000002\r\n[Software\\PhoneStub\\Multivariant]\r\n'InitiateGetBootTimeNviUpdateState'=dword:00000001\r\n[Software\\PhoneStub\\CWinPRTRegistry]\r\n'GetMultivariantStatus'=dword:00000001\r\n",
+            "/FUELib;component/Pages/NotePage.xaml?Restart")]
         [InlineData("[Software\\PhoneStub\\CWinPRTRegistry]\r\n'GetMultivariantStatus'=dword:00000001\r\n", "/FUELib;component/Pages/NotePage.xaml?NoSim")]
         [InlineData("[Software\\PhoneStub\\CWinPRTRegistry]\r\n'GetMultivariantStatus'=dword:00000001\r\n[Software\\PhoneStub\\CRegistryRT]\r\n'GetSimIdentifier0'='2440712345'\r\n", null)]
         [InlineData("[Software\\OEM\\MMO\\NVUpdater]\r\n'RpcIfGeneration'=dword:00000002\r\n", null)]

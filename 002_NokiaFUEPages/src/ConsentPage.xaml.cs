@@ -280,9 +280,9 @@ namespace Nokia.FUE.Pages
                     if ((int)CWinPRTRegistry.InitiateGetBootTimeNviUpdateOccurred.Needed == nviUpdateState)
                     {
                         if ((null != CFueEtwLogging.Instance())) CFueEtwLogging.Instance().FueInfo("ConsentPage.ConsentPageAccept_Click(): restart is launched. ");
-                        // Navigating away does not stop this handler, so the multivariant checks
-                        // below still run and can still call Exit.
+                        // The restart note page ends this handler: the multivariant checks below don't run.
                         this.NavigationService.Navigate(new Uri("/FUELib;component/Pages/NotePage.xaml?Restart", UriKind.Relative));
+                        return;
                     }
                     else
                     {
