@@ -91,6 +91,7 @@ namespace Regulatory
                 return null;
 
             Regex hexMatchPattern = new Regex("^[#][0-9A-Fa-f]{6}$");
+            hexColor = hexColor.Trim();
 
             if (hexMatchPattern.IsMatch(hexColor.Trim()))
             {
@@ -494,13 +495,14 @@ namespace Regulatory
 
                 try
                 {
-                    var oXmlReader = XmlReader.Create("WMAppManifest.xml", settings);
-
+                    using (var oXmlReader = XmlReader.Create("WMAppManifest.xml", settings))
+                    {
                     // Takes the Version attribute of the first App element in the package
                     // manifest. Any read error is only written to debug output, and the previous
                     // value of result is returned.
                     oXmlReader.ReadToDescendant("App");
                     result = oXmlReader.GetAttribute("Version");
+                    }
                 }
                 catch(Exception e)
 

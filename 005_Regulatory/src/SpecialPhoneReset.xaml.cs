@@ -35,7 +35,7 @@ namespace Regulatory
         {
             this.resetting.Visibility = Visibility.Visible;
             // The reset runs on a thread-pool thread so the UI can show the "resetting" indicator.
-            // Any failure is swallowed, so the indicator stays visible.
+            // A failure hides the indicator again.
             ThreadPool.RunAsync((IAsyncAction) =>
                 {
                     try
@@ -66,6 +66,7 @@ namespace Regulatory
                     }
                     catch (Exception)
                     {
+                        Dispatcher.BeginInvoke(() => this.resetting.Visibility = Visibility.Collapsed);
                     }
                 });
         }

@@ -23,6 +23,7 @@ namespace Regulatory
         /// </summary>
         private ulong MinMemBytes = ulong.MaxValue;
         private ulong MaxMemBytes = 0;
+        private DispatcherTimer memoryTimer;
 
         public TestPage()
         {
@@ -32,10 +33,23 @@ namespace Regulatory
 
             // Polls the shared log once a second on the UI thread, so the collection and text
             // blocks can be updated directly.
-            var memoryTimer = new DispatcherTimer();
+            memoryTimer = new DispatcherTimer();
             memoryTimer.Tick += memoryTimer_Tick;
             memoryTimer.Interval = new System.TimeSpan(0, 0, 1);
             memoryTimer.Start();
+        }
+
+        protected override void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)
+        {
+            base.OnNavigatedTo(e);
+            memoryTimer.Start();
+        }
+
+        protected override void OnNavigatedFrom(System.Windows.Navigation.NavigationEventArgs e)
+        {
+            base.OnNavigatedFrom(e);
+            // Polling stops while the page is not shown and starts again when it is.
+            memoryTimer.Stop();
         }
 
         private void memoryTimer_Tick(object sender, System.EventArgs e)
@@ -92,6 +106,7 @@ namespace Regulatory
                 // Released in finally so a read failure cannot leave the log locked for the
                 // writers.
                 logFileMutex.ReleaseMutex();
+                logFileMutex.Dispose();
             }
         }
 
