@@ -181,9 +181,9 @@ namespace Tests
         {
             StandbyScreen api = new StandbyScreen();
             WriteableBitmap image = Bitmap(2, White, Black);
-            // Refresh options other than ContentOnly need ContentRefreshOption, which a 3-bit panel lacks.
-            Assert.Equal(NotAvailable, api.SetAppGraphic(image, BitDepth.Depth3BPP, 10, GraphicPersistency.Persist));
-            Assert.Equal(Ok, api.SetAppGraphic(image, BitDepth.Depth3BPP, 10, GraphicPersistency.Persist, refresh: AppGraphicRefreshOption.ContentOnly));
+            // Refresh options other than ContentOnly, the default, need ContentRefreshOption, which a 3-bit panel lacks.
+            Assert.Equal(NotAvailable, api.SetAppGraphic(image, BitDepth.Depth3BPP, 10, GraphicPersistency.Persist, refresh: AppGraphicRefreshOption.ContentRedraw));
+            Assert.Equal(Ok, api.SetAppGraphic(image, BitDepth.Depth3BPP, 10, GraphicPersistency.Persist));
             Assert.NotNull(PhoneState.Get(Service + @"\AppGraphic\" + Own, "Data"));
             Assert.True(api.IsCurrentAppGraphicProvider());
             uint width, height;
@@ -198,7 +198,7 @@ namespace Tests
         {
             StandbyScreen api = new StandbyScreen();
             WriteableBitmap image = Bitmap(2, Argb(255, 200, 200, 200), Argb(255, 90, 90, 90));
-            Assert.Equal(Ok, api.SetBackgroundGraphic(image, BitDepth.Depth1BPP, refresh: BackgroundGraphicRefreshOption.ContentOnly));
+            Assert.Equal(Ok, api.SetBackgroundGraphic(image, BitDepth.Depth1BPP));
             Assert.Equal(new[] { White, Black }, image.Pixels);
             Assert.NotNull(PhoneState.Get(Service + @"\BackgroundGraphic\" + Own, "Data"));
             Assert.True(api.IsCurrentBackgroundGraphicProvider());

@@ -1135,7 +1135,7 @@ namespace ElneVo
         /// <param name="vertAlign">Vertical alignment</param>
         /// <param name="refresh">Refresh policy (display refreshing option)</param>
         /// <returns>StandbyScreenReturnCode.Ok if successful</returns>
-        public StandbyScreenReturnCode SetAppGraphic(WriteableBitmap image, BitDepth bitDepth, int showPeriod, GraphicPersistency persist, GraphicTransparency transparency = GraphicTransparency.NoTransparency, VerticalAlignment vertAlign = VerticalAlignment.AlignmentBottom, AppGraphicRefreshOption refresh = AppGraphicRefreshOption.ContentRedraw)
+        public StandbyScreenReturnCode SetAppGraphic(WriteableBitmap image, BitDepth bitDepth, int showPeriod, GraphicPersistency persist, GraphicTransparency transparency = GraphicTransparency.NoTransparency, VerticalAlignment vertAlign = VerticalAlignment.AlignmentBottom, AppGraphicRefreshOption refresh = AppGraphicRefreshOption.ContentOnly)
         {
             if (!IsFeatureSupported(APIFeature.AppGraphic))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
@@ -1143,7 +1143,7 @@ namespace ElneVo
             if ((vertAlign != VerticalAlignment.AlignmentBottom) && !IsFeatureSupported(APIFeature.AppGraphicAlignment))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
             // Every refresh option except ContentOnly needs ContentRefreshOption support.
-            // The default, ContentRedraw, therefore fails on services that lack it.
+            // The default, ContentOnly, needs no such support.
             if (refresh != AppGraphicRefreshOption.ContentOnly && !IsFeatureSupported(APIFeature.ContentRefreshOption))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
             // Transparency at 1 bpp needs version 1040 or later. At 3 bpp transparency passes this
@@ -1168,7 +1168,7 @@ namespace ElneVo
         /// <param name="vertAlign">Vertical alignment</param>
         /// <param name="refresh">Refresh policy (display refreshing option)</param>
         /// <returns>StandbyScreenReturnCode.Ok if successful</returns>
-        public StandbyScreenReturnCode SetAppGraphic(ReadOnlyCollection<WriteableBitmap> frames, BitDepth bitDepth, int showPeriod, GraphicPersistency persist, GraphicTransparency transparency = GraphicTransparency.NoTransparency, VerticalAlignment vertAlign = VerticalAlignment.AlignmentBottom, AppGraphicRefreshOption refresh = AppGraphicRefreshOption.ContentRedraw)
+        public StandbyScreenReturnCode SetAppGraphic(ReadOnlyCollection<WriteableBitmap> frames, BitDepth bitDepth, int showPeriod, GraphicPersistency persist, GraphicTransparency transparency = GraphicTransparency.NoTransparency, VerticalAlignment vertAlign = VerticalAlignment.AlignmentBottom, AppGraphicRefreshOption refresh = AppGraphicRefreshOption.ContentOnly)
         {
             if (!IsFeatureSupported(APIFeature.AppGraphic))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
@@ -1225,7 +1225,7 @@ namespace ElneVo
         /// <param name="vertAlign">Vertical alignment</param>
         /// <param name="refresh">Refresh policy (display refreshing option)</param>
         /// <returns>StandbyScreenReturnCode.Ok if successful</returns>
-        public StandbyScreenReturnCode SetAppGraphic(StandbyScreenImageSet frames, int showPeriod, GraphicPersistency persist, GraphicTransparency transparency = GraphicTransparency.NoTransparency, VerticalAlignment vertAlign = VerticalAlignment.AlignmentBottom, AppGraphicRefreshOption refresh = AppGraphicRefreshOption.ContentRedraw)
+        public StandbyScreenReturnCode SetAppGraphic(StandbyScreenImageSet frames, int showPeriod, GraphicPersistency persist, GraphicTransparency transparency = GraphicTransparency.NoTransparency, VerticalAlignment vertAlign = VerticalAlignment.AlignmentBottom, AppGraphicRefreshOption refresh = AppGraphicRefreshOption.ContentOnly)
         {
             if (!IsFeatureSupported(APIFeature.AppGraphic))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
@@ -1541,7 +1541,7 @@ namespace ElneVo
         /// <param name="vertAlignment">Vertical alignment</param>
         /// <param name="refresh">Refresh policy (display refreshing option)</param>
         /// <returns>StandbyScreenReturnCode.Ok if successful</returns>
-        public StandbyScreenReturnCode SetBackgroundGraphic(WriteableBitmap image, BitDepth bitDepth, DrawScale drawScale = DrawScale.Scale1X, ScaledImageDrawPattern drawPattern = ScaledImageDrawPattern.SinglePixel, HorizontalAlignment horzAlignment = HorizontalAlignment.AlignmentCenter, VerticalAlignment vertAlignment = VerticalAlignment.AlignmentCenter, BackgroundGraphicRefreshOption refresh = BackgroundGraphicRefreshOption.ContentRedraw)
+        public StandbyScreenReturnCode SetBackgroundGraphic(WriteableBitmap image, BitDepth bitDepth, DrawScale drawScale = DrawScale.Scale1X, ScaledImageDrawPattern drawPattern = ScaledImageDrawPattern.SinglePixel, HorizontalAlignment horzAlignment = HorizontalAlignment.AlignmentCenter, VerticalAlignment vertAlignment = VerticalAlignment.AlignmentCenter, BackgroundGraphicRefreshOption refresh = BackgroundGraphicRefreshOption.ContentOnly)
         {
             if (!IsFeatureSupported(APIFeature.BackgroundGraphic))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
@@ -1576,7 +1576,7 @@ namespace ElneVo
         /// <param name="vertAlignment">Vertical alignment</param>
         /// <param name="refresh">Refresh policy (display refreshing option)</param>
         /// <returns>StandbyScreenReturnCode.Ok if successful</returns>
-        public StandbyScreenReturnCode SetBackgroundGraphic(ReadOnlyCollection<WriteableBitmap> frames, uint frameDelay, BitDepth bitDepth, DrawScale drawScale = DrawScale.Scale1X, ScaledImageDrawPattern drawPattern = ScaledImageDrawPattern.SinglePixel, HorizontalAlignment horzAlignment = HorizontalAlignment.AlignmentCenter, VerticalAlignment vertAlignment = VerticalAlignment.AlignmentCenter, BackgroundGraphicRefreshOption refresh = BackgroundGraphicRefreshOption.ContentRedraw)
+        public StandbyScreenReturnCode SetBackgroundGraphic(ReadOnlyCollection<WriteableBitmap> frames, uint frameDelay, BitDepth bitDepth, DrawScale drawScale = DrawScale.Scale1X, ScaledImageDrawPattern drawPattern = ScaledImageDrawPattern.SinglePixel, HorizontalAlignment horzAlignment = HorizontalAlignment.AlignmentCenter, VerticalAlignment vertAlignment = VerticalAlignment.AlignmentCenter, BackgroundGraphicRefreshOption refresh = BackgroundGraphicRefreshOption.ContentOnly)
         {
             // The list overload checks only the flag. The single-image overload above also
             // requires the 3-bit display mode.
@@ -1643,7 +1643,7 @@ namespace ElneVo
         /// <param name="vertAlignment">Vertical alignment</param>
         /// <param name="refresh">Refresh policy (display refreshing option)</param>
         /// <returns>StandbyScreenReturnCode.Ok if successful</returns>
-        public StandbyScreenReturnCode SetBackgroundGraphic(StandbyScreenImageSet frames, uint frameDelay, DrawScale drawScale = DrawScale.Scale1X, ScaledImageDrawPattern drawPattern = ScaledImageDrawPattern.SinglePixel, HorizontalAlignment horzAlignment = HorizontalAlignment.AlignmentCenter, VerticalAlignment vertAlignment = VerticalAlignment.AlignmentCenter, BackgroundGraphicRefreshOption refresh = BackgroundGraphicRefreshOption.ContentRedraw)
+        public StandbyScreenReturnCode SetBackgroundGraphic(StandbyScreenImageSet frames, uint frameDelay, DrawScale drawScale = DrawScale.Scale1X, ScaledImageDrawPattern drawPattern = ScaledImageDrawPattern.SinglePixel, HorizontalAlignment horzAlignment = HorizontalAlignment.AlignmentCenter, VerticalAlignment vertAlignment = VerticalAlignment.AlignmentCenter, BackgroundGraphicRefreshOption refresh = BackgroundGraphicRefreshOption.ContentOnly)
         {
             if (!_backgroundGraphicEnabled)
                 return StandbyScreenReturnCode.FeatureNotAvailable;
@@ -2569,8 +2569,8 @@ namespace ElneVo
             // Query app graphic providers
             List<Guid> availableApps = new List<Guid>();
             string result = "";
-            // On success, retry stays false and the loop ends. If both attempts throw, result
-            // stays empty and the list comes back empty.
+            // On success, retry stays false and the loop ends. If both attempts throw, the second
+            // exception is passed on and the current provider is kept.
             for (int i = 0; i < 2; i++)
             {
                 bool retry = false;
@@ -2582,6 +2582,8 @@ namespace ElneVo
                 {
                     _standbyPRT.DeinitializeRPC();
                     _standbyPRT.InitializeRPC();
+                    if (i == 1)
+                        throw;
                     retry = true;
                 }
                 if (retry == false)
@@ -2707,6 +2709,8 @@ namespace ElneVo
                 {
                     _standbyPRT.DeinitializeRPC();
                     _standbyPRT.InitializeRPC();
+                    if (i == 1)
+                        throw;
                     retry = true;
                 }
                 if (retry == false)
