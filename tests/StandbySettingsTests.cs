@@ -138,6 +138,16 @@ namespace Tests
         }
 
         [Fact]
+        public void MainPage_SettingsUnread_HidesTheControlsAndWritesNoSettings()
+        {
+            File.WriteAllText(StateFile, File.ReadAllText(StateFile).Replace("[" + Settings + "]", "[" + Service + @"\Unread]"));
+            var frame = Start("/Pages/MainPage.xaml");
+
+            Assert.Equal(Visibility.Collapsed, Find<ScrollViewer>(frame, "GlanceScrollViewer").Visibility);
+            Assert.False(PhoneState.KeyExists(Settings));
+        }
+
+        [Fact]
         public void MainPage_ModePicker_WritesTheModeAndKeepsTheLastActiveOne()
         {
             var frame = Start("/Pages/MainPage.xaml");

@@ -258,6 +258,7 @@ namespace StandbySettings.Pages
                             else
                             {
                                 Logging.LogError("MyTextPage.OnNavigatedTo(): Failed to turn on Glance, err = " + result);
+                                settings.Mode = ElneVo.StandbyScreenMode.Off;
                             }
                         }
                         else

@@ -212,11 +212,11 @@ namespace StandbySettings.Util
             // Delete the old file
             using (IsolatedStorageFile isoStore = IsolatedStorageFile.GetUserStoreForApplication())
             {
-                if (isoStore.FileExists(filename))
+                if (isoStore.FileExists("/Shared/ShellContent/" + filename + ".jpg"))
                 {
                     try
                     {
-                        isoStore.DeleteFile(filename);
+                        isoStore.DeleteFile("/Shared/ShellContent/" + filename + ".jpg");
                     }
                     catch (Exception)
                     {
@@ -596,9 +596,7 @@ namespace StandbySettings.Util
                                             {
                                                 contentCanvas.Children.Add(textBlock1);
                                                 Canvas.SetLeft(textBlock1, imageMarginX);
-                                                // Unlike the other placements, this top is not
-                                                // offset by the line advance minus fontSize.
-                                                Canvas.SetTop(textBlock1, actualHeight);
+                                                Canvas.SetTop(textBlock1, actualHeight + imageLineHeight - fontSize);
                                                 actualHeight += imageLineHeight;
                                                 if (isLastLine)
                                                 {

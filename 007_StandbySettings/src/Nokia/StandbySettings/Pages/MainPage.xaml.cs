@@ -327,10 +327,10 @@ namespace Nokia.StandbySettings.Pages
         Logging.LogError("MainPage.OnNavigatedTo(): retrieving Glance settings failed", ex);
       }
 
-      // A failed read hides the controls but the method goes on. Only the exception path clears
-      // _initSucceeded and skips initialization.
+      // A failed read hides the controls and skips initialization.
       if (ret != StandbyScreenReturnCode.Ok)
       {
+        _initSucceeded = false;
         Logging.LogError("MainPage.OnNavigatedTo(): retrieving Glance settings failed, disabling controls. Return code:" + ret.ToString());
         DisableControls();
       }
