@@ -245,6 +245,14 @@ namespace Tests
         }
 
         [Fact]
+        public void HistogramEqualizingKeepsAChannelUnderTheMinimumDark()
+        {
+            // Pure red's green and blue (0) sit under the smallest non-zero level of the shared curve.
+            WriteableBitmap image = Bitmap(3, Argb(255, 255, 0, 0), Argb(255, 100, 100, 100), Argb(255, 200, 200, 200));
+            Assert.Equal(new[] { Argb(255, 255, 0, 0), Black, Argb(255, 127, 127, 127) }, StandbyScreen.EqualizeImageHistogram(image, false).Pixels);
+        }
+
+        [Fact]
         public void DitherKeepsTheFirstColumnsErrorOffItsRowsEnd()
         {
             // Row 0 is 100, 0, 100: the first pixel's error reaches the third through the second only (100+18 stays dark).

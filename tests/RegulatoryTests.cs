@@ -241,6 +241,7 @@ namespace Tests
                 PhoneRecord.Shown.Where(l => l.StartsWith("boot agents:")));
 
             DispatcherTimer.TickStarted();
+            DispatcherTimer.TickStarted();
 
             Assert.Equal(new[] { "500", "200", "1000" }, new[] { "MaxMem", "MinMem", "MemLimit" }.Select(n => Find<TextBlock>(n).Text));
             Assert.Equal(new object[] { 500UL, 200UL, 300UL }, Find<ListBox>("MemoryList").TreeChildren().Cast<ListBoxItem>().Select(i => i.Content));
@@ -294,6 +295,16 @@ namespace Tests
 
             Assert.Equal(new[] { "Feedback survey 2.0.1", "Firmware Update Notifier " + typeof(FirmwareUpdateNotifier.FirmwareUpdateNotifier).Assembly.GetName().Version, "Lumia First Use Experience " + typeof(Nokia.FUE.Pages.ConsentPage).Assembly.GetName().Version },
                 App.ViewModel.OBAInfoList.Select(i => i.ItemName + " " + i.ItemValue));
+        }
+
+        [Fact]
+        public void HalfAGigabyteOfMemoryShowsAs512MB()
+        {
+            State(Phone.Replace("dword:00200000", "dword:00080000"));
+
+            App.ViewModel.LoadIdList();
+
+            Assert.Equal("512 MB", App.ViewModel.IdInfoList.First(i => i.ItemName == "RAM").ItemValue);
         }
 
         [Fact]

@@ -290,6 +290,7 @@ namespace Tests
             Assert.DoesNotContain("reboot: system reboot", PhoneRecord.Shown);
             Assert.Equal("/Pages/MainPage.xaml", frame.Source.OriginalString);
             Assert.Empty(Find<CustomMultiValueControl>(frame, "StandbyScreenModeList").Items);
+            Assert.Equal(Visibility.Collapsed, Find<ScrollViewer>(frame, "GlanceScrollViewer").Visibility);
             Assert.Equal(1, PhoneState.GetDword(@"Software\PhoneStub\DeviceToolkitClient", "RebootPending"));
         }
 

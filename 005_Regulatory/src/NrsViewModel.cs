@@ -393,7 +393,7 @@ namespace Regulatory
             NrsRuntime.CNrsRuntime nrsRunTime = new NrsRuntime.CNrsRuntime();
             _idList = new List<InfoListItem>();
 
-            // If total memory is less than 0.5 make it 512MB - ref: NPMANAGER-1487
+            // If total memory is 0.5 or less make it 512MB - ref: NPMANAGER-1487
             List<IdInfoItem> idListReg = new List<IdInfoItem>();
 
             // Divided by 1048576 (1024 * 1024) and labelled GB. For example, 2097152 gives 2.0 and
@@ -401,7 +401,7 @@ namespace Regulatory
             // becomes 2.
             double totalMemory = (nrsRunTime.GetTotalMemory() / 1048576.0);
             string ramString = string.Empty;
-            if (totalMemory < 0.5)
+            if (totalMemory <= 0.5)
             {
                 ramString = "512 MB";
             }

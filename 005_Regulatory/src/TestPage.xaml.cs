@@ -72,8 +72,9 @@ namespace Regulatory
                         fileStream = null; // Reader contains the fileStream now.
 
                         string line;
-                        // Every tick rereads the whole file, so old lines are inserted again and
-                        // min and max see them again.
+                        // Every tick rereads the whole file into the emptied list; min and max see
+                        // the old lines again.
+                        MemoryCollection.Clear();
                         while ((line = reader.ReadLine()) != null)
                         {
                             string[] parts = line.Split(' ');

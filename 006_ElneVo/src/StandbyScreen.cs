@@ -2319,10 +2319,10 @@ namespace ElneVo
                 {
                     // The curve is rescaled to 0..255 from the smallest non-zero mean. For
                     // example, with pixelCount 1000, minimum 100 and mean 550, the value is
-                    // (450*255)/900, about 127.
-                    r = (byte)(((mean[r] - minimum) * 0xFF) / (pixelCount - minimum));
-                    g = (byte)(((mean[g] - minimum) * 0xFF) / (pixelCount - minimum));
-                    b = (byte)(((mean[b] - minimum) * 0xFF) / (pixelCount - minimum));
+                    // (450*255)/900, about 127. A mean under the minimum (0) gives 0.
+                    r = (byte)((Math.Max(0, mean[r] - minimum) * 0xFF) / (pixelCount - minimum));
+                    g = (byte)((Math.Max(0, mean[g] - minimum) * 0xFF) / (pixelCount - minimum));
+                    b = (byte)((Math.Max(0, mean[b] - minimum) * 0xFF) / (pixelCount - minimum));
                 }
                 else
                 {

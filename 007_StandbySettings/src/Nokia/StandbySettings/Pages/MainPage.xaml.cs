@@ -273,10 +273,11 @@ namespace Nokia.StandbySettings.Pages
       AppAnalytics.Instance.CurrentScreen = "MainPage";
 
       // Feature updates are handled before the API is created. If a reboot is pending, the page
-      // stops here and loads no settings.
+      // stops here, hides the setting controls and loads no settings.
       var updateResult = await HandleServiceMarketplaceUpdates();
       if (updateResult.WillReboot)
       {
+        DisableControls();
         return;
       }
 
