@@ -497,11 +497,11 @@ namespace Regulatory
                 {
                     using (var oXmlReader = XmlReader.Create("WMAppManifest.xml", settings))
                     {
-                    // Takes the Version attribute of the first App element in the package
-                    // manifest. Any read error is only written to debug output, and the previous
-                    // value of result is returned.
-                    oXmlReader.ReadToDescendant("App");
-                    result = oXmlReader.GetAttribute("Version");
+                        // Takes the Version attribute of the first App element in the package
+                        // manifest. Any read error is only written to debug output, and the previous
+                        // value of result is returned.
+                        oXmlReader.ReadToDescendant("App");
+                        result = oXmlReader.GetAttribute("Version");
                     }
                 }
                 catch(Exception e)
