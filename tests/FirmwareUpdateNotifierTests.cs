@@ -1,4 +1,4 @@
-// Tests of 001 (FirmwareUpdateNotifier), run as the phone runs its boot agents: release toast, SIM toasts, registry fix, AK bands.
+// Tests of FirmwareUpdateNotifier, run as the phone runs its boot agents: release toast, SIM toasts, registry fix, AK bands.
 using System;
 using System.IO;
 using System.Linq;
