@@ -1,4 +1,4 @@
-// Tests of 002 (FUELib), through its own pages on the phone stand-in's frame: consent texts and check box,
+// Tests of FUELib, through its own pages on the phone stand-in's frame: consent texts and check box,
 // Accept's consent and paths, the links, the improvement page, ConsentPage.Shown().
 using System;
 using System.Diagnostics;
