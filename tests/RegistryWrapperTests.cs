@@ -1,4 +1,4 @@
-// Tests of 003 (StandBySettingsRegistryWrapper) through its own code on the registry stand-in.
+// Tests of StandBySettingsRegistryWrapper through its own code on the registry stand-in.
 using System;
 using System.Collections.Generic;
 using System.IO;

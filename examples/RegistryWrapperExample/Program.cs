@@ -1,4 +1,4 @@
-// Example of 003 (StandBySettingsRegistryWrapper): lists the phone's internal glance apps, saves one as
+// Example of StandBySettingsRegistryWrapper: lists the phone's internal glance apps, saves one as
 // the current internal glance app (the id given as argument, else the last listed) and reads it back.
 using System;
 using System.Collections.Generic;
