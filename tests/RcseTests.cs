@@ -1,4 +1,4 @@
-// Tests of 004 (RcseObaEngineWrapper): toasts, tile payloads, version checks, the welcome-toast counter, engine messages.
+// Tests of RcseObaEngineWrapper: toasts, tile payloads, version checks, the welcome-toast counter, engine messages.
 using System;
 using System.Collections.Generic;
 using System.IO;
