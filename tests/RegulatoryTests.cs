@@ -1,4 +1,4 @@
-// Tests of 005 (Regulatory), through its App and pages on the phone stand-in's frame: the full and the
+// Tests of Regulatory, through its App and pages on the phone stand-in's frame: the full and the
 // outside view from the phone state, protocol launches, links, UpdateInfo, TestPage, SpecialPhoneReset, the OBA list.
 using System;
 using System.Globalization;
