@@ -1,6 +1,6 @@
-// Tests of 006 (ElneVo) through its own code on the phone's stand-ins: one per job, then the rules the
+// Tests of ElneVo through its own code on the phone's stand-ins: one per job, then the rules the
 // jobs rest on. The tests' app is the ProductID of tests/WMAppManifest.xml; tests behind the
-// authentication check open the API under one of 006's test-app GUIDs, as 006 lets test apps do.
+// authentication check open the API under one of ElneVo's test-app GUIDs, as ElneVo lets test apps do.
 using System;
 using System.Collections.Generic;
 using System.IO;

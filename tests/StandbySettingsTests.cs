@@ -1,5 +1,5 @@
 // Tests of 007 (StandbySettings) through its pages on the app's root frame. The API's token check stays in
-// force: the tests begin behind it, opening App.StandbyScreenApi under one of 006's test-app GUIDs. The app
+// force: the tests begin behind it, opening App.StandbyScreenApi under one of ElneVo's test-app GUIDs. The app
 // is the tests' own (the ProductID of tests/WMAppManifest.xml). Branches that need a phone OS build of GDR3
 // (pinboards, the service update) run on a phone state with such a build.
 using System;
@@ -86,7 +86,7 @@ namespace Tests
             PhoneState.Start("Tests");
         }
 
-        // The app starts; behind the check the test opens the API as one of 006's test apps.
+        // The app starts; behind the check the test opens the API as one of ElneVo's test apps.
         private static PhoneApplicationFrame Start(string page, bool behindCheck = true)
         {
             new App().StartServices();

@@ -1,4 +1,4 @@
-// Example of 006 (ElneVo): an app opens the standby-screen API as itself (the ProductID of its
+// Example of ElneVo: an app opens the standby-screen API as itself (the ProductID of its
 // WMAppManifest.xml, no token), reads the panel and the sizes, dithers a bitmap it draws and sets it as
 // its app graphic, printing each return code; then shows what the authentication check leaves it.
 using System;
