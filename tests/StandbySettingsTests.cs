@@ -1,4 +1,4 @@
-// Tests of 007 (StandbySettings) through its pages on the app's root frame. The API's token check stays in
+// Tests of StandbySettings through its pages on the app's root frame. The API's token check stays in
 // force: the tests begin behind it, opening App.StandbyScreenApi under one of ElneVo's test-app GUIDs. The app
 // is the tests' own (the ProductID of tests/WMAppManifest.xml). Branches that need a phone OS build of GDR3
 // (pinboards, the service update) run on a phone state with such a build.

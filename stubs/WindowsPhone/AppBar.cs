@@ -31,7 +31,7 @@ namespace Microsoft.Phone.Shell
     }
 }
 
-// Named only in a using of 007: the namespace needs a type to exist for other assemblies.
+// Named only in a using of StandbySettings: the namespace needs a type to exist for other assemblies.
 namespace Microsoft.Phone.BackgroundTransfer
 {
     internal static class NamespaceMarker { }

@@ -1,4 +1,4 @@
-// Stand-in: what 007 names of Silverlight's drawing (points, transforms, named colours, line stacking, SaveJpeg), plain: no layout or rendering.
+// Stand-in: what StandbySettings names of Silverlight's drawing (points, transforms, named colours, line stacking, SaveJpeg), plain: no layout or rendering.
 using System;
 using System.IO;
 
