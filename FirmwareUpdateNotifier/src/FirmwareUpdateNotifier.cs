@@ -357,7 +357,7 @@ namespace FirmwareUpdateNotifier
         {
             ReadSwIDsFromRegistry();
 
-            Boolean toastNeededFirstBoot = false;
+            Boolean firstBoot = false;
 
             // Only colorChanged decides whether a toast is shown. The other two flags are logged
             // only.
@@ -385,11 +385,11 @@ namespace FirmwareUpdateNotifier
             // device, so this boot is treated as the first one and no toast is shown.
             if (String.IsNullOrWhiteSpace(_lastSeenSwid) && String.IsNullOrWhiteSpace(_lastSeenBuildId) && String.IsNullOrWhiteSpace(_lastSeenSwidHex))
             {
-                toastNeededFirstBoot = true;
+                firstBoot = true;
             }
 
             // Workaround usually needed for Product1 only
-            if (toastNeededFirstBoot
+            if (firstBoot
                 || (_regTool.GetRegistryValue("Software\\OEM\\Nokia\\Variant", WorkaroundDoneValue) != 1))
             {
                 // This write goes through RegistryQuery, not _regTool.
@@ -406,14 +406,14 @@ namespace FirmwareUpdateNotifier
             //1)Developer preview build
             //2)First boot
             //3)Martini PR1.5 device
-            if (_isDeveloperPreviewEnabled || toastNeededFirstBoot || martiniFlag )
+            if (_isDeveloperPreviewEnabled || firstBoot || martiniFlag )
             {
                 if (_isDeveloperPreviewEnabled)
                 {
                     LogMessage("developer preview build");
                 }
 
-                if (toastNeededFirstBoot)
+                if (firstBoot)
                 {
                     LogMessage("first boot");
                 }
