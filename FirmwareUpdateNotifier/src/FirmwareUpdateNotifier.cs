@@ -390,11 +390,11 @@ namespace FirmwareUpdateNotifier
 
             // Workaround usually needed for Product1 only
             if (firstBoot
-                || (_regTool.GetRegistryValue("Software\\OEM\\Nokia\\Variant", WorkaroundDoneValue) != 1))
+                || (_regTool.GetRegistryValue(WorkaroundDoneKey, WorkaroundDoneValue) != 1))
             {
                 // This write goes through RegistryQuery, not _regTool.
                 RegistryQuery.SetRegistryValue(WorkaroundKey, WorkaroundValue, 0);
-                _regTool.SetRegistryValue("Software\\OEM\\Nokia\\Variant", WorkaroundDoneValue, 1);
+                _regTool.SetRegistryValue(WorkaroundDoneKey, WorkaroundDoneValue, 1);
             }
             LogMessage(String.Format("bspChanged :{0}, akChanged :{1}, colorChanged :{2}", bspChanged, akChanged, colorChanged));
 
