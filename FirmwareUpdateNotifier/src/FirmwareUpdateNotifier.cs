@@ -216,10 +216,9 @@ namespace FirmwareUpdateNotifier
 
         private void ShowSettingsCellularToast(string message)
         {
-            var id = new Guid(NetworkPlusId);
             // The settings deep link uses the same Network+ id as the toast source, so the toast
             // is attributed to that app.
-            ToastHelper.InvokeToast(id, "ms-settings-cellular:", message, String.Empty);
+            ToastHelper.InvokeToast(new Guid(NetworkPlusId), "ms-settings-cellular:", message, String.Empty);
         }
 
         private void ShowNetworkPlusToast(string message)
@@ -229,8 +228,7 @@ namespace FirmwareUpdateNotifier
             appUriBuilder.Append(NetworkPlusId);
             appUriBuilder.Append("/_default");
 
-            var id = new Guid(NetworkPlusId);
-            ToastHelper.InvokeToast(id, appUriBuilder.ToString(), message, String.Empty);
+            ToastHelper.InvokeToast(new Guid(NetworkPlusId), appUriBuilder.ToString(), message, String.Empty);
         }
 
         private string GetLocalizedWelcomeMessage()
@@ -398,8 +396,7 @@ namespace FirmwareUpdateNotifier
             }
             LogMessage(String.Format("bspChanged :{0}, akChanged :{1}, colorChanged :{2}", bspChanged, akChanged, colorChanged));
 
-            var osVersion = Environment.OSVersion.Version;
-            AkMapping akMapping = AkMappingTable.GetAkMappingForAkVersion(osVersion);
+            AkMapping akMapping = AkMappingTable.GetAkMappingForAkVersion(Environment.OSVersion.Version);
             bool martiniFlag = IsMartiniPr15Device();
 
             //Dont launch toast in below cases
@@ -510,8 +507,7 @@ namespace FirmwareUpdateNotifier
             // outlive this run.
             if (_exhandler != null)
             {
-                var appdomain = AppDomain.CurrentDomain;
-                appdomain.UnhandledException -= _exhandler;
+                AppDomain.CurrentDomain.UnhandledException -= _exhandler;
             }
         }
 
@@ -547,8 +543,7 @@ namespace FirmwareUpdateNotifier
             }
             if (_exhandler != null)
             {
-                var appdomain = AppDomain.CurrentDomain;
-                appdomain.UnhandledException -= _exhandler;
+                AppDomain.CurrentDomain.UnhandledException -= _exhandler;
             }
         }
 
@@ -580,8 +575,7 @@ namespace FirmwareUpdateNotifier
             }
             if (_exhandler != null)
             {
-                var appdomain = AppDomain.CurrentDomain;
-                appdomain.UnhandledException -= _exhandler;
+                AppDomain.CurrentDomain.UnhandledException -= _exhandler;
             }
         }
 
@@ -670,9 +664,8 @@ namespace FirmwareUpdateNotifier
         /// </summary>
         public FirmwareUpdateNotifier()
         {
-            var appdomain = AppDomain.CurrentDomain;
             _exhandler = ObaUnhandledExceptionHandler;
-            appdomain.UnhandledException += _exhandler;
+            AppDomain.CurrentDomain.UnhandledException += _exhandler;
             ObaFwkActive = false;
             _regTool = new CRegistryRT();
         }
@@ -697,9 +690,7 @@ namespace FirmwareUpdateNotifier
         /// <returns>version of the OBA</returns>
         public static String Version()
         {
-            Assembly assembly = Assembly.GetExecutingAssembly();
-            AssemblyName name = assembly.GetName();
-            return name.Version.ToString();
+            return Assembly.GetExecutingAssembly().GetName().Version.ToString();
         }
 
         /// <summary>
@@ -741,8 +732,7 @@ namespace FirmwareUpdateNotifier
             }
             catch (AccessViolationException e)
             {
-                var excMessage = e.ToString();
-                LogMessage("ObaFwkOnBoot: " + excMessage);
+                LogMessage("ObaFwkOnBoot: " + e.ToString());
             }
             LogMessage("ObaFwkOnBoot <<<");
         }
