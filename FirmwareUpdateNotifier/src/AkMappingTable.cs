@@ -67,11 +67,10 @@ namespace FirmwareUpdateNotifier
 
             // This is only reached when none of the three checks above matched, but together they
             // cover every build value, so it returns nothing in practice.
-            return (from mapping in
-                        (from akMapping in Mappings select new { akMapping, akMapping.AkVersion })
+            return (from mapping in Mappings
                             where Math.Abs(Math.Ceiling(mapping.AkVersion.Build/1000.0) - Math.Round(version.Build/1000.0)) < double.Epsilon
                                   && version.Major == mapping.AkVersion.Major && version.Minor == mapping.AkVersion.Minor
-                        select mapping.akMapping).FirstOrDefault();
+                        select mapping).FirstOrDefault();
         }
 
         private static void LogMessage(string message, bool error = false)
