@@ -375,7 +375,7 @@ namespace RcseObaEngineWrapper
         }
 
         // Remove invalid characters
-        private static String GetUTF8String(string input)
+        private static String GetEscapedString(string input)
         {
             try
             {
@@ -396,8 +396,8 @@ namespace RcseObaEngineWrapper
         {
             StringBuilder xml = new StringBuilder();
 
-            string escapedRemoteName = GetUTF8String(remoteName);
-            string escapedMessage = GetUTF8String(message);
+            string escapedRemoteName = GetEscapedString(remoteName);
+            string escapedMessage = GetEscapedString(message);
 
             xml.AppendLine("<?xml version=\"1.0\"?>");
             xml.AppendLine("<wp:Notification xmlns:wp=\"WPNotification\" Version=\"2.0\">");
@@ -416,7 +416,7 @@ namespace RcseObaEngineWrapper
                 if (sGroupChatMsg.Length <= 33)
                 {
                     // Single WideContent
-                    xml.AppendLine(String.Format(@"<wp:WideContent2>{0}</wp:WideContent2>", GetUTF8String(sGroupChatMsg)));
+                    xml.AppendLine(String.Format(@"<wp:WideContent2>{0}</wp:WideContent2>", GetEscapedString(sGroupChatMsg)));
                     // The third row is cleared so a longer preview from an earlier update does not
                     // stay on the tile under the shorter one.
                     xml.AppendLine(String.Format(@"<wp:WideContent3 Action=""Clear""></wp:WideContent3>")); 
@@ -424,8 +424,8 @@ namespace RcseObaEngineWrapper
                 else
                 {
                     // Two WideContents
-                    xml.AppendLine(String.Format(@"<wp:WideContent2>{0}</wp:WideContent2>", GetUTF8String(sGroupChatMsg.Substring(0, 33))));
-                    xml.AppendLine(String.Format(@"<wp:WideContent3>{0}</wp:WideContent3>", GetUTF8String(sGroupChatMsg.Substring(33)))); 
+                    xml.AppendLine(String.Format(@"<wp:WideContent2>{0}</wp:WideContent2>", GetEscapedString(sGroupChatMsg.Substring(0, 33))));
+                    xml.AppendLine(String.Format(@"<wp:WideContent3>{0}</wp:WideContent3>", GetEscapedString(sGroupChatMsg.Substring(33)))); 
                 }
             }
             else
@@ -443,8 +443,8 @@ namespace RcseObaEngineWrapper
                 else
                 {
                     // Two WideContents
-                    xml.AppendLine(String.Format(@"<wp:WideContent2>{0}</wp:WideContent2>", GetUTF8String(message.Substring(0, 33))));
-                    xml.AppendLine(String.Format(@"<wp:WideContent3>{0}</wp:WideContent3>", GetUTF8String(message.Substring(33))));
+                    xml.AppendLine(String.Format(@"<wp:WideContent2>{0}</wp:WideContent2>", GetEscapedString(message.Substring(0, 33))));
+                    xml.AppendLine(String.Format(@"<wp:WideContent3>{0}</wp:WideContent3>", GetEscapedString(message.Substring(33))));
                 }
             }
             xml.AppendLine("</wp:Tile>");
@@ -461,8 +461,8 @@ namespace RcseObaEngineWrapper
             xml.AppendLine("<?xml version=\"1.0\"?>");
             xml.AppendLine("<wp:Notification xmlns:wp=\"WPNotification\" Version=\"2.0\">");
 
-            string escapedRemoteName = GetUTF8String(remoteName);
-            string escapedMessage = GetUTF8String(message);
+            string escapedRemoteName = GetEscapedString(remoteName);
+            string escapedMessage = GetEscapedString(message);
 
             if (isGroupChat)
             {
@@ -501,8 +501,8 @@ namespace RcseObaEngineWrapper
 
             StringBuilder xml = new StringBuilder();
 
-            string escapedRemoteName = GetUTF8String(remoteName);
-            string escapedMessage = GetUTF8String(message);
+            string escapedRemoteName = GetEscapedString(remoteName);
+            string escapedMessage = GetEscapedString(message);
 
             xml.AppendLine("<?xml version=\"1.0\"?>");
             xml.AppendLine("<wp:Notification xmlns:wp=\"WPNotification\" Version=\"2.0\">");
