@@ -28,11 +28,11 @@ namespace Regulatory
             {
                 var physicalScreenResolution = (Size)physicalScreenResolutionObjectValue;
 
-                // This compares against 1080 wide by 1920 tall, whatever the local name says. On
+                // This compares against 1080 wide by 1920 tall. On
                 // that screen the texts and the info box shrink to 80% of their markup size, for
                 // example 20 becomes 16.
-                Size Resolution1280x768 = new Size(1080, 1920);
-                if (physicalScreenResolution == Resolution1280x768)
+                Size Resolution1080x1920 = new Size(1080, 1920);
+                if (physicalScreenResolution == Resolution1080x1920)
                 {
                     this.ReleaseInfoHeader.FontSize = this.ReleaseInfoHeader.FontSize * 0.8;
                     this.ReleaseInfoText.FontSize = this.ReleaseInfoText.FontSize * 0.8;

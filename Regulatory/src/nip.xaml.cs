@@ -49,9 +49,9 @@ namespace Regulatory
                 {
                     var physicalScreenResolution = (Size)physicalScreenResolutionObjectValue;
 
-                    Size Resolution1280x768 = new Size(1080, 1920);
+                    Size Resolution1080x1920 = new Size(1080, 1920);
                     // On a 1080 by 1920 screen the text is drawn at 80% of its markup size.
-                    if (physicalScreenResolution == Resolution1280x768)
+                    if (physicalScreenResolution == Resolution1080x1920)
                     {
                         this.RichTextContent.FontSize = this.RichTextContent.FontSize * 0.8;
                     }
