@@ -159,23 +159,23 @@ namespace Regulatory
             else if (source.Contains("encodedLaunchUri=regui:ShowPage?Des=/regui;component/MainPage.xaml?operator=CMCC&path=SMS"))
             {
                 LayoutRoot.Visibility = Visibility.Collapsed;
-                bool test = App.RootFrame.Navigate(new Uri("/regui;component/MainPage.xaml?operator=CMCC&path=SMS", UriKind.Relative));
+                App.RootFrame.Navigate(new Uri("/regui;component/MainPage.xaml?operator=CMCC&path=SMS", UriKind.Relative));
             }
             else
             {
-                string source1 = string.Empty;
+                string launch = string.Empty;
                 try
                 {
                     if (NavigationContext.QueryString.ContainsKey("launch"))
-                        source1 = NavigationContext.QueryString["launch"];
+                        launch = NavigationContext.QueryString["launch"];
                     
-                    // The launch key is absent on a normal start, so source1 stays empty and the
+                    // The launch key is absent on a normal start, so launch stays empty and the
                     // result is false; only the exact value "outside" counts as a global launch.
-                    globalLaunch = source1.Equals("outside");
+                    globalLaunch = launch.Equals("outside");
                 }
                 catch (Exception)
                 {
-                    source1 = string.Empty;
+                    launch = string.Empty;
                     globalLaunch = false;
                 }
 
