@@ -36,12 +36,12 @@ namespace Regulatory
             this.resetting.Visibility = Visibility.Visible;
             // The reset runs on a thread-pool thread so the UI can show the "resetting" indicator.
             // A failure hides the indicator again.
-            ThreadPool.RunAsync((IAsyncAction) =>
+            ThreadPool.RunAsync((operation) =>
                 {
                     try
                     {
                         CNrsRuntime nrs = new CNrsRuntime();
-                        var content = string.Empty;
+                        var configFilePath = string.Empty;
                         if (App.ViewModel.CustomConfigInfoList != null && App.ViewModel.CustomConfigInfoList.Count > 0)
                         {
                             foreach (CustomConfigurationListItem item in App.ViewModel.CustomConfigInfoList)
@@ -51,18 +51,18 @@ namespace Regulatory
                                 // the reset always receives a file path.
                                 if (item.IsOn)
                                 {
-                                    content = WriteToFileMVSIM(item.KeyValue);
+                                    configFilePath = WriteToFileMVSIM(item.KeyValue);
                                     break;
                                 }
                             }
                         }
 
-                        if (string.IsNullOrEmpty(content))
+                        if (string.IsNullOrEmpty(configFilePath))
                         {
-                            content = WriteToFileMVSIM(string.Empty);
+                            configFilePath = WriteToFileMVSIM(string.Empty);
                         }
 
-                        nrs.SpecialPhoneReset(content);
+                        nrs.SpecialPhoneReset(configFilePath);
                     }
                     catch (Exception)
                     {
@@ -120,16 +120,16 @@ namespace Regulatory
                     if (nrs.GetRegStringValues(CUSTOMER_CONFIGURATION_KEY, out configs, out data) &&
                         configs.Count() == data.Count())
                     {
-                        string[] updatedValues;
-                        string[] values;
+                        string[] targetNames;
+                        string[] targetValues;
 
                         // The list is loaded only when the MVSIMTarget key can be read and at
                         // least one of its value names is non-empty.
-                        bool validToGetMVSIMTarget = nrs.GetRegStringValues(MVSIM_TARGET_KEY, out updatedValues, out values) == false ||
-                            updatedValues.Max(s => s.Length) <= 0;
-                        if (validToGetMVSIMTarget == false)
+                        bool noMVSIMTarget = nrs.GetRegStringValues(MVSIM_TARGET_KEY, out targetNames, out targetValues) == false ||
+                            targetNames.Max(s => s.Length) <= 0;
+                        if (noMVSIMTarget == false)
                         {
-                            App.ViewModel.LoadCustomConfigInfoList(configs.ToList(), data.ToList(), updatedValues.ToList(), values.ToList());
+                            App.ViewModel.LoadCustomConfigInfoList(configs.ToList(), data.ToList(), targetNames.ToList(), targetValues.ToList());
                             listOfConfig.ItemsSource = App.ViewModel.CustomConfigInfoList;
                         }
                     }
