@@ -39,7 +39,7 @@ namespace Regulatory
 		/// Returns null for a null version or a major 8, minor 10 or lower build below 12000; any
 		/// other major version, or 8 with minor above 10, gets the last entry.
 		/// </summary>
-		public static AkMapping GetColorForAkVersion(Version version)
+		public static AkMapping GetAkMappingForAkVersion(Version version)
 		{
 			if (version == null)
 			{

@@ -132,7 +132,7 @@ namespace Regulatory
                 {
                     // Get the version to decide the color
                     Version sysVer = Environment.OSVersion.Version;
-                    AkMapping akmapping = AkMappingTable.GetColorForAkVersion(sysVer);
+                    AkMapping akmapping = AkMappingTable.GetAkMappingForAkVersion(sysVer);
 
                     if (akmapping != null)
                     {
@@ -222,7 +222,7 @@ namespace Regulatory
                 {
                     // Get the version to decide the color
                     Version sysVer = Environment.OSVersion.Version;
-                    AkMapping akmapping = AkMappingTable.GetColorForAkVersion(sysVer);
+                    AkMapping akmapping = AkMappingTable.GetAkMappingForAkVersion(sysVer);
 
                     if (akmapping != null)
                     {
