@@ -152,7 +152,7 @@ namespace Regulatory
             // and the trimmed firmware revision starts with the given prefix. Missing registry
             // values give false.
             bool isMartiniPr15Device = false;
-            string sRegKey = string.Empty;
+            string sHardwareVariant = string.Empty;
             const String ValueStrPhoneHardwareVariant = "PhoneHardwareVariant";
             const String ValueStrPhoneFirmwareRevision = "PhoneFirmwareRevision";
             const String DeviceManufacturerNameAltKey = @"System\Platform\DeviceTargetingInfo";
@@ -163,11 +163,11 @@ namespace Regulatory
 
             if (nrsPrt.FindRegStringValue(DeviceManufacturerNameAltKey, ValueStrPhoneHardwareVariant))
             {
-                sRegKey = nrsPrt.GetRegStringValue(DeviceManufacturerNameAltKey, ValueStrPhoneHardwareVariant);
+                sHardwareVariant = nrsPrt.GetRegStringValue(DeviceManufacturerNameAltKey, ValueStrPhoneHardwareVariant);
             }
 
             // Only check device firmware if the device is RM-1045 or RM-1087
-            if (string.Equals(sRegKey, "RM-1045", StringComparison.OrdinalIgnoreCase) || string.Equals(sRegKey, "RM-1087", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(sHardwareVariant, "RM-1045", StringComparison.OrdinalIgnoreCase) || string.Equals(sHardwareVariant, "RM-1087", StringComparison.OrdinalIgnoreCase))
             {
                 if (nrsPrt.FindRegStringValue(DeviceManufacturerNameAltKey, ValueStrPhoneFirmwareRevision))
                 {
@@ -194,15 +194,15 @@ namespace Regulatory
                 bool devOsPreviewEnabled = IsDevOSPreviewEnable(nrsPrt);
 
                 // Check AK color from the registry
-                string sReleaseInfo = String.Empty;
+                string sReleaseInfoColor = String.Empty;
 
                 if (nrsPrt.FindRegStringValue(ReleaseInfoKey, ReleaseInfoColor))
                 {
-                    sReleaseInfo = nrsPrt.GetRegStringValue(ReleaseInfoKey, ReleaseInfoColor);
+                    sReleaseInfoColor = nrsPrt.GetRegStringValue(ReleaseInfoKey, ReleaseInfoColor);
                 }
 
                 // Check and set AK color
-                Color? regBasedColor = ColorFromHex(sReleaseInfo);
+                Color? regBasedColor = ColorFromHex(sReleaseInfoColor);
                 if (regBasedColor != null)
                 {
                     ColorAK = new Color { A = regBasedColor.Value.A, R = regBasedColor.Value.R, G = regBasedColor.Value.G, B = regBasedColor.Value.B };
@@ -274,7 +274,7 @@ namespace Regulatory
                 _obaList.Add(new InfoListItem { ItemName = pair.Key.Trim(), ItemValue = pair.Value.Trim() });
             }
 
-            BindingFlags fieldFlags;
+            BindingFlags invokeFlags;
             List<Type> types = new List<Type>();
             types.Add(typeof(MPG));
             //Add FUE
@@ -287,13 +287,13 @@ namespace Regulatory
             // other error reaches the caller.
             foreach (Type type in types)
             {
-                fieldFlags = BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod;
+                invokeFlags = BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod;
                 try
                 {
-                    if ((bool)type.InvokeMember("Shown", fieldFlags, null, null, null))
+                    if ((bool)type.InvokeMember("Shown", invokeFlags, null, null, null))
                     {
-                        string s_Name = (string)type.InvokeMember("Name", fieldFlags, null, null, null);
-                        string s_Version = (string)type.InvokeMember("Version", fieldFlags, null, null, null);
+                        string s_Name = (string)type.InvokeMember("Name", invokeFlags, null, null, null);
+                        string s_Version = (string)type.InvokeMember("Version", invokeFlags, null, null, null);
                         _obaList.Add(new InfoListItem { ItemName = s_Name.Trim(), ItemValue = s_Version.Trim() });
                     }
                 }
@@ -459,22 +459,22 @@ namespace Regulatory
             _idList.Add(new InfoListItem { ItemName = "Application Version", ItemValue = ApplicationVersion });
 
             // Build Creation Date
-            InfoListItem buildCreationDateAvailable = new InfoListItem();
-            buildCreationDateAvailable.ItemName = "Build Creation Date";
-            buildCreationDateAvailable.ItemValue = string.Empty;
+            InfoListItem buildCreationDate = new InfoListItem();
+            buildCreationDate.ItemName = "Build Creation Date";
+            buildCreationDate.ItemValue = string.Empty;
             if (nrsRunTime.FindRegStringValue(ReleaseInfoKey, "BuildCreationDate"))
             {
-                buildCreationDateAvailable.ItemValue = nrsRunTime.GetRegStringValue(ReleaseInfoKey, "BuildCreationDate");
+                buildCreationDate.ItemValue = nrsRunTime.GetRegStringValue(ReleaseInfoKey, "BuildCreationDate");
             }
 
-            if (buildCreationDateAvailable.IsValid)
+            if (buildCreationDate.IsValid)
             {
                 // MakeRegionalConvertion throws when the text is shorter than eight characters, is
                 // not numeric, or is not a real date. The row is then omitted.
                 try
                 {
-                    buildCreationDateAvailable.ItemValue = MakeRegionalConvertion(buildCreationDateAvailable.ItemValue);
-                    _idList.Add(buildCreationDateAvailable);
+                    buildCreationDate.ItemValue = MakeRegionalConvertion(buildCreationDate.ItemValue);
+                    _idList.Add(buildCreationDate);
                 }
                 catch
                 { }
