@@ -29,7 +29,7 @@ namespace Regulatory
 
             // RichTextBox - Objects within this dictionary must also have a corresponding
             // string in the substring list above.
-            var hyperlinks = new Dictionary<string, RichTextItem>
+            this.Items = new Dictionary<string, RichTextItem>
             {
                 {
                     "{0}", new RichTextItem
@@ -40,7 +40,6 @@ namespace Regulatory
                     }
                 }
             };
-            this.Items = hyperlinks;
 
                 InitializeComponent();
 
