@@ -344,10 +344,10 @@ namespace StandbySettings.Util
                 contentCanvas.Width = maxWidth;
                 contentCanvas.Height = maxHeight;
 
-                // Despite its name, this flag marks the first placed line. That line advances by
+                // This flag marks the first placed line. That line advances by
                 // LINE_HEIGHT * scale. Every later line, or blank paragraph, advances by the line
                 // spacing of the chosen text size.
-                bool isLastLine = true;
+                bool isFirstLine = true;
                 if (textMode == MyTextPage.TextStyle.Note)
                 {
                     // WORDART
@@ -367,9 +367,9 @@ namespace StandbySettings.Util
                         {
                             actualHeight += imageLineHeight;
 
-                            if (isLastLine)
+                            if (isFirstLine)
                             {
-                                isLastLine = false;
+                                isFirstLine = false;
                                 imageLineHeight = lineSpacing;
                             }
                             if (actualHeight >= maxTextHeight)
@@ -424,17 +424,17 @@ namespace StandbySettings.Util
                                     isFirstWord = true;
                                     previousText = "";
                                     textBlock1 = CreateTextBlock(textMaxWidth, fontSize, fontFamily); // Need new text block (since previous one is full already).
-                                    if (isLastLine)
+                                    if (isFirstLine)
                                     {
-                                        isLastLine = false;
+                                        isFirstLine = false;
                                         imageLineHeight = lineSpacing;
                                     }
                                 }
                                 else // In the middle  of the paragraph
                                 {
-                                    if (isLastLine)
+                                    if (isFirstLine)
                                     {
-                                        isLastLine = false;
+                                        isFirstLine = false;
                                         imageLineHeight = lineSpacing;
                                     }
                                     previousText = textBlock1.Text;
@@ -524,9 +524,9 @@ namespace StandbySettings.Util
                                                 Canvas.SetTop(textBlock1, actualHeight + imageLineHeight - fontSize);
                                                 actualHeight += imageLineHeight;
 
-                                                if (isLastLine)
+                                                if (isFirstLine)
                                                 {
-                                                    isLastLine = false;
+                                                    isFirstLine = false;
                                                     imageLineHeight = lineSpacing;
                                                 }
 
@@ -561,9 +561,9 @@ namespace StandbySettings.Util
                                                 Canvas.SetTop(textBlock1, actualHeight + imageLineHeight - fontSize);
                                                 actualHeight += imageLineHeight;
 
-                                                if (isLastLine)
+                                                if (isFirstLine)
                                                 {
-                                                    isLastLine = false;
+                                                    isFirstLine = false;
                                                     imageLineHeight = lineSpacing;
                                                 }
 
@@ -598,9 +598,9 @@ namespace StandbySettings.Util
                                                 Canvas.SetLeft(textBlock1, imageMarginX);
                                                 Canvas.SetTop(textBlock1, actualHeight + imageLineHeight - fontSize);
                                                 actualHeight += imageLineHeight;
-                                                if (isLastLine)
+                                                if (isFirstLine)
                                                 {
-                                                    isLastLine = false;
+                                                    isFirstLine = false;
                                                     imageLineHeight = lineSpacing;
                                                 }
                                                 // New line started, needs new text textblock
@@ -621,9 +621,9 @@ namespace StandbySettings.Util
                                         // which keeps the user's empty lines as vertical gaps.
                                         actualHeight += imageLineHeight;
 
-                                        if (isLastLine)
+                                        if (isFirstLine)
                                         {
-                                            isLastLine = false;
+                                            isFirstLine = false;
                                             imageLineHeight = lineSpacing;
                                         }
 
