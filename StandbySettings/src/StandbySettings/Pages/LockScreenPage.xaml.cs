@@ -21,11 +21,11 @@ namespace StandbySettings.Pages
             object physScreenResObj;
             // The property may be missing, so the screen is treated as not 1080x1920 unless the
             // value is read.
-            bool x = DeviceExtendedProperties.TryGetValue("PhysicalScreenResolution", out physScreenResObj);
+            bool hasResolution = DeviceExtendedProperties.TryGetValue("PhysicalScreenResolution", out physScreenResObj);
 
-            bool isWXGA = false;
+            bool isFullHD = false;
 
-            if (x)
+            if (hasResolution)
             {
                 Size physScreenRes = (Size)physScreenResObj;
 
@@ -33,7 +33,7 @@ namespace StandbySettings.Pages
                 // 80% of the normal size, for example 20 becomes 16.
                 if (physScreenRes == new Size(1080, 1920))
                 {
-                    isWXGA = true;
+                    isFullHD = true;
                 }
             }
 
@@ -53,7 +53,7 @@ namespace StandbySettings.Pages
                 text1.Text = splittedTexts.ElementAt(0);
                 text1.Foreground = new SolidColorBrush(Color.FromArgb(255, 153, 153, 153));
                 text1.FontSize = (double)Application.Current.Resources["PhoneFontSizeNormal"];
-                if (isWXGA)
+                if (isFullHD)
                 {
                     text1.FontSize *= 0.8;
                 }
@@ -62,7 +62,7 @@ namespace StandbySettings.Pages
                 text2.Text = splittedLinkTexts.ElementAt(1);
                 text2.Foreground = new SolidColorBrush(Color.FromArgb(255, 153, 153, 153));
                 text2.FontSize = (double)Application.Current.Resources["PhoneFontSizeNormal"];
-                if (isWXGA)
+                if (isFullHD)
                 {
                     text2.FontSize *= 0.8;
                 }
@@ -83,7 +83,7 @@ namespace StandbySettings.Pages
                 lnkLockScreenSettings.Click += LockscreenSettingsLinkClicked;
 
                 lnkLockScreenSettings.FontSize = (double)Application.Current.Resources["PhoneFontSizeNormal"];
-                if (isWXGA)
+                if (isFullHD)
                 {
                     lnkLockScreenSettings.FontSize *= 0.8;
                 }
@@ -93,7 +93,7 @@ namespace StandbySettings.Pages
                 LockScreenSettingsLaunchParagraph.Inlines.Add(text2);
             }
 
-            if (isWXGA)
+            if (isFullHD)
             {
                 IntroText.FontSize *= 0.8;
             }
