@@ -69,12 +69,12 @@ namespace StandbySettings.Util
                 scrollViewer.UpdateLayout();
                 double maxVert = scrollViewer.ExtentHeight - scrollViewer.ViewportHeight;
                 // Top of the picker relative to the viewport's top edge.
-                double elemY = element.TransformToVisual((UIElement)scrollViewer).Transform(new Point(0, 0)).Y;
+                double elemY = element.TransformToVisual(scrollViewer).Transform(new Point(0, 0)).Y;
                 if ((elemY + element.ActualHeight > scrollViewer.ViewportHeight))
                 {
                     // Scrolls so the picker's bottom sits 12 above the viewport bottom: offset
                     // 100, height 300, viewport 600, elemY 400 gives 100 + 300 - 200 + 12 = 212.
-                    double vertPos = ((double)scrollViewer.VerticalOffset + (double)element.ActualHeight - ((double)scrollViewer.ViewportHeight - elemY)) + EXTRA_BOTTOM_MARGIN;
+                    double vertPos = (scrollViewer.VerticalOffset + element.ActualHeight - (scrollViewer.ViewportHeight - elemY)) + EXTRA_BOTTOM_MARGIN;
                     // Keep the offset within 0..maxVert.
                     if (vertPos > maxVert)
                         vertPos = maxVert;
