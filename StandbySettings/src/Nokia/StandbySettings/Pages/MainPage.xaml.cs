@@ -159,22 +159,22 @@ namespace Nokia.StandbySettings.Pages
       {
         using (Nokia.DeviceToolkit.WinPRT.DeviceToolkitClient rebootClient = new Nokia.DeviceToolkit.WinPRT.DeviceToolkitClient())
         {
-          uint rPending;
+          uint rebootPending;
           uint ret;
-          ret = rebootClient.RebootPending(out rPending);
+          ret = rebootClient.RebootPending(out rebootPending);
 
-          if ((ret == Nokia.DeviceToolkit.WinPRT.Win32Provider.ERROR_SUCCESS) && (rPending == 1))
+          if ((ret == Nokia.DeviceToolkit.WinPRT.Win32Provider.ERROR_SUCCESS) && (rebootPending == 1))
           {
             // The result is true whenever a reboot is pending, even if the user picks "later".
             // OnNavigatedTo then returns early and the settings are not loaded on this visit.
             rebootResult = true;
-            int? dlgOk;
+            int? pressedButton;
             // The prompt repeats only when OnNavigatingFrom cleared _showingDialog while the box
             // was open. A normal answer leaves the flag true and ends the loop.
             do
             {
               _showingDialog = true;
-              dlgOk =
+              pressedButton =
                   await MessageBoxExtensions.ShowMessageBoxAsync(AppResources.NwwpDisplaytouchsettingsRestartTitle,
                                                                  AppResources.NwwpDisplaytouchsettingsRestartInfo,
                                                                  new string[]
@@ -190,7 +190,7 @@ namespace Nokia.StandbySettings.Pages
 
             // Index 0 is the first button, restart. A null result or index 1 (later) leaves the
             // device running.
-            if (dlgOk == 0)
+            if (pressedButton == 0)
             {
               // clicked ok
               rebootClient.SystemReboot();
@@ -564,10 +564,10 @@ namespace Nokia.StandbySettings.Pages
         // retrieve all app content providers
         Logging.LogInfo("MainPage.InitializePinboards(): starting background worker for populating pinboard list.");
 
-        var d = new BackgroundWorker();
+        var worker = new BackgroundWorker();
         // Only the provider query runs on the worker thread. Every change to the list and the
         // other controls is marshalled back to the UI thread.
-        d.DoWork += (param0, param1) =>
+        worker.DoWork += (sender, args) =>
                         {
                           List<ContentProviderInfo> appProviders = null;
                           try
@@ -735,7 +735,7 @@ namespace Nokia.StandbySettings.Pages
                                                                     });
                         };
 
-        d.RunWorkerAsync();
+        worker.RunWorkerAsync();
       }
       else
       {
