@@ -106,10 +106,10 @@ namespace StandbySettings.Pages
             InitializeTextSize();
             TextBoxContent.Text = _previousText;
             object resolution;
-            bool success2 = DeviceExtendedProperties.TryGetValue("PhysicalScreenResolution", out resolution);
+            bool hasResolution = DeviceExtendedProperties.TryGetValue("PhysicalScreenResolution", out resolution);
             // Only a screen of exactly 1080 by 1920 gets the smaller fonts; a failed lookup or any
             // other resolution keeps the sizes from the markup.
-            if (success2 && (Size)(resolution) == new Size(1080, 1920))
+            if (hasResolution && (Size)(resolution) == new Size(1080, 1920))
             {
                 ResizeFonts();
             }
@@ -446,7 +446,7 @@ namespace StandbySettings.Pages
             // The worker only posts the update to the UI thread, since the text box and tile must
             // be used there; the lock covers just the posting, not the update itself.
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate(object param0, DoWorkEventArgs param1)
+            bw.DoWork += delegate(object sender, DoWorkEventArgs args)
             {
                 lock (this._syncObject)
                 {
