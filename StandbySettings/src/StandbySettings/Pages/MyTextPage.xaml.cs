@@ -316,7 +316,7 @@ namespace StandbySettings.Pages
         private bool IsCurrentProvider()
         {
             return Nokia.StandbySettings.App.StandbyScreenApi.IsCurrentAppGraphicProvider()
-                && StandBySettingsRegistryWrapper.SBSRegistryWrapper.GetCurrentInternalGlanceAppId() == 10000;
+                && StandBySettingsRegistryWrapper.SBSRegistryWrapper.GetCurrentInternalGlanceAppId() == (int)Common.InternalGlanceAppId.HelloWorld;
         }
 
         /// <summary>
@@ -343,7 +343,7 @@ namespace StandbySettings.Pages
                 Logging.LogError("MyTextPage.SetAsCurrentProvider(): Failed to clear app graphic, err = " + result);
             }
 
-            if (!StandBySettingsRegistryWrapper.SBSRegistryWrapper.SaveCurrentInternalGlanceAppId(10000))
+            if (!StandBySettingsRegistryWrapper.SBSRegistryWrapper.SaveCurrentInternalGlanceAppId((int)Common.InternalGlanceAppId.HelloWorld))
             {
                 Logging.LogError("MyTextPage.SetAsCurrentProvider(): failed to save internal Glance app id");
             }
