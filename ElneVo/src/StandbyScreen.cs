@@ -3012,8 +3012,8 @@ namespace ElneVo
             // 100×40 frames give 100×120.
             int frameWidth = 0;
             int frameHeight = 0;
-            int framePosX = 0;
-            int framePosY = 0;
+            int firstFrameWidth = 0;
+            int firstFrameHeight = 0;
             int frameCount = 0;
             foreach (WriteableBitmap frame in frames)
             {
@@ -3026,10 +3026,10 @@ namespace ElneVo
 
                     if (frameCount == 0)
                     {
-                        framePosX = frame.PixelWidth;
-                        framePosY = frame.PixelHeight;
+                        firstFrameWidth = frame.PixelWidth;
+                        firstFrameHeight = frame.PixelHeight;
                     }
-                    else if (framePosX != frame.PixelWidth || framePosY != frame.PixelHeight)
+                    else if (firstFrameWidth != frame.PixelWidth || firstFrameHeight != frame.PixelHeight)
                     {
                         throw new StandbyScreenException("Not all frames have same dimensions");
                     }
@@ -3114,11 +3114,11 @@ namespace ElneVo
             for (int f = 0; f < frames.Count; f++)
             {
                 int offset;
-                int m;
+                int shift;
 
                 if (frames[f] != null)
                 {
-                    const int alpha = 127;
+                    const int threshold = 127;
 
                     for (int y = 0; y < frames[f].PixelHeight; y++)
                     {
@@ -3141,13 +3141,13 @@ namespace ElneVo
                                 if (bitDepth == BitDepth.Depth3BPP && a < 128)
                                     index = 8;
                                 else
-                                    index = QuantizePixel(a, r, g, bb, bitDepth, alpha);
+                                    index = QuantizePixel(a, r, g, bb, bitDepth, threshold);
 
                                 // Pixels are packed high bits first. At 1 bpp, x%8=0 shifts by 7
                                 // and x%8=7 by 0. At 4 bpp, even x goes to the high nibble (shift
                                 // 4) and odd x to the low one.
-                                m = (8 - bitsPerPixel) - ((x % pixelsPerByte) * bitsPerPixel);
-                                b = (byte)(b | (index << m));
+                                shift = (8 - bitsPerPixel) - ((x % pixelsPerByte) * bitsPerPixel);
+                                b = (byte)(b | (index << shift));
                             }
                             // A byte is flushed when its last pixel slot is filled. Because the
                             // padded width is a multiple of the pixels per byte, no partial byte
@@ -3311,7 +3311,7 @@ namespace ElneVo
             ushort minimizedFrameId = 0;
 
             // Define frame info data
-            ushort totalMinimizedFrameHeight = 0;
+            ushort totalHeight = 0;
             for (int i = 0; i < frames.Frames.Count; i++)
             {
                 StandbyScreenImage frame = frames.Frames[i].Value;
@@ -3329,10 +3329,10 @@ namespace ElneVo
                 bufWriter.Write((ushort)0);
                 // The y offset keeps growing across both frame kinds in list order, so each
                 // frame's offset points at where its data was appended.
-                bufWriter.Write(totalMinimizedFrameHeight);
+                bufWriter.Write(totalHeight);
                 bufWriter.Write((ushort)frame.Width);
                 bufWriter.Write((ushort)frame.Height);
-                totalMinimizedFrameHeight += (ushort)frame.Height;
+                totalHeight += (ushort)frame.Height;
             }
 
             // Define variable count (must be exactly the same as 'variableCount')
