@@ -34,7 +34,7 @@ namespace ElneVo
 			using (MemoryStream frameDataStream = new MemoryStream(bpl * (int) this.Height))
 			{
 				BinaryWriter writer = new BinaryWriter(frameDataStream);
-				int shft = 0;
+				int shift = 0;
 				int pixel = 0;
 				byte r = 0x00, g = 0x00, b = 0x00, a = 0x00;
 				int data = 0;
@@ -79,8 +79,8 @@ namespace ElneVo
 							// Packs pixels from the most significant end of the byte. At 4 bits
 							// the first pixel shifts by 4 and the second by 0; at 1 bit the shifts
 							// run 7 down to 0.
-							shft = 8 - bits - (((index % ppb)) * bits);
-							qval |= (byte) (data << shft);
+							shift = 8 - bits - (((index % ppb)) * bits);
+							qval |= (byte) (data << shift);
 						}
 
 						// A byte is written only once its last pixel slot is filled; because the
