@@ -2782,7 +2782,7 @@ namespace ElneVo
             if (currentProvider == Guid.Empty)
                 return StandbyScreenReturnCode.NotAProvider;
 
-            bool notUpdated = false;
+            bool updated = false;
             while (true)
             {
                 // The app to launch must appear among the installed packages. One cache refresh is
@@ -2797,10 +2797,10 @@ namespace ElneVo
                 }
                 else
                 {
-                    if (notUpdated)
+                    if (updated)
                         break;
                     RefreshCachedApps();
-                    notUpdated = true;
+                    updated = true;
                 }
             }
 
@@ -2822,7 +2822,7 @@ namespace ElneVo
             if (currentProvider == Guid.Empty)
                 return StandbyScreenReturnCode.NotAProvider;
 
-            bool notUpdated = false;
+            bool updated = false;
             while (true)
             {
                 if (_cachedPackageMetadata.ContainsKey(currentProvider))
@@ -2833,10 +2833,10 @@ namespace ElneVo
                 }
                 else
                 {
-                    if (notUpdated)
+                    if (updated)
                         break;
                     RefreshCachedApps();
-                    notUpdated = true;
+                    updated = true;
                 }
             }
 
