@@ -842,11 +842,11 @@ namespace ElneVo
 
             // For system and app graphics, the value placed in the frame-delay slot is this fixed
             // 100000, not a caller-supplied delay.
-            const uint maxBufferSize = 100000;
+            const uint frameDelay = 100000;
 
             // The layout is fixed here: left and bottom alignment, 1x scale, and single-pixel
             // pattern. Only bit depth, transparency and refresh come from the caller.
-            using (MemoryStream gfxBuffer = CreateGfxBuffer(frames, maxBufferSize, bitDepth, transparency, HorizontalAlignment.AlignmentLeft, VerticalAlignment.AlignmentBottom, (int)refresh, DrawScale.Scale1X, ScaledImageDrawPattern.SinglePixel))
+            using (MemoryStream gfxBuffer = CreateGfxBuffer(frames, frameDelay, bitDepth, transparency, HorizontalAlignment.AlignmentLeft, VerticalAlignment.AlignmentBottom, (int)refresh, DrawScale.Scale1X, ScaledImageDrawPattern.SinglePixel))
             {
                 for (int i = 0; i < 2; i++)
                 {
@@ -894,11 +894,11 @@ namespace ElneVo
             if (!IsFeatureSupported(APIFeature.SystemGraphic))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
 
-            const uint maxBufferSize = 100000;
+            const uint frameDelay = 100000;
 
             // The image-set overload sends pre-encoded frame data, so no bit depth is passed. The
             // depth comes from frames.Bpp inside CreateGfxBuffer.
-            using (MemoryStream gfxBuffer = CreateGfxBuffer(frames, maxBufferSize, transparency, HorizontalAlignment.AlignmentLeft, VerticalAlignment.AlignmentBottom, (int)refresh))
+            using (MemoryStream gfxBuffer = CreateGfxBuffer(frames, frameDelay, transparency, HorizontalAlignment.AlignmentLeft, VerticalAlignment.AlignmentBottom, (int)refresh))
             {
                 for (int i = 0; i < 2; i++)
                 {
@@ -1179,9 +1179,9 @@ namespace ElneVo
             if (bitDepth == BitDepth.Depth1BPP && transparency == GraphicTransparency.UseTransparency && !IsFeatureSupported(APIFeature.BitDepth1BPPTransparency))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
 
-            const uint maxBufferSize = 100000;
+            const uint frameDelay = 100000;
 
-            using (MemoryStream gfxBuffer = CreateGfxBuffer(frames, maxBufferSize, bitDepth, transparency, HorizontalAlignment.AlignmentLeft, vertAlign, (int)refresh, DrawScale.Scale1X, ScaledImageDrawPattern.SinglePixel))
+            using (MemoryStream gfxBuffer = CreateGfxBuffer(frames, frameDelay, bitDepth, transparency, HorizontalAlignment.AlignmentLeft, vertAlign, (int)refresh, DrawScale.Scale1X, ScaledImageDrawPattern.SinglePixel))
             {
                 for (int i = 0; i < 2; i++)
                 {
@@ -1237,9 +1237,9 @@ namespace ElneVo
             if (frames.Bpp == BitDepth.Depth1BPP && transparency == GraphicTransparency.UseTransparency && !IsFeatureSupported(APIFeature.BitDepth1BPPTransparency))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
 
-            const uint maxBufferSize = 100000;
+            const uint frameDelay = 100000;
 
-            using (MemoryStream gfxBuffer = CreateGfxBuffer(frames, maxBufferSize, transparency, HorizontalAlignment.AlignmentLeft, vertAlign, (int)refresh, DrawScale.Scale1X, ScaledImageDrawPattern.SinglePixel))
+            using (MemoryStream gfxBuffer = CreateGfxBuffer(frames, frameDelay, transparency, HorizontalAlignment.AlignmentLeft, vertAlign, (int)refresh, DrawScale.Scale1X, ScaledImageDrawPattern.SinglePixel))
             {
                 for (int i = 0; i < 2; i++)
                 {
@@ -1325,9 +1325,9 @@ namespace ElneVo
             if (bitDepth == BitDepth.Depth1BPP && transparency == GraphicTransparency.UseTransparency && !IsFeatureSupported(APIFeature.BitDepth1BPPTransparency))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
 
-            const uint maxBufferSize = 100000;
+            const uint frameDelay = 100000;
 
-            using (MemoryStream gfxBuffer = CreateGfxBuffer(frames, maxBufferSize, bitDepth, transparency, HorizontalAlignment.AlignmentLeft, vertAlign, (int)refresh, DrawScale.Scale1X, ScaledImageDrawPattern.SinglePixel))
+            using (MemoryStream gfxBuffer = CreateGfxBuffer(frames, frameDelay, bitDepth, transparency, HorizontalAlignment.AlignmentLeft, vertAlign, (int)refresh, DrawScale.Scale1X, ScaledImageDrawPattern.SinglePixel))
             {
                 for (int i = 0; i < 2; i++)
                 {
@@ -1386,9 +1386,9 @@ namespace ElneVo
             if (frames.Bpp == BitDepth.Depth1BPP && transparency == GraphicTransparency.UseTransparency && !IsFeatureSupported(APIFeature.BitDepth1BPPTransparency))
                 return StandbyScreenReturnCode.FeatureNotAvailable;
 
-            const uint maxBufferSize = 100000;
+            const uint frameDelay = 100000;
 
-            using (MemoryStream gfxBuffer = CreateGfxBuffer(frames, maxBufferSize, transparency, HorizontalAlignment.AlignmentLeft, vertAlign, (int)refresh, DrawScale.Scale1X, ScaledImageDrawPattern.SinglePixel))
+            using (MemoryStream gfxBuffer = CreateGfxBuffer(frames, frameDelay, transparency, HorizontalAlignment.AlignmentLeft, vertAlign, (int)refresh, DrawScale.Scale1X, ScaledImageDrawPattern.SinglePixel))
             {
                 for (int i = 0; i < 2; i++)
                 {
