@@ -135,7 +135,7 @@ namespace ElneVo
             // IsFeatureSupported later reads them together with the cached version and display
             // mode.
             uint res = _standbyPRT.IsStandbyScreenAvailable(out available, out _appGraphicEnabled, out _backgroundGraphicEnabled, out _backgroundSyncEnabled);
-            if (res != 0)
+            if (res != ERROR_SUCCESS)
                 throw new StandbyScreenException("Failed to query Standby Screen availability");
             if (!available)
                 throw new StandbyScreenNotAvailableException("Standby Screen is not available in this device");
@@ -143,7 +143,7 @@ namespace ElneVo
             // The RPC binding must exist before GetAPIVersion, which every later feature check
             // depends on.
             res = _standbyPRT.InitializeRPC();
-            if (res != 0)
+            if (res != ERROR_SUCCESS)
                 throw new StandbyScreenException("Failed to initialize Standby Screen, err = " + res);
 
             // GetAPIVersion may already rebind once on a stale binding, so a failure here means
@@ -277,7 +277,7 @@ namespace ElneVo
             // This is a static call on the interface. It does not use this instance's RPC binding
             // and is not retried.
             uint res = StandbyScreenInterface.GetPanelType(out resPanelType);
-            if (res == 0)
+            if (res == ERROR_SUCCESS)
                 panelType = (PanelType)resPanelType;
 
             // When the service cannot tell, the type comes from a fixed table of device-name
@@ -334,7 +334,7 @@ namespace ElneVo
                 uint result = _standbyPRT.GetPanelProperties(out resProperties);
                 switch (result)
                 {
-                    case 0:
+                    case ERROR_SUCCESS:
                         properties.PanelWidthPixels = resProperties.DisplayPanelWidthPixels;
                         properties.PanelHeightPixels = resProperties.DisplayPanelHeightPixels;
                         properties.PanelWidthMm = resProperties.DisplayPanelWidthMm;
@@ -581,7 +581,7 @@ namespace ElneVo
                 uint result = _standbyPRT.GetLockScreenSettings(out resSettings);
                 switch (result)
                 {
-                    case 0:
+                    case ERROR_SUCCESS:
                         // An empty or null provider string means no provider and maps to
                         // Guid.Empty. A non-empty string that is not a GUID makes Guid.Parse
                         // throw.
@@ -632,7 +632,7 @@ namespace ElneVo
                 uint result = _standbyPRT.GetLockScreenSnapshot(out resSnapshot);
                 switch (result)
                 {
-                    case 0:
+                    case ERROR_SUCCESS:
                         snapshot.Layout = resSnapshot.layout;
                         snapshot.AlarmIconURI = resSnapshot.alarmIconURI;
                         snapshot.DrivingModeIconURI = resSnapshot.drivingModeIconURI;
@@ -678,7 +678,7 @@ namespace ElneVo
             // The settings are read through a static call with no rebind retry. Any non-zero
             // result is returned as GeneralFailure.
             uint result = StandbyScreenInterface.GetStandbyScreenSettings(out resSettings);
-            if (result == 0)
+            if (result == ERROR_SUCCESS)
             {
                 settings.Mode = resSettings.mode;
                 settings.NightMode = resSettings.nightMode;
@@ -2907,7 +2907,7 @@ namespace ElneVo
             uint result = StandbyScreenInterface.SetStandbyScreenSettings(resSettings);
             switch (result)
             {
-                case 0:
+                case ERROR_SUCCESS:
                     return StandbyScreenReturnCode.Ok;
                 default:
                     return StandbyScreenReturnCode.GeneralFailure;
