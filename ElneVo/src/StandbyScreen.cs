@@ -692,9 +692,9 @@ namespace ElneVo
 
                 // Filter out draw elements for unsupported features
                 if (!IsFeatureSupported(APIFeature.Date))
-                    settings.DrawElements &= ~0x00000040;       // Date
+                    settings.DrawElements &= ~(int)DrawElement.Date;       // Date
                 if (!IsFeatureSupported(APIFeature.SystemGraphic))
-                    settings.DrawElements &= ~0x00000008;       // Glance graphic
+                    settings.DrawElements &= ~(int)DrawElement.SystemGraphic;       // Glance graphic
                 if (_cachedDisplayMode != DisplayMode.Mode1bit)
                     settings.DrawElements &= ~(0x00000008 |     // Glance graphic (only in monochrome)
                                                0x00000010 |     // Glance text
@@ -2868,9 +2868,9 @@ namespace ElneVo
             resSettings.drawElements = settings.DrawElements;
             // Filter out draw elements for unsupported features
             if (!IsFeatureSupported(APIFeature.Date))
-                resSettings.drawElements &= ~0x00000040;       // Date
+                resSettings.drawElements &= ~(int)DrawElement.Date;       // Date
             if (!IsFeatureSupported(APIFeature.SystemGraphic))
-                resSettings.drawElements &= ~0x00000008;       // Glance graphic
+                resSettings.drawElements &= ~(int)DrawElement.SystemGraphic;       // Glance graphic
             if (_cachedDisplayMode != DisplayMode.Mode1bit)
                 resSettings.drawElements &= ~(0x00000008 |     // Glance graphic (only in monochrome)
                                               0x00000010 |     // Glance text (only in monochrome)
