@@ -2064,14 +2064,14 @@ namespace ElneVo
                 {
                     // Opposite neighbour pairs are compared: both diagonals, vertical, and
                     // horizontal.
-                    pixel1 = (int)image.Pixels[index - xLen + 1];
-                    pixel2 = (int)image.Pixels[index + xLen - 1];
-                    pixel3 = (int)image.Pixels[index - xLen - 1];
-                    pixel4 = (int)image.Pixels[index + xLen + 1];
-                    pixel5 = (int)image.Pixels[index - xLen];
-                    pixel6 = (int)image.Pixels[index + xLen];
-                    pixel7 = (int)image.Pixels[index - 1];
-                    pixel8 = (int)image.Pixels[index + 1];
+                    pixel1 = image.Pixels[index - xLen + 1];
+                    pixel2 = image.Pixels[index + xLen - 1];
+                    pixel3 = image.Pixels[index - xLen - 1];
+                    pixel4 = image.Pixels[index + xLen + 1];
+                    pixel5 = image.Pixels[index - xLen];
+                    pixel6 = image.Pixels[index + xLen];
+                    pixel7 = image.Pixels[index - 1];
+                    pixel8 = image.Pixels[index + 1];
 
                     // Each neighbour's grey value is the plain average of R, G and B. Alpha is
                     // ignored. For example, (90,120,150) gives 120.
@@ -3194,7 +3194,7 @@ namespace ElneVo
             bufWriter.Write(GetId32(VARIABLE_FRAME_DELAY));
             bufWriter.Write((int)frameDelay);
             bufWriter.Write(GetId32(VARIABLE_CONTENT_REFRESH_OPTION));
-            bufWriter.Write((int)refresh);
+            bufWriter.Write(refresh);
             bufWriter.Write(GetId32(VARIABLE_HORIZONTAL_ALIGNMENT));
             bufWriter.Write((int)horzAlignment);
             bufWriter.Write(GetId32(VARIABLE_VERTICAL_ALIGNMENT));
@@ -3351,7 +3351,7 @@ namespace ElneVo
             // The minimized frame delay is always 1.
             bufWriter.Write(1);
             bufWriter.Write(GetId32(VARIABLE_CONTENT_REFRESH_OPTION));
-            bufWriter.Write((int)refresh);
+            bufWriter.Write(refresh);
             bufWriter.Write(GetId32(VARIABLE_HORIZONTAL_ALIGNMENT));
             bufWriter.Write((int)horzAlignment);
             bufWriter.Write(GetId32(VARIABLE_VERTICAL_ALIGNMENT));
