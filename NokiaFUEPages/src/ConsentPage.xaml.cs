@@ -78,8 +78,8 @@ namespace Nokia.FUE.Pages
             try
             {
                 if ((null != CFueEtwLogging.Instance())) CFueEtwLogging.Instance().FueInfo("ConsentPage.Shown(): Read customOOBEGuidValue from registry.");
-                CWinPRTRegistry mreg = new CWinPRTRegistry();
-                namespaceregvalue = mreg.GetRegistryString(customOOBEPath, customOOBEGuidValue);
+                CWinPRTRegistry registry = new CWinPRTRegistry();
+                namespaceregvalue = registry.GetRegistryString(customOOBEPath, customOOBEGuidValue);
             }
             catch
             {
@@ -129,16 +129,16 @@ namespace Nokia.FUE.Pages
 
         private void SetConsentCheckBox()
         {
-            CWinPRTRegistry mreg;
+            CWinPRTRegistry registry;
 
             if ((null != CFueEtwLogging.Instance())) CFueEtwLogging.Instance().FueInfo("ConsentPage.SetConsentCheckBox()");
 
             try
             {
-                mreg = new CWinPRTRegistry();
+                registry = new CWinPRTRegistry();
                 // Only the three listed query states change the checkbox; any other value, or an
                 // exception, leaves the XAML defaults in place.
-                switch (mreg.GetNacQueryStatus())
+                switch (registry.GetNacQueryStatus())
                 {
                     case (int)CWinPRTRegistry.NacQueryStatus.NacQueryNeedNAC:
                         if ((null != CFueEtwLogging.Instance())) CFueEtwLogging.Instance().FueInfo("ConsentPage.SetConsentCheckBox(): CheckBox hidden.");
@@ -174,8 +174,8 @@ namespace Nokia.FUE.Pages
 
             try
             {
-                CWinPRTRegistry mreg = new CWinPRTRegistry();
-                mreg.StoreFueStart();
+                CWinPRTRegistry registry = new CWinPRTRegistry();
+                registry.StoreFueStart();
             }
             catch
             {
@@ -246,17 +246,17 @@ namespace Nokia.FUE.Pages
         //Accept ToU and continue
         private void ConsentPageAccept_Click(object sender, RoutedEventArgs e)
         {
-            CWinPRTRegistry mreg;
+            CWinPRTRegistry registry;
             bool hasAccepted = false;
 
             if ((null != CFueEtwLogging.Instance())) CFueEtwLogging.Instance().FueInfo("ConsentPage.ConsentPageAccept_Click()");
 
             try
             {
-                mreg = new CWinPRTRegistry();
+                registry = new CWinPRTRegistry();
                 // A null IsChecked would make this cast throw; the catch only logs it, and the
                 // flow goes on.
-                mreg.StoreUserConsent((bool)ImprovementCheckBox.IsChecked, TimeStamp());
+                registry.StoreUserConsent((bool)ImprovementCheckBox.IsChecked, TimeStamp());
             }
             catch
             {
@@ -266,9 +266,9 @@ namespace Nokia.FUE.Pages
             try
             {
                 if ((null != CFueEtwLogging.Instance())) CFueEtwLogging.Instance().FueInfo("ConsentPage.ConsentPageAccept_Click(): Check if old nvi service is enabled or new nviservice is enabled.");
-                mreg = new CWinPRTRegistry();
-                int gdr2Generation = mreg.GetRegistryValue(gdr2nvipath, nvisubkey);
-                int octagonGeneration = mreg.GetRegistryValue(octagonnvipath, nvisubkey);
+                registry = new CWinPRTRegistry();
+                int gdr2Generation = registry.GetRegistryValue(gdr2nvipath, nvisubkey);
+                int octagonGeneration = registry.GetRegistryValue(octagonnvipath, nvisubkey);
                 // Generation 2 under either NVI registry path selects the boot-time update check;
                 // hasAccepted then keeps the final branch from exiting a second time when
                 // multivariant is off.
@@ -303,8 +303,8 @@ namespace Nokia.FUE.Pages
             try
             {
                 if ((null != CFueEtwLogging.Instance())) CFueEtwLogging.Instance().FueInfo("ConsentPage.ConsentPageAccept_Click(): Check if multivariant is enabled.");
-                mreg = new CWinPRTRegistry();
-                mvstatus = mreg.GetMultivariantStatus();
+                registry = new CWinPRTRegistry();
+                mvstatus = registry.GetMultivariantStatus();
             }
             catch
             {
@@ -320,8 +320,8 @@ namespace Nokia.FUE.Pages
                 try
                 {
                     if ((null != CFueEtwLogging.Instance())) CFueEtwLogging.Instance().FueInfo("ConsentPage.ConsentPageAccept_Click(): Check if SIM is present.");
-                    mreg = new CWinPRTRegistry();
-                    simPresent = mreg.IsSimPresent();
+                    registry = new CWinPRTRegistry();
+                    simPresent = registry.IsSimPresent();
                 }
                 catch
                 {
