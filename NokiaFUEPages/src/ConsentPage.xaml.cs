@@ -74,12 +74,12 @@ namespace Nokia.FUE.Pages
         {
             if ((null != CFueEtwLogging.Instance())) CFueEtwLogging.Instance().FueInfo("ConsentPage.Shown()");
 
-            string namespaceregvalue = string.Empty;
+            string customOOBEGuid = string.Empty;
             try
             {
                 if ((null != CFueEtwLogging.Instance())) CFueEtwLogging.Instance().FueInfo("ConsentPage.Shown(): Read customOOBEGuidValue from registry.");
                 CWinPRTRegistry registry = new CWinPRTRegistry();
-                namespaceregvalue = registry.GetRegistryString(customOOBEPath, customOOBEGuidValue);
+                customOOBEGuid = registry.GetRegistryString(customOOBEPath, customOOBEGuidValue);
             }
             catch
             {
@@ -89,7 +89,7 @@ namespace Nokia.FUE.Pages
             // The page counts as shown only when the registry GUID is non-empty and equals the
             // manifest ProductID with its braces removed; a failed registry read leaves the value
             // empty and yields false.
-            if (!(string.IsNullOrEmpty(namespaceregvalue)) && AppGuid() == namespaceregvalue)
+            if (!(string.IsNullOrEmpty(customOOBEGuid)) && AppGuid() == customOOBEGuid)
             {
                 if ((null != CFueEtwLogging.Instance())) CFueEtwLogging.Instance().FueInfo("ConsentPage.Shown(): customOOBEGuidValue found.");
                 return true;
@@ -100,29 +100,29 @@ namespace Nokia.FUE.Pages
 
         private static string AppGuid()
         {
-            string namespaceguid = string.Empty;
+            string productId = string.Empty;
             XmlReaderSettings settings = new XmlReaderSettings();
             settings.XmlResolver = new XmlXapResolver();
 
-            XmlReader mreader;
+            XmlReader reader;
             try
             {
-                mreader = XmlReader.Create("WMAppManifest.xml", settings);
-                using (mreader)
+                reader = XmlReader.Create("WMAppManifest.xml", settings);
+                using (reader)
                 {
-                    mreader.ReadToDescendant("App");
-                    namespaceguid = mreader.GetAttribute("ProductID");
+                    reader.ReadToDescendant("App");
+                    productId = reader.GetAttribute("ProductID");
                     // ProductID is stored wrapped in one character at each end, so "{abc}" becomes
                     // "abc"; a missing attribute makes Substring throw, and the catch then returns
                     // the empty string.
-                    namespaceguid = namespaceguid.Substring(1, namespaceguid.Length - 2);
+                    productId = productId.Substring(1, productId.Length - 2);
 
                 }
-                return namespaceguid;
+                return productId;
             }
             catch
             {
-                return namespaceguid;
+                return productId;
             }
             
         }
