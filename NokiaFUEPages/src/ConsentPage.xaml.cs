@@ -24,7 +24,7 @@ namespace Nokia.FUE.Pages
 
         private static string octagonnvipath = @"Software\OEM\MMO\NVUpdater\";
 
-        private static string nvisubkey = @"RpcIfGeneration";
+        private static string rpcIfGenerationValue = @"RpcIfGeneration";
 
         private const int supportedRpcIfGeneration = 2;
         #endregion Members
@@ -267,8 +267,8 @@ namespace Nokia.FUE.Pages
             {
                 if ((null != CFueEtwLogging.Instance())) CFueEtwLogging.Instance().FueInfo("ConsentPage.ConsentPageAccept_Click(): Check if old nvi service is enabled or new nviservice is enabled.");
                 registry = new CWinPRTRegistry();
-                int gdr2Generation = registry.GetRegistryValue(gdr2nvipath, nvisubkey);
-                int octagonGeneration = registry.GetRegistryValue(octagonnvipath, nvisubkey);
+                int gdr2Generation = registry.GetRegistryValue(gdr2nvipath, rpcIfGenerationValue);
+                int octagonGeneration = registry.GetRegistryValue(octagonnvipath, rpcIfGenerationValue);
                 // Generation 2 under either NVI registry path selects the boot-time update check;
                 // hasAccepted then keeps the final branch from exiting a second time when
                 // multivariant is off.
