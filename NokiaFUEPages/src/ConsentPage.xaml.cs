@@ -199,12 +199,11 @@ namespace Nokia.FUE.Pages
         private void CreateText()
         {
             this.PageTitle.Text = AppResources.NwwpFUEWeCareTitleText;
-            string stringUtf8 = AppResources.NwwpFUEByContinuingText;
             string[] sSplit = null;
 
             // The resource text must contain the placeholders "{0}" and then "{1}" in that order;
             // without them sSplit[1] is out of range and the load handler throws.
-            sSplit = Regex.Split(stringUtf8, @"\{0}");
+            sSplit = Regex.Split(AppResources.NwwpFUEByContinuingText, @"\{0}");
             this.ByContinuingText.Text = sSplit[0];
             this.TosLink.Inlines.Clear();
             this.TosLink.Inlines.Add(AppResources.NwwpCommonServiceTermsLinkTextblockText);
@@ -219,10 +218,9 @@ namespace Nokia.FUE.Pages
             this.EndContentText.Text = sSplit[1];
 
            
-            string stringUtf82 = AppResources.NwwpFUEJoinNokiaProductImprovementProgramText;
             // This text needs one "{0}", where the improvement hyperlink is placed between the two
             // runs.
-            string[] sSplit2 = Regex.Split(stringUtf82, @"\{0}");
+            string[] sSplit2 = Regex.Split(AppResources.NwwpFUEJoinNokiaProductImprovementProgramText, @"\{0}");
 
             this.JoinImprovementText.Text = sSplit2[0];
             this.ImprovementLink.Inlines.Clear();

@@ -41,10 +41,9 @@ namespace Nokia.FUE.Pages
         private void CreateText()
         {
             this.PageTitle.Text = AppResources.NwwpFUEBetterTogetherDialogTitleText;
-            string stringUtf8 = AppResources.NwwpFUEBetterTogetherText;
             // The resource must contain "{0}"; the link text goes between the two runs, and a
             // missing placeholder makes sSplit[1] throw during load.
-            string[] sSplit = Regex.Split(stringUtf8, @"\{0}");
+            string[] sSplit = Regex.Split(AppResources.NwwpFUEBetterTogetherText, @"\{0}");
 
             this.ImprovementText.Text = sSplit[0];
             this.ImprovementLink.Inlines.Clear();
