@@ -60,8 +60,7 @@ namespace Nokia.FUE.Pages
 
         public static string Version() { 
             var assembly = Assembly.GetExecutingAssembly();
-            var getName = assembly.GetName();
-            return getName.Version.ToString();
+            return assembly.GetName().Version.ToString();
         }
 
         public static string Name()
